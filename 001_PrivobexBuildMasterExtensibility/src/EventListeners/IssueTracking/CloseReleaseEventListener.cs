@@ -1,0 +1,69 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Events;
+using Privobex.BuildMaster.Extensibility.IssueTrackerConnections;
+using Privobex.BuildMaster.Extensibility.Providers.IssueTracking;
+using Privobex.BuildMaster.Util;
+using Privobex.Serialization;
+
+namespace Privobex.BuildMaster.Extensibility.EventListeners.IssueTracking
+{
+    /// <summary>
+    /// Closes a release in issue tracker software.
+    /// </summary>
+    [DisplayName("Close Issue Tracker Release")]
+    [Description("Closes a release in an application's issue tracker when that release is deployed.")]
+    [Obsolete("Closing issue tracker issues is deprecated in favor of an issue-tracking-system-specific operation in a deployment plan.")]
+    public sealed class CloseReleaseEventListener : EventListenerBase<ReleaseDeployedEvent>
+    {
+        /// <summary>
+        /// Called when the event occurs.
+        /// </summary>
+        /// <param name="eventDetails">Details about the event.</param>
+        public override void EventOccurred(ReleaseDeployedEvent eventDetails)
+        {
+            // ApplicationId.Value throws if the event carries no application id.
+            CloseRelease(eventDetails.ApplicationId.Value, eventDetails.ReleaseNumber);
+        }
+
+        /// <summary>
+        /// Returns quietly when the application is not found or has no issue tracking provider
+        /// configured.
+        /// </summary>
+        private static void CloseRelease(int applicationId, string releaseNumber)
+        {
+            var application = DB.Applications_GetApplication(applicationId).Applications_Extended.FirstOrDefault();
+            if (application == null || !application.IssueTracking_Provider_Id.HasValue)
+                return;
+
+            // The provider is disposed when the block ends, whichever branch runs.
+            using (var provider = BuildMaster.Util.Providers.CreateProviderFromId<IssueTrackingProviderBase>(application.IssueTracking_Provider_Id.Value))
+            {
+                // The category filter is applied before any release call so the call uses the
+                // application's categories. A null category list is deserialized from an empty
+                // string instead.
+                if (provider is ICategoryFilterable filterable)
+                {
+                    filterable.CategoryIdFilter = (application.IssueTracking_CategoryIdList_Text ?? string.Empty).DeserializeToStringArray();
+                }
+
+                // The direct release number closer takes priority. IReleaseManager is the
+                // fallback. A provider implementing neither is left untouched.
+                if (provider is IReleaseNumberCloser closer)
+                {
+                    closer.CloseReleaseNumber(releaseNumber);
+                }
+                else if (provider is IReleaseManager manager)
+                {
+                    // The manager path needs the application's persisted filter configuration,
+                    // cast to the issue tracker configuration base type.
+                    var configuration = (IssueTrackerApplicationConfigurationBase)application.IssueTracking_Filter_Configuration.DeserializeFromPersistedObjectXml();
+                    var context = new IssueTrackerConnectionContext(application.ApplicationGroup_Id, applicationId, releaseNumber, configuration);
+                    manager.DeployRelease(context);
+                }
+            }
+        }
+    }
+}
