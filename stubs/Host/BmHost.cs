@@ -19,6 +19,7 @@ public static partial class BmHost
     private static readonly Dictionary<string, Verb> Verbs = new(StringComparer.OrdinalIgnoreCase)
     {
         ["db"] = Db,
+        ["function"] = Function,
     };
 
     private static Assembly extensions;

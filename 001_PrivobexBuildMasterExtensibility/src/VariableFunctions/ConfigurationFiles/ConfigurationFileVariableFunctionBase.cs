@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Privobex.Extensibility.VariableFunctions;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.Documentation;
 
 namespace Privobex.BuildMaster.Extensibility.VariableFunctions.ConfigurationFiles

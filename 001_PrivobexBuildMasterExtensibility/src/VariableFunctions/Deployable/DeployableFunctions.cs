@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.VariableFunctions;
 using Privobex.Documentation;
 using Privobex.Extensibility;
+using Privobex.Extensibility.VariableFunctions;
 
 namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Deployable
 {

@@ -1,7 +1,8 @@
 using System.ComponentModel;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Actions;
-using Privobex.BuildMaster.Extensibility.Operations;
+using Privobex.Extensibility;
+using Privobex.Extensibility.Operations;
 using Privobex.IO;
 
 namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Execution

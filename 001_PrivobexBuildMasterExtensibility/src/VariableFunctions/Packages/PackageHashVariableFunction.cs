@@ -47,9 +47,9 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Packages
                 return string.Empty;
             }
 
-            // Convert.ToHexString gives uppercase hex, two characters per byte, so a SHA1 gives 40
+            // BitConverter gives uppercase hex, two characters per byte (less the dashes), so a SHA1 gives 40
             // characters.
-            return Convert.ToHexString(packageLatestVersion.InitialMetadata_SHA1_Bytes);
+            return BitConverter.ToString(packageLatestVersion.InitialMetadata_SHA1_Bytes).Replace("-", string.Empty);
         }
     }
 }

@@ -212,7 +212,7 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Release
         /// <summary>
         /// Regex pattern for matching a version
         /// </summary>
-        internal static readonly LazyRegex VersionComponentRegex = new LazyRegex(@"^(?<1>[^\.]+)(\.(?<2>[^\.]+)\.(?<3>[^\.]+)(\.(?<4>.+))?)?$", RegexOptions.ExplicitCapture | RegexOptions.Compiled);
+        internal static readonly LazyRegex VersionComponentRegex = new LazyRegex(@"^(?<1>[^\.]+)(\.(?<2>[^\.]+)(\.(?<3>[^\.]+)(\.(?<4>.+))?)?)?$", RegexOptions.ExplicitCapture | RegexOptions.Compiled);
 
         [VariableFunctionParameter(0)]
         [Description("Must be \"major\" or \"1\", \"minor\" or \"2\", \"build\" or \"3\" , \"revision\" or \"4\"")]
@@ -228,7 +228,7 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Release
                 throw new NotSupportedException("An instance of IBuildMasterContext is required for this variable function");
 
             var releaseNumber = AH.CoalesceString(this.ReleaseNumber, DB.Releases_GetReleaseSlimById(executionContext.ReleaseId)?.Release_Number);
-            // Accepts one part, or three or more: "2" matches with only part 1, "2.1" fails,
+            // Accepts one part or more: "2" matches with only part 1, "2.1" fills parts 1 and 2,
             // "2.1.5" fills parts 1 to 3, and "2.1.5.7.9" puts "7.9" in part 4.
             var parsed = VersionComponentRegex.Match(releaseNumber);
             if (!parsed.Success)
