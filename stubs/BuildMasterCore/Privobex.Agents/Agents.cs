@@ -2,13 +2,13 @@
 namespace Privobex.Agents
 {
     /// <summary>File operations on the machine of an agent.</summary>
-    public interface IFileOperationsExecuter
+    public partial interface IFileOperationsExecuter
     {
         string GetBaseWorkingDirectory();
         string CombinePath(params string[] parts);
     }
 
-    public static class FileOperationsExecuter
+    public static partial class FileOperationsExecuter
     {
         public static string GetBaseWorkingDirectory(IFileOperationsExecuter fileOps) => fileOps.GetBaseWorkingDirectory();
     }
@@ -17,7 +17,7 @@ namespace Privobex.Agents
 namespace Privobex.Extensibility.Agents
 {
     /// <summary>A connection to a server: hands out its services (file operations, processes ...).</summary>
-    public abstract class Agent
+    public abstract partial class Agent
     {
         /// <summary>The service, or null when this agent does not offer it.</summary>
         public abstract TService GetService<TService>() where TService : class;
@@ -30,7 +30,7 @@ namespace Privobex.Extensibility.Operations
     using Privobex.Extensibility.Agents;
 
     /// <summary>What an operation runs in.</summary>
-    public interface IOperationExecutionContext
+    public partial interface IOperationExecutionContext
     {
         string WorkingDirectory { get; }
         Agent Agent { get; }

@@ -55,7 +55,7 @@ namespace Privobex.BuildMaster.Data
         }
 
         // Releases
-        public sealed class ReleaseData
+        public sealed partial class ReleaseData
         {
             public Releases_Extended[] Releases_Extended { get; set; }
             public ReleaseConfigurationFiles[] ReleaseConfigurationFiles { get; set; }
@@ -151,7 +151,7 @@ namespace Privobex.BuildMaster.Data
             Rows<PipelineStageDeploymentExecutions_Extended>("PipelineStageDeploymentExecutions").FirstOrDefault(e => e.Execution_Id == executionId);
 
         // Environments and servers
-        public sealed class EnvironmentData
+        public sealed partial class EnvironmentData
         {
             public Environments_Extended[] Environments_Extended { get; set; }
         }
@@ -166,7 +166,7 @@ namespace Privobex.BuildMaster.Data
         public static Artifacts_Extended[] Artifacts_GetArtifacts(int? applicationId, string releaseNumber, string buildNumber, string artifactName, int? a) =>
             Artifacts_GetArtifactsForBuild(Builds_GetBuild(applicationId, releaseNumber, buildNumber)?.Build_Id).Where(x => artifactName == null || Eq(x.Artifact_Name, artifactName)).ToArray();
 
-        public sealed class ConfigurationFileData
+        public sealed partial class ConfigurationFileData
         {
             public ConfigurationFiles_Extended[] ConfigurationFiles_Extended { get; set; }
         }
@@ -198,7 +198,7 @@ namespace Privobex.BuildMaster.Data
         public static Variables_Extended[] Variables_GetPackageVariables(int? buildId) => Rows<Variables_Extended>("Variables").Where(v => v.Build_Id == buildId).ToArray();
 
         /// <summary>A connection to the store; its procedures are the static ones.</summary>
-        public sealed class Context : IDisposable
+        public sealed partial class Context : IDisposable
         {
             public Context(bool openConnection = true) { }
             public void Dispose() { }

@@ -3,22 +3,22 @@ using Privobex.Data;
 
 namespace Privobex.BuildMaster.Data.Domains
 {
-    public static class YN
+    public static partial class YN
     {
         public static readonly YNIndicator Yes = YNIndicator.Yes, No = YNIndicator.No;
     }
 
-    public static class ServerTypeCodes
+    public static partial class ServerTypeCodes
     {
         public const string Server = "S", Group = "G";
     }
 
-    public static class ReleaseStatus
+    public static partial class ReleaseStatus
     {
         public const string Active = "Active", Deployed = "Deployed", Cancelled = "Cancelled";
     }
 
-    public static class BuildStatus
+    public static partial class BuildStatus
     {
         public const string Active = "Active", Deployed = "Deployed", Rejected = "Rejected";
         private static readonly string[] Names = { Active, Deployed, Rejected };
@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Data.Domains
         public static string TryParseName(string name) => Names.FirstOrDefault(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public static class DeployableInclusionTypes
+    public static partial class DeployableInclusionTypes
     {
         public const string Included = "I", Referenced = "R", NotIncluded = "N";
         public static string GetName(string code) => code switch
@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Data.Domains
         };
     }
 
-    public static class ReleaseNumberSchemes
+    public static partial class ReleaseNumberSchemes
     {
         public const string MajorMinor = "MajorMinor", MajorMinorRevision = "MajorMinorRevision", DateBased = "DateBased";
         public static void Validate(string name)
@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Data.Domains
         }
     }
 
-    public static class VariableSupportCodes
+    public static partial class VariableSupportCodes
     {
         public const string New = "N", Legacy = "L", All = "A";
     }
@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Data.Domains
 
 namespace Privobex.BuildMaster.Data.Domains
 {
-    public static class PromotionStatus
+    public static partial class PromotionStatus
     {
         public const string Completed = "Completed";
     }

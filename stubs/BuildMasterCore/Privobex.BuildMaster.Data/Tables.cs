@@ -1,14 +1,14 @@
 // Plain stand-in of the host's data layer: row classes of the store's tables, with the columns the code reads.
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public class ApplicationGroups
+    public partial class ApplicationGroups
     {
         public int ApplicationGroup_Id { get; set; }
         public string ApplicationGroup_Name { get; set; }
         public int? Parent_ApplicationGroup_Id { get; set; }
     }
 
-    public class Applications
+    public partial class Applications
     {
         public int Application_Id { get; set; }
         public string Application_Name { get; set; }
@@ -18,12 +18,12 @@ namespace Privobex.BuildMaster.Data.Tables
         public string ReleaseNumber_Scheme_Name { get; set; }
     }
 
-    public class Applications_Extended : Applications
+    public partial class Applications_Extended : Applications
     {
         public string ApplicationGroup_Name { get; set; }
     }
 
-    public class Releases
+    public partial class Releases
     {
         public int Release_Id { get; set; }
         public int Application_Id { get; set; }
@@ -33,28 +33,28 @@ namespace Privobex.BuildMaster.Data.Tables
         public string ReleaseStatus_Name { get; set; }
     }
 
-    public class Releases_Extended : Releases
+    public partial class Releases_Extended : Releases
     {
         public string Application_Name { get; set; }
         public string Latest_Build_Number { get; set; }
         public string Furthest_Build_Number { get; set; }
     }
 
-    public class ReleaseConfigurationFiles
+    public partial class ReleaseConfigurationFiles
     {
         public int Release_Id { get; set; }
         public int ConfigurationFile_Id { get; set; }
         public int Version_Number { get; set; }
     }
 
-    public class Deployables
+    public partial class Deployables
     {
         public int Deployable_Id { get; set; }
         public int Application_Id { get; set; }
         public string Deployable_Name { get; set; }
     }
 
-    public class ReleaseDeployables_Extended
+    public partial class ReleaseDeployables_Extended
     {
         public int Application_Id { get; set; }
         public int Release_Id { get; set; }
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Referenced_Release_Name { get; set; }
     }
 
-    public class Builds
+    public partial class Builds
     {
         public int Build_Id { get; set; }
         public int Application_Id { get; set; }
@@ -80,13 +80,13 @@ namespace Privobex.BuildMaster.Data.Tables
         public string BuildStatus_Name { get; set; }
     }
 
-    public class Builds_Extended : Builds
+    public partial class Builds_Extended : Builds
     {
         public int? Release_Sequence { get; set; }
         public string Furthest_PipelineStage_Name { get; set; }
     }
 
-    public class BuildPromotions_Extended
+    public partial class BuildPromotions_Extended
     {
         public int Build_Id { get; set; }
         public string PipelineStage_Name { get; set; }
@@ -94,7 +94,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Comments_Text { get; set; }
     }
 
-    public class Executions_Extended
+    public partial class Executions_Extended
     {
         public int Execution_Id { get; set; }
         public int? Build_Id { get; set; }
@@ -105,7 +105,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string CreatedBy_User_Name { get; set; }
     }
 
-    public class PipelineStageTargetExecutions_Extended
+    public partial class PipelineStageTargetExecutions_Extended
     {
         public int Execution_Id { get; set; }
         public int Build_Id { get; set; }
@@ -114,20 +114,20 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? PipelineStageDeploymentExecution_Id { get; set; }
     }
 
-    public class PipelineStageDeploymentExecutions_Extended
+    public partial class PipelineStageDeploymentExecutions_Extended
     {
         public int Execution_Id { get; set; }
         public int Build_Id { get; set; }
         public string PipelineStage_Name { get; set; }
     }
 
-    public class Environments_Extended
+    public partial class Environments_Extended
     {
         public int Environment_Id { get; set; }
         public string Environment_Name { get; set; }
     }
 
-    public class Servers_Extended
+    public partial class Servers_Extended
     {
         public int Server_Id { get; set; }
         public string Server_Name { get; set; }
@@ -137,7 +137,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? Group_Server_Id { get; set; }
     }
 
-    public class Artifacts_Extended
+    public partial class Artifacts_Extended
     {
         public int Build_Id { get; set; }
         public int Application_Id { get; set; }
@@ -146,7 +146,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Artifact_Name { get; set; }
     }
 
-    public class ConfigurationFiles_Extended
+    public partial class ConfigurationFiles_Extended
     {
         public int ConfigurationFile_Id { get; set; }
         public int Application_Id { get; set; }
@@ -158,7 +158,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public bool Active_Indicator { get; set; } = true;
     }
 
-    public class ConfigurationFileInstances_Extended
+    public partial class ConfigurationFileInstances_Extended
     {
         public int ConfigurationFile_Id { get; set; }
         public string Instance_Name { get; set; }
@@ -166,7 +166,7 @@ namespace Privobex.BuildMaster.Data.Tables
     }
 
     /// <summary>The text of one instance of a configuration file in one version.</summary>
-    public class ConfigurationFileVersions
+    public partial class ConfigurationFileVersions
     {
         public int ConfigurationFile_Id { get; set; }
         public int Version_Number { get; set; }
@@ -174,7 +174,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string File_Text { get; set; }
     }
 
-    public class Credentials_Extended
+    public partial class Credentials_Extended
     {
         public int Credential_Id { get; set; }
         public string Credential_Name { get; set; }
@@ -186,7 +186,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public Dictionary<string, string> Configuration { get; set; }
     }
 
-    public class Packages_Extended
+    public partial class Packages_Extended
     {
         public int Build_Id { get; set; }
         public string Package_Name { get; set; }
@@ -198,7 +198,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Metadata_Json { get; set; }
     }
 
-    public class Variables_Extended
+    public partial class Variables_Extended
     {
         public int? Build_Id { get; set; }
         public string Variable_Name { get; set; }

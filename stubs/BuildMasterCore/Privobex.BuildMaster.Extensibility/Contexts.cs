@@ -2,7 +2,7 @@
 namespace Privobex.BuildMaster.Extensibility
 {
     /// <summary>The ids of what a component runs for (application, release, build, stage ...).</summary>
-    public interface IBuildMasterContext
+    public partial interface IBuildMasterContext
     {
         int? ApplicationId { get; }
         int? ReleaseId { get; }
@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Extensibility
     }
 
     /// <summary>The older context of legacy components: numbers instead of ids.</summary>
-    public interface IGenericBuildMasterContext
+    public partial interface IGenericBuildMasterContext
     {
         int? ApplicationId { get; }
         string ReleaseNumber { get; }
@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Extensibility
 namespace Privobex.BuildMaster.Extensibility.Actions
 {
     /// <summary>Directories of a legacy action that runs on an agent.</summary>
-    public interface IAgentBasedActionExecutionContext : IGenericBuildMasterContext
+    public partial interface IAgentBasedActionExecutionContext : IGenericBuildMasterContext
     {
         string BaseWorkingDirectory { get; }
         string SourceDirectory { get; }
@@ -44,7 +44,7 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions
     using Privobex.Extensibility.VariableFunctions;
 
     /// <summary>The older function API: a scalar evaluated against the legacy context.</summary>
-    public abstract class ScalarVariableFunctionBase : ScalarVariableFunction
+    public abstract partial class ScalarVariableFunctionBase : ScalarVariableFunction
     {
         protected sealed override object EvaluateScalar(IVariableFunctionContext context) => this.EvaluateScalar((IGenericBuildMasterContext)context);
         protected abstract object EvaluateScalar(IGenericBuildMasterContext context);
@@ -54,7 +54,7 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions
     public enum VariableFunctionScope { Release = 1, BuildOrRelease = 2, Execution = 4, All = 7 }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class VariableFunctionPropertiesAttribute : Attribute
+    public sealed partial class VariableFunctionPropertiesAttribute : Attribute
     {
         public string LegacyAlias { get; set; }
         public VariableFunctionScope Scope { get; set; }

@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Data;
 namespace Privobex.BuildMaster
 {
     /// <summary>The server's settings that components read; the host program sets them.</summary>
-    public static class CoreConfig
+    public static partial class CoreConfig
     {
         public static string BaseWorkingDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "bmhost", "work");
         public static string ArtifactsBasePath { get; set; } = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts");
@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster
 namespace Privobex.BuildMaster.Artifacts
 {
     /// <summary>An artifact of a build, stored as a zip file in the artifact library.</summary>
-    public sealed class Artifact
+    public sealed partial class Artifact
     {
         private Artifact(string fullPath) => this.FullPath = fullPath;
         public string FullPath { get; }

@@ -8,7 +8,7 @@ using Privobex.ExecutionEngine.Variables;
 
 namespace Privobex.BuildMaster.ConfigurationFiles
 {
-    public sealed class ConfigurationFileDeploymentOptions
+    public sealed partial class ConfigurationFileDeploymentOptions
     {
         public int ConfigurationFileId { get; set; }
         public string InstanceName { get; set; }
@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.ConfigurationFiles
         public string VariableReplacementCode { get; set; }
     }
 
-    public sealed class ConfigurationFileDeployer
+    public sealed partial class ConfigurationFileDeployer
     {
         private readonly ConfigurationFileDeploymentOptions options;
         public ConfigurationFileDeployer(ConfigurationFileDeploymentOptions options) => this.options = options;

@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.DataModels
 {
-    public sealed class PackageInfo
+    public sealed partial class PackageInfo
     {
         private PackageInfo(PackageMetadata package) => this.Package = package;
         public PackageMetadata Package { get; }
@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.DataModels
             return Task.FromResult(new PackageInfo(new PackageMetadata(properties)));
         }
 
-        public sealed class PackageMetadata
+        public sealed partial class PackageMetadata
         {
             public PackageMetadata(IReadOnlyDictionary<string, object> properties) => this.AllProperties = properties;
             public IReadOnlyDictionary<string, object> AllProperties { get; }

@@ -12,7 +12,7 @@ using Privobex.Extensibility.VariableFunctions;
 namespace Privobex.BuildMaster.Extensibility.Variables
 {
     /// <summary>A text with variable references, evaluated against a context.</summary>
-    public sealed class VariableExpressionTree
+    public sealed partial class VariableExpressionTree
     {
         private static readonly Regex Reference = new(@"\$(?:\{(?<n>\w+)\}|(?<n>\w+)(?:\((?<a>[^()]*)\))?)");
         private readonly string text;
@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Extensibility.Variables
     }
 
     /// <summary>The variables in scope of a legacy context: rows of the Variables table whose scope columns are empty or match.</summary>
-    public sealed class LegacyVariableEvaluationContext : IVariableEvaluationContext
+    public sealed partial class LegacyVariableEvaluationContext : IVariableEvaluationContext
     {
         public LegacyVariableEvaluationContext(IGenericBuildMasterContext context, IDictionary<string, string> variables = null)
         {
@@ -61,7 +61,7 @@ namespace Privobex.BuildMaster.Extensibility.Variables
         }
     }
 
-    public static class VariableScopes
+    public static partial class VariableScopes
     {
         /// <summary>The most specific variable of that name whose every scope column is empty or equal to the context's.</summary>
         public static RuntimeValue? Find(string name, int? applicationId, int? releaseId, int? buildId, int? environmentId, int? serverId)
@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Extensibility.Variables
 namespace Privobex.BuildMaster.Variables
 {
     /// <summary>A variable row: a value in OtterScript literal form (@(a, b) is a vector, anything else a scalar).</summary>
-    public sealed class BuildMasterVariable
+    public sealed partial class BuildMasterVariable
     {
         public BuildMasterVariable(Variables_Extended row)
         {
@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Variables
 namespace Privobex.Extensibility.VariableFunctions
 {
     /// <summary>The server's registry of variable functions: every VariableFunction of the loaded assemblies, by script alias.</summary>
-    public static class VariableFunctionRegistry
+    public static partial class VariableFunctionRegistry
     {
         public static Type Find(string alias) => AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })

@@ -4,7 +4,7 @@ using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster
 {
-    public static class ApplicationCache
+    public static partial class ApplicationCache
     {
         public static IEnumerable<Applications_Extended> GetApplications(bool includeInactive) => DB.Applications_GetApplications(null, includeInactive);
         public static Applications_Extended GetApplication(int applicationId) => GetApplications(true).FirstOrDefault(a => a.Application_Id == applicationId);
@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster
     }
 
     /// <summary>The hierarchy of application groups.</summary>
-    public sealed class ApplicationGroupChain
+    public sealed partial class ApplicationGroupChain
     {
         private readonly SortedList<int, ApplicationGroups> groups;
         public ApplicationGroupChain(SortedList<int, ApplicationGroups> groups) => this.groups = groups;
@@ -29,9 +29,9 @@ namespace Privobex.BuildMaster
         }
     }
 
-    public static class API
+    public static partial class API
     {
-        public static class Releases
+        public static partial class Releases
         {
             /// <summary>The release number after <paramref name="lastReleaseNumber"/> in the scheme: the minor part (MajorMinor),
             /// the revision (MajorMinorRevision), or today's date (DateBased).</summary>

@@ -46,7 +46,7 @@ namespace Privobex.ExecutionEngine
 namespace Privobex.ExecutionEngine.Executer
 {
     /// <summary>A failure the engine reports as an error of the execution, without a stack trace.</summary>
-    public class ExecutionFailureException : Exception
+    public partial class ExecutionFailureException : Exception
     {
         public ExecutionFailureException(string message) : base(message) { }
         public ExecutionFailureException(bool logError, string message) : base(message) => this.LogError = logError;
@@ -57,7 +57,7 @@ namespace Privobex.ExecutionEngine.Executer
 namespace Privobex.ExecutionEngine.Variables
 {
     /// <summary>What a variable expression is evaluated against.</summary>
-    public interface IVariableEvaluationContext
+    public partial interface IVariableEvaluationContext
     {
         /// <summary>The value of a variable, or null when it is not defined in this scope.</summary>
         RuntimeValue? TryGetVariableValue(string name);

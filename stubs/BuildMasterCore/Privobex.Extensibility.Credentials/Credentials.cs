@@ -9,7 +9,7 @@ using Privobex.Serialization;
 namespace Privobex.Extensibility.Credentials
 {
     /// <summary>A credential's name, optionally qualified by its type: Type::Name.</summary>
-    public sealed class CredentialName
+    public sealed partial class CredentialName
     {
         public CredentialName(string typeName, string name)
         {
@@ -31,7 +31,7 @@ namespace Privobex.Extensibility.Credentials
         }
     }
 
-    public abstract class ResourceCredentials
+    public abstract partial class ResourceCredentials
     {
         public int? ApplicationId { get; set; }
         public int? EnvironmentId { get; set; }
@@ -80,7 +80,7 @@ namespace Privobex.Extensions.Credentials
     using Privobex.Extensibility.Credentials;
 
     [ScriptAlias("UsernamePassword")]
-    public sealed class UsernamePasswordCredentials : ResourceCredentials
+    public sealed partial class UsernamePasswordCredentials : ResourceCredentials
     {
         [Persistent]
         public string UserName { get; set; }

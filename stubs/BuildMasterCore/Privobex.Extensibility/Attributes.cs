@@ -3,7 +3,7 @@ namespace Privobex.Extensibility
 {
     /// <summary>Name of a component (or of a property) in scripts.</summary>
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class ScriptAliasAttribute : Attribute
+    public sealed partial class ScriptAliasAttribute : Attribute
     {
         public ScriptAliasAttribute(string alias) => this.Alias = alias;
         public string Alias { get; }
@@ -11,21 +11,21 @@ namespace Privobex.Extensibility
     }
 
     [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class LegacyAliasAttribute : Attribute
+    public sealed partial class LegacyAliasAttribute : Attribute
     {
         public LegacyAliasAttribute(string alias) => this.Alias = alias;
         public string Alias { get; }
     }
 
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class UndisclosedAttribute : Attribute
+    public sealed partial class UndisclosedAttribute : Attribute
     {
     }
 
     /// <summary>Server-wide resources that components read (container sources ...), from the store.</summary>
-    public static class SDK
+    public static partial class SDK
     {
-        public sealed class ContainerSource
+        public sealed partial class ContainerSource
         {
             public string Name { get; set; }
             public string RegistryUrl { get; set; }

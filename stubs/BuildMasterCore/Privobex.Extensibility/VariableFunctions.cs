@@ -5,7 +5,7 @@ using Privobex.ExecutionEngine;
 namespace Privobex.Extensibility.VariableFunctions
 {
     /// <summary>What a variable function is evaluated in.</summary>
-    public interface IVariableFunctionContext
+    public partial interface IVariableFunctionContext
     {
         int? ProjectId { get; }
         int? EnvironmentId { get; }
@@ -13,39 +13,39 @@ namespace Privobex.Extensibility.VariableFunctions
         int? ExecutionId { get; }
     }
 
-    public abstract class VariableFunction
+    public abstract partial class VariableFunction
     {
         public abstract RuntimeValue Evaluate(IVariableFunctionContext context);
     }
 
-    public abstract class ScalarVariableFunction : VariableFunction
+    public abstract partial class ScalarVariableFunction : VariableFunction
     {
         public override RuntimeValue Evaluate(IVariableFunctionContext context) => RuntimeValue.FromObject(this.EvaluateScalar(context));
         protected abstract object EvaluateScalar(IVariableFunctionContext context);
     }
 
-    public abstract class VectorVariableFunction : VariableFunction
+    public abstract partial class VectorVariableFunction : VariableFunction
     {
         public override RuntimeValue Evaluate(IVariableFunctionContext context) => new RuntimeValue((this.EvaluateVector(context) ?? new object[0]).Cast<object>().Select(RuntimeValue.FromObject));
         protected abstract IEnumerable EvaluateVector(IVariableFunctionContext context);
     }
 
     /// <summary>A function that the engine evaluates asynchronously where it can.</summary>
-    public interface IAsyncVariableFunction
+    public partial interface IAsyncVariableFunction
     {
         ValueTask<RuntimeValue> EvaluateAsync(IVariableFunctionContext context);
     }
 
     /// <summary>Position of a property in the function's argument list.</summary>
     [AttributeUsage(AttributeTargets.Property)]
-    public sealed class VariableFunctionParameterAttribute : Attribute
+    public sealed partial class VariableFunctionParameterAttribute : Attribute
     {
         public VariableFunctionParameterAttribute(int index) => this.Index = index;
         public int Index { get; }
         public bool Optional { get; set; }
     }
 
-    public class VariableFunctionArgumentException : ArgumentException
+    public partial class VariableFunctionArgumentException : ArgumentException
     {
         private readonly string message;
         public VariableFunctionArgumentException(string message) : base(message) => this.message = message;
@@ -54,7 +54,7 @@ namespace Privobex.Extensibility.VariableFunctions
         public override string Message => this.message;
     }
 
-    public class VariableFunctionArgumentMissingException : VariableFunctionArgumentException
+    public partial class VariableFunctionArgumentMissingException : VariableFunctionArgumentException
     {
         public VariableFunctionArgumentMissingException(string paramName) : base("Missing argument: " + paramName, paramName) { }
     }

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Privobex.UPack
 {
-    public sealed class UniversalPackageVersion
+    public sealed partial class UniversalPackageVersion
     {
         private static readonly Regex Pattern = new(@"^(\d+)\.(\d+)\.(\d+)(?:-([0-9A-Za-z.-]+))?(?:\+([0-9A-Za-z.-]+))?$");
 

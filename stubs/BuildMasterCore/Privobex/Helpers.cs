@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace Privobex
 {
     /// <summary>Small helpers the components call.</summary>
-    public static class AH
+    public static partial class AH
     {
         public static string CoalesceString(params string[] values) => values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
         public static T NullIf<T>(T value, T nullValue) where T : class => EqualityComparer<T>.Default.Equals(value, nullValue) ? null : value;
@@ -23,18 +23,18 @@ namespace Privobex
         }
     }
 
-    public static class Util
+    public static partial class Util
     {
         public static string CoalesceStr(params string[] values) => AH.CoalesceString(values);
     }
 
-    public static class PrivobexLib
+    public static partial class PrivobexLib
     {
         public static readonly Encoding UTF8Encoding = new UTF8Encoding(false);
     }
 
     /// <summary>A regular expression built on first use.</summary>
-    public sealed class LazyRegex
+    public sealed partial class LazyRegex
     {
         private readonly Lazy<Regex> regex;
         public LazyRegex(string pattern, RegexOptions options = RegexOptions.None) => this.regex = new Lazy<Regex>(() => new Regex(pattern, options));
@@ -44,7 +44,7 @@ namespace Privobex
 
 namespace Privobex.IO
 {
-    public static class PathEx
+    public static partial class PathEx
     {
         /// <summary>Appends the separator the path already uses ('/' when it has none); null stays null.</summary>
         public static string EnsureTrailingDirectorySeparator(string path)
