@@ -23,17 +23,3 @@ namespace Privobex.Extensibility.Agents
         public abstract TService GetService<TService>() where TService : class;
     }
 }
-
-namespace Privobex.Extensibility.Operations
-{
-    using Privobex.ExecutionEngine;
-    using Privobex.Extensibility.Agents;
-
-    /// <summary>What an operation runs in.</summary>
-    public partial interface IOperationExecutionContext
-    {
-        string WorkingDirectory { get; }
-        Agent Agent { get; }
-        RuntimeValue ExpandVariables(string text);
-    }
-}
