@@ -20,10 +20,11 @@ public static partial class BmHost
     }
 
     /// <summary>Loads --data into the store and builds the context from --app, --release, --build, --env, --server,
-    /// --deployable, --execution, --stage and --workdir (names or numbers as the store has them).</summary>
+    /// --deployable, --execution, --stage and --workdir (names or numbers as the store has them); --user signs a web user in.</summary>
     private static StandardContext CreateContext(HostOptions options)
     {
         DB.Load(options["data"]);
+        BuildMaster.Web.Security.WebUserContext.UserName = options["user"];
         var app = options["app"] == null ? null : DB.Applications_GetApplications().FirstOrDefault(a => Is(options["app"], a.Application_Name, a.Application_Id))
             ?? throw new ArgumentException("No such application: " + options["app"]);
         var release = options["release"] == null ? null : DB.Releases_GetReleaseSlim(app?.Application_Id, options["release"])

@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Extensibility.Variables
                 .Where(es => variable.IncludeServerGroups || es.ServerType_Code == Data.Domains.ServerTypeCodes.Server)
                 .Distinct(es => es.Server_Id);
 
-            this.Items.AddRange(environmentsAndServers.Select(s => new ListItem(s.Server_Name)));
+            this.Items.AddRange(environmentsAndServers.Select(s => new ListItem(s.Server_Name)).ToArray());
 
             this.SelectedValue = defaultValue;
             if (string.IsNullOrEmpty(defaultValue))

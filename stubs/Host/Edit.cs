@@ -1,0 +1,84 @@
+// The short host program (bmhost): a component's editor (or a variable's value setter), bound, rendered and read back
+// as the server's pages do.
+using System.Collections.Specialized;
+using System.IO;
+using System.Reflection;
+using System.Web.UI;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Web.Controls.Extensions;
+
+namespace Privobex.Host;
+
+public static partial class BmHost
+{
+    /// <summary>edit TYPE [Prop=Value ...] [--setter [--default VALUE]] [--post FIELD=VALUE ...] [--html FILE]: creates
+    /// the component from the pairs and its editor (its [CustomEditor]; with --setter the [CustomSetter] of a variable
+    /// type, bound to the variable and the default value), binds it, renders the form (printed, or written to FILE),
+    /// loads the posted fields (by name or ID), and prints what the form reads back: the component's persisted
+    /// properties, or the setter's VariableValue.</summary>
+    private static int Edit(HostOptions options, string[] args, TextWriter output)
+    {
+        if (args.Length == 0)
+            throw new ArgumentException("usage: edit TYPE [Prop=Value ...] [--setter [--default VALUE]] [--post FIELD=VALUE ...] [--html FILE]");
+        bool setter = false;
+        string defaultValue = null, html = null;
+        var posted = new NameValueCollection();
+        var pairs = new List<string>();
+        for (int i = 1; i < args.Length; i++)
+        {
+            if (args[i] == "--setter") setter = true;
+            else if (args[i] == "--default") defaultValue = args[++i];
+            else if (args[i] == "--html") html = args[++i];
+            else if (args[i] == "--post") posted.Add(args[++i].Split(new[] { '=' }, 2)[0], args[i].Split(new[] { '=' }, 2).ElementAtOrDefault(1) ?? string.Empty);
+            else pairs.Add(args[i]);
+        }
+
+        var context = CreateContext(options);
+        var type = FindComponent<object>(args[0]);
+        var component = Activator.CreateInstance(type);
+        SetProperties(component, Pairs(pairs));
+
+        var controlType = AttributeType(type, setter ? "CustomSetterAttribute" : "CustomEditorAttribute")
+            ?? throw new ArgumentException($"{type.Name} has no {(setter ? "setter" : "editor")}.");
+        var control = (Control)Activator.CreateInstance(controlType, true);
+        new Page { EnableEventValidation = false }.Controls.Add(control);
+        typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, null);
+        if (!setter)
+            controlType.GetMethod("BindToForm", new[] { type.BaseType }).Invoke(control, new[] { component });
+        else if (typeof(IVariableSetter2<>).MakeGenericType(type).IsInstanceOfType(control))
+            typeof(IVariableSetter2<>).MakeGenericType(type).GetMethod("BindToVariable").Invoke(control, new object[] { context, component, defaultValue });
+        else
+            typeof(IVariableSetter<>).MakeGenericType(type).GetMethod("BindToVariable").Invoke(control, new object[] { component, defaultValue });
+
+        // The editor's own PreRender (that of its children would need a browser request: validators ask for it).
+        typeof(Control).GetMethod("OnPreRender", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+        var text = new StringWriter();
+        control.RenderControl(new HtmlTextWriter(text, string.Empty));
+        if (html != null)
+            File.WriteAllText(html, text.ToString());
+        else
+            output.WriteLine(text);
+
+        foreach (string field in posted)
+        {
+            var handler = Descendants(control).OfType<IPostBackDataHandler>().FirstOrDefault(c => ((Control)c).UniqueID == field || ((Control)c).ID == field)
+                ?? throw new ArgumentException($"The form has no field {field}.");
+            handler.LoadPostData(field, posted);
+        }
+
+        if (setter)
+            output.WriteLine("VariableValue=" + (((IVariableSetter)control).VariableValue ?? "(null)"));
+        else
+            PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+        SaveData(options);
+        return 0;
+    }
+
+    /// <summary>The Type argument of the component's attribute of that name (the editor or setter class).</summary>
+    private static Type AttributeType(Type type, string attributeName) => type.GetCustomAttributes(true)
+        .Where(a => a.GetType().Name == attributeName)
+        .Select(a => (Type)a.GetType().GetProperties().First(p => p.PropertyType == typeof(Type)).GetValue(a))
+        .FirstOrDefault();
+
+    private static IEnumerable<Control> Descendants(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c))).Prepend(control);
+}
