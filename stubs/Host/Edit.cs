@@ -29,8 +29,12 @@ public static partial class BmHost
             if (args[i] == "--setter") setter = true;
             else if (args[i] == "--default") defaultValue = args[++i];
             else if (args[i] == "--html") html = args[++i];
-            else if (args[i] == "--post") posted.Add(args[++i].Split(new[] { '=' }, 2)[0], args[i].Split(new[] { '=' }, 2).ElementAtOrDefault(1) ?? string.Empty);
-            else pairs.Add(args[i]);
+            else if (args[i] != "--post") pairs.Add(args[i]);
+            else
+            {
+                var field = args[++i].Split(new[] { '=' }, 2);
+                posted.Add(field[0], field.Length > 1 ? field[1] : string.Empty);
+            }
         }
 
         var context = CreateContext(options);
@@ -44,7 +48,7 @@ public static partial class BmHost
         new Page { EnableEventValidation = false }.Controls.Add(control);
         typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, null);
         if (!setter)
-            controlType.GetMethod("BindToForm", new[] { type.BaseType }).Invoke(control, new[] { component });
+            controlType.GetMethods().First(m => m.Name == "BindToForm" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsAssignableFrom(type)).Invoke(control, new[] { component });
         else if (typeof(IVariableSetter2<>).MakeGenericType(type).IsInstanceOfType(control))
             typeof(IVariableSetter2<>).MakeGenericType(type).GetMethod("BindToVariable").Invoke(control, new object[] { context, component, defaultValue });
         else

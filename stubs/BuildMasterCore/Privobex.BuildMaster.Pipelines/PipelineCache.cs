@@ -22,7 +22,6 @@ namespace Privobex.BuildMaster.Pipelines
         public int? ApplicationId { get; set; }
         public string Name { get; set; }
         public Pipeline Pipeline { get; set; }
-        public bool Exists => this.Pipeline != null;
 
         /// <summary>The name as an application refers to it: global pipelines as global::Name.</summary>
         public string ToAppRelativeId() => this.ApplicationId == null ? "global::" + this.Name : this.Name;

@@ -4,8 +4,6 @@ namespace Privobex.Security
     /// <summary>Names of the secured tasks that privileges grant.</summary>
     public static partial class BuildMasterSecuredTask
     {
-        public const string Application_Lifecycle = "Application_Lifecycle";
-        public const string ViewApplication = "ViewApplication";
         public const string ManageDeployments_ModifyDeploymentSettings = "ManageDeployments_ModifyDeploymentSettings";
     }
 

@@ -24,7 +24,7 @@ namespace Privobex.Web.Controls
         }
     }
 
-    public enum InfoBlockType { Information, Warning, Error }
+    public enum InfoBlockType { Information, Error }
 
     /// <summary>A boxed message with a title.</summary>
     public partial class InfoBlock : Control, ISimpleControl
