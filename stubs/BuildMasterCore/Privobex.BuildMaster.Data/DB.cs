@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Data
 
         public static Releases_Extended[] Releases_GetReleases(int? applicationId = null, string releaseStatus = null, int? a = null, int? b = null, int? c = null)
         {
-            var apps = Rows<Applications>("Applications");
+            var apps = Rows<Tables.Applications>("Applications");
             return Rows<Releases_Extended>("Releases")
                 .Where(r => (applicationId == null || r.Application_Id == applicationId) && (releaseStatus == null || Eq(r.ReleaseStatus_Name, releaseStatus)))
                 .Select(r =>
@@ -99,7 +99,7 @@ namespace Privobex.BuildMaster.Data
         {
             var releases = Rows<Releases>("Releases");
             var deployables = Rows<Deployables>("Deployables");
-            var apps = Rows<Applications>("Applications");
+            var apps = Rows<Tables.Applications>("Applications");
             return Rows<ReleaseDeployables_Extended>("ReleaseDeployables").Select(d =>
             {
                 var release = releases.FirstOrDefault(r => r.Release_Id == d.Release_Id);

@@ -1,7 +1,7 @@
 // Plain stand-in of the host's execution engine (Privobex.ExecutionEngine): not the real server.
 namespace Privobex.ExecutionEngine
 {
-    public enum RuntimeValueType { Scalar, Vector, Map }
+    public enum RuntimeValueType { Scalar, Vector, Map, Value }
 
     /// <summary>A script value: a scalar string, a vector of values or a map of named values.</summary>
     public readonly struct RuntimeValue

@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
     [Note("When \"from\" or \"to\" pipeline stages are specified, only packages that come from or are going to those stages in their pipeline will be deployed.")]
     [Tag("buildmaster")]
     [Tag("releases")]
-    public sealed class DeployBuildOperation : CreateOrDeployBuildOperationBase
+    public sealed class DeployBuildOperation : CreateOrDeployReleasePackageOperationBase
     {
         [Required]
         [ScriptAlias("Application")]

@@ -19,7 +19,7 @@ internal sealed class ModuleSuggestionProvider : ISuggestionProvider
         using var items = new RaftItemSource(false);
         // Names are made relative to the same application used for the lookup, so items of that
         // application appear without a qualifying prefix.
-        return (await RaftItems.GetAllItemsForContextAsync((ApplicationId)(config as IResourceResolutionContext)?.ApplicationId, RaftItemType.Module))
+        return (await items.GetAllItemsForContextAsync((ApplicationId)(config as IResourceResolutionContext)?.ApplicationId, RaftItemType.Module))
             .Select(i => i.RaftItemId.ToAppRelativeId((ApplicationId)(config as IResourceResolutionContext)?.ApplicationId))
             .ToList();
     }
