@@ -20,6 +20,7 @@ public static partial class BmHost
     {
         ["db"] = Db,
         ["function"] = Function,
+        ["operation"] = Operation,
     };
 
     private static Assembly extensions;
