@@ -22,6 +22,7 @@ public static partial class BmHost
         ["edit"] = Edit,
         ["function"] = Function,
         ["list"] = List,
+        ["operation"] = Operation,
     };
 
     private static Assembly extensions;

@@ -38,8 +38,8 @@ public class VariableTests
       ],
       "ServerRoles": [ { "ServerRole_Id": 1, "ServerRole_Name": "web" }, { "ServerRole_Id": 2, "ServerRole_Name": "db" } ],
       "Pipelines": [
-        { "Application_Id": 1, "Name": "Accounts", "Stages": [ { "Name": "Build" }, { "Name": "Production" } ] },
-        { "Name": "Standard", "Stages": [ { "Name": "Integration" }, { "Name": "Production" } ] }
+        { "Application_Id": 1, "Pipeline_Name": "Accounts", "Stages": [ { "Name": "Build" }, { "Name": "Production" } ] },
+        { "Pipeline_Name": "Standard", "Stages": [ { "Name": "Integration" }, { "Name": "Production" } ] }
       ],
       "ConfigurationFiles": [ { "ConfigurationFile_Id": 1, "Application_Id": 1, "ConfigurationFile_Name": "web.config", "FilePath_Text": "web.config" },
                               { "ConfigurationFile_Id": 2, "Application_Id": 1, "FilePath_Text": "conf/app.ini" },

@@ -9,14 +9,6 @@ namespace Privobex.Documentation
         public string Text { get; }
     }
 
-    /// <summary>A description made of texts and highlighted parts.</summary>
-    public partial class RichDescription
-    {
-        private readonly object[] contents;
-        public RichDescription(params object[] contents) => this.contents = contents;
-        public override string ToString() => string.Concat(this.contents);
-    }
-
     /// <summary>A highlighted list of values.</summary>
     public partial class ListHilite
     {
