@@ -19,7 +19,9 @@ public static partial class BmHost
     private static readonly Dictionary<string, Verb> Verbs = new(StringComparer.OrdinalIgnoreCase)
     {
         ["db"] = Db,
+        ["execution"] = Execution,
         ["function"] = Function,
+        ["users"] = Users,
     };
 
     private static Assembly extensions;

@@ -4,13 +4,13 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.GeneralExecutions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 
 namespace Privobex.BuildMaster.Extensibility.ManualExecutions.Security;
 

@@ -6,6 +6,7 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
 {
@@ -209,7 +210,7 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
             searchText = EscapeFilterValue(searchText);
 
             var userNameQuery = string.Format("({0}={1}*)", this.UserNamePropertyName, searchText);
-            var displayNameQuery = string.Format("|({0}={1}*)({2})", this.DisplayNamePropertyName, searchText, userNameQuery);
+            var displayNameQuery = string.Format("|({0}={1}*){2}", this.DisplayNamePropertyName, searchText, userNameQuery);
             var query = string.Format("|({0}={1}*)({2})", this.EmailAddressPropertyName, searchText, displayNameQuery);
             var users = new List<UserInfo>();
             using (var searcher = this.CreateUserDirectorySearcher(query))
@@ -365,7 +366,7 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
             if (string.IsNullOrEmpty(filter))
                 filter = this.UsersFilterBase;
             else
-                filter = string.Format("(&({0})({1}))", filter, this.UsersFilterBase);
+                filter = string.Format("(&({0}){1})", filter, this.UsersFilterBase);
 
             var searcher = new DirectorySearcher();
             if (!string.IsNullOrEmpty(this.SearchRootPath))
