@@ -20,9 +20,11 @@ public static partial class BmHost
     {
         ["db"] = Db,
         ["edit"] = Edit,
+        ["execution"] = Execution,
         ["function"] = Function,
         ["list"] = List,
         ["operation"] = Operation,
+        ["users"] = Users,
     };
 
     private static Assembly extensions;
