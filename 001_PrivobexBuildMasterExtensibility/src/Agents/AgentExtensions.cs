@@ -15,5 +15,13 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         {
             return fileOps.CombinePath(FileOperationsExecuter.GetBaseWorkingDirectory(fileOps), "_E" + context.ExecutionId);
         }
+
+        /// <summary>
+        /// Blocks until the process has exited and its output has been read.
+        /// </summary>
+        public static void WaitForExit(IProcess process)
+        {
+            process.WaitForExit(null);
+        }
     }
 }

@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         public Task ClearDirectoryAsync(string path) => RemoteMethodExecuter.InvokeActionAsync(this.remote, DirectoryEx.Clear, path);
         public Task CopyFileAsync(string sourcePath, string targetPath, bool overwrite) => RemoteMethodExecuter.InvokeActionAsync(this.remote, FileEx.Copy, sourcePath, targetPath, overwrite);
         public Task CreateDirectoryAsync(string path) => RemoteMethodExecuter.InvokeActionAsync(this.remote, DirectoryEx.Create, path);
-        public Task CreateZipFileAsync(string sourcePath, string targetFileName) => RemoteMethodExecuter.InvokeActionAsync(this.remote, LocalFileOperationsExecuter.CreateZipFile, sourcePath, targetFileName);
+        public Task CreateZipFileAsync(string sourcePath, string targetFileName) => RemoteMethodExecuter.InvokeActionAsync(this.remote, Zipper.CreateZip, targetFileName, sourcePath);
 
         /// <summary>
         /// Runs synchronously, one remote call per name in order; a failure stops the loop and
@@ -74,13 +74,13 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         public Task<bool> DirectoryExistsAsync(string path) => RemoteMethodExecuter.InvokeFuncAsync(this.remote, DirectoryEx.Exists, path);
         
         [Obsolete]
-        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, bool overwrite) => RemoteMethodExecuter.InvokeActionAsync(this.remote, LocalFileOperationsExecuter.ExtractZipFile, sourceFileName, targetPath, overwrite);
-        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, FileCreationOptions options) => RemoteMethodExecuter.InvokeActionAsync(this.remote, LocalFileOperationsExecuter.ExtractZipFile, sourceFileName, targetPath, options);
+        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, bool overwrite) => RemoteMethodExecuter.InvokeActionAsync(this.remote, Util.Files.ExtractZipFile, sourceFileName, targetPath, overwrite);
+        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, FileCreationOptions options) => RemoteMethodExecuter.InvokeActionAsync(this.remote, Util.Files.ExtractZipFile, sourceFileName, targetPath, options);
         /// <summary>
         /// An explicit delegate type picks the overload, and arguments go as an object array
         /// because no six-argument helper is used here.
         /// </summary>
-        public Task FileCopyBatchAsync(string sourceDirName, string[] sourceFileNames, string destDirName, string[] destFileNames, bool overwrite, bool createDirectory) => RemoteMethodExecuter.InvokeMethodAsync(this.remote, new Action<string, string[], string, string[], bool, bool>(LocalFileOperationsExecuter.FileCopyBatch), new object[] { sourceDirName, sourceFileNames, destDirName, destFileNames, overwrite, createDirectory });
+        public Task FileCopyBatchAsync(string sourceDirName, string[] sourceFileNames, string destDirName, string[] destFileNames, bool overwrite, bool createDirectory) => RemoteMethodExecuter.InvokeMethodAsync(this.remote, new Action<string, string[], string, string[], bool, bool>(LocalFileOperationsExecuter.Instance.FileCopyBatch), new object[] { sourceDirName, sourceFileNames, destDirName, destFileNames, overwrite, createDirectory });
         public Task<bool> FileExistsAsync(string path) => RemoteMethodExecuter.InvokeFuncAsync(this.remote, FileEx.Exists, path);
         public Task<FileAttributes> GetAttributesAsync(string path) => RemoteMethodExecuter.InvokeFuncAsync(this.remote, FileEx.GetAttributes, path);
         public Task<SlimDirectoryInfo> GetDirectoryInfoAsync(string path) => RemoteMethodExecuter.InvokeFuncAsync(this.remote, DirectoryEx.GetInfo, path);

@@ -4,6 +4,7 @@ using System.IO;
 using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Files;
 using Privobex.IO;
+using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
 
 namespace Privobex.BuildMaster.Extensibility.Agents
 {

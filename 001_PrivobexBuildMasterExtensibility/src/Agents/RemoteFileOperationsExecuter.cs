@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Privobex.BuildMaster.Files;
 using Privobex.IO;
+using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
 
 namespace Privobex.BuildMaster.Extensibility.Agents
 {

@@ -6,8 +6,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Agents;
-using Privobex.BuildMaster.Extensibility.Agents.Local;
-using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp.Commands;
+using Privobex.BuildMaster.Extensibility.Agents.Tcp;
+using Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands;
 using Privobex.BuildMaster.Files;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Diagnostics;
@@ -36,7 +36,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
             this.PortNumber = DefaultPortNumber;
             // Resolved on the agent on first use, then cached for the lifetime of this instance.
             this.baseWorkingDirectory = new Lazy<string>(
-                () => this.InvokeFunc(() => new BuildMasterLocalFileOperationsExecuter().GetBaseWorkingDirectory())
+                () => this.InvokeFunc(() => LocalFileOperationsExecuter.Instance.GetBaseWorkingDirectory())
             );
 
             this.fileOps = new LegacyRemoteFileOperationsExecuter(

@@ -5,7 +5,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Privobex.Agents;
-using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp.Commands;
+using Privobex.BuildMaster.Extensibility.Agents.Tcp;
+using Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
 
@@ -19,6 +20,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
         public TcpAgentClient(TcpClient client, Stream stream, string securityToken, string endpointName)
             : base(client, stream, endpointName)
         {
+            this.StartReceiving();
             this.SendHandshake(securityToken);
         }
 
@@ -371,7 +373,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
                         throw new InvalidOperationException("The process has already exited.");
                 }
 
-                this.client.SendResponse(this.processJob.Id, (byte)TcpResponseCode.ProcessKill, new byte[0]);
+                this.client.SendResponse(this.processJob.Id, (byte)TcpAgentCommandCode.KillProcess, new byte[0]);
             }
             public bool WaitForExit(int? milliseconds)
             {

@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
-using Privobex.BuildMaster.Diagnostics;
+using Privobex.Serialization;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.BuildMaster.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp

@@ -18,6 +18,8 @@ using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 {
+    using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
+
     [DisplayName("Self-hosted (TCP) Agent")]
     [Description("An agent running as a Windows Services on a remote server that BuildMaster communicates with using a lightweight binary TCP-based protocol.")]
     [CustomEditor(typeof(TcpAgentEditor))]
@@ -36,7 +38,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
             this.PortNumber = DefaultPortNumber;
 
-            this.baseWorkingDirectory = new Lazy<string>(() => this.InvokeFunc(() => Files.LocalFileOperationsExecuter.Instance.GetBaseWorkingDirectory()));
+            this.baseWorkingDirectory = new Lazy<string>(() => this.InvokeFunc(() => LocalFileOperationsExecuter.Instance.GetBaseWorkingDirectory()));
             this.fileOps = new RemoteFileOperationsExecuter(this, () => this.baseWorkingDirectory.Value);
         }
         ~TcpAgent()

@@ -25,6 +25,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         public TcpAgentClient(TcpClient client, Stream stream, string securityToken, string endpointName)
             : base(client, stream, endpointName)
         {
+            this.StartReceiving();
             this.SendHandshake(securityToken);
         }
 
@@ -353,7 +354,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                         throw new InvalidOperationException("The process has already exited.");
                 }
 
-                this.client.SendResponse(this.processJob.Id, (byte)TcpResponseCode.KillProcess, new byte[0]);
+                this.client.SendResponse(this.processJob.Id, (byte)TcpAgentCommandCode.KillProcess, new byte[0]);
             }
             public bool WaitForExit(int? milliseconds)
             {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Privobex.Diagnostics;
+using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 {
@@ -42,8 +43,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             this.client = client;
             this.networkStream = stream;
             this.dataReceivedHandler = this.HandleDataReceived;
-
-            this.networkStream.BeginRead(this.receiveBuffer, 0, this.receiveBuffer.Length, this.dataReceivedHandler, null);
         }
 
         public event EventHandler ConnectionClosed;
@@ -57,6 +56,13 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Starts reading; derived classes call it at the end of their constructor, once their own fields are set.
+        /// </summary>
+        protected void StartReceiving()
+        {
+            this.networkStream.BeginRead(this.receiveBuffer, 0, this.receiveBuffer.Length, this.dataReceivedHandler, null);
+        }
         protected int SendChunk(byte code, byte[] data)
         {
             this.LogDebug("Sending chunk (code {0}): {1} bytes", code, data.Length);

@@ -1,5 +1,6 @@
 using Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands;
 using Privobex.Diagnostics;
+using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp;
 using System;
 using System.IO;
 using System.Net.Security;

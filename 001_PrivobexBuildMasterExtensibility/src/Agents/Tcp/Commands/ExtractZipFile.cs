@@ -1,5 +1,4 @@
 using System.IO;
-using Privobex.BuildMaster.Util;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands
 {
@@ -12,7 +11,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands
 
         protected override void Execute(ITcpAgentServiceHost host)
         {
-            Privobex.BuildMaster.Util.Files.ExtractZipFile(this.SourceFileName, this.TargetPath, this.Overwrite);
+            Util.Files.ExtractZipFile(this.SourceFileName, this.TargetPath, this.Overwrite);
         }
         protected override void Serialize(BinaryWriter writer)
         {

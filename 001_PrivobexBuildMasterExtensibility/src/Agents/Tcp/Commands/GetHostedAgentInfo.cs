@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Files;
-using Privobex.BuildMaster.Util;
 using Privobex.IO;
 using Privobex.Serialization;
 
@@ -30,7 +29,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands
             }
             CoreAssemblies = assemblies.ToArray();
 
-            ExtensionFiles = Privobex.BuildMaster.Util.Files.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = ExtensionsManager.ExtensionsPath, IncludeRootPath = false })
+            ExtensionFiles = Util.Files.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = ExtensionsManager.ExtensionsPath, IncludeRootPath = false })
                 .Entry
                 .Files
                 .Cast<ExtendedFileEntryInfo>()

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Privobex.Serialization;
-using Privobex.BuildMaster.Util;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp.Commands
 {
