@@ -43,7 +43,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents
     {
         protected override object GetAgentServiceInternal(Type serviceType)
         {
-            var extensions = AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "BuildMasterExtensions");
+            var extensions = Assembly.Load("BuildMasterExtensions");
             var local = (Synchronous.IFileOperationsExecuter)extensions.GetType("Privobex.BuildMaster.Extensibility.Agents.LocalFileOperationsExecuter", true).GetField("Instance").GetValue(null);
             if (serviceType == typeof(Synchronous.IFileOperationsExecuter))
                 return local;
