@@ -38,32 +38,64 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         public static BuildMasterAgent CreateLocalAgent() => new LocalAgent();
     }
 
-    /// <summary>This machine: the plug-in's own LocalFileOperationsExecuter, and methods run in this process.</summary>
-    internal sealed class LocalAgent : BuildMasterAgent, Privobex.Agents.IRemoteMethodExecuter
+    /// <summary>This machine, through the plug-in's own LocalFileOperationsExecuter.</summary>
+    internal sealed class LocalAgent : BuildMasterAgent
     {
         protected override object GetAgentServiceInternal(Type serviceType)
         {
-            var extensions = Assembly.Load("BuildMasterExtensions");
-            var local = (Synchronous.IFileOperationsExecuter)extensions.GetType("Privobex.BuildMaster.Extensibility.Agents.LocalFileOperationsExecuter", true).GetField("Instance").GetValue(null);
+            var local = (Synchronous.IFileOperationsExecuter)Assembly.Load("BuildMasterExtensions")
+                .GetType("Privobex.BuildMaster.Extensibility.Agents.LocalFileOperationsExecuter", true).GetField("Instance").GetValue(null);
             if (serviceType == typeof(Synchronous.IFileOperationsExecuter))
                 return local;
             if (serviceType == typeof(Privobex.Agents.IFileOperationsExecuter))
-            {
-                var type = extensions.GetType("Privobex.BuildMaster.Extensibility.Agents.LegacyRemoteFileOperationsExecuter", true);
-                return Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { this, new Func<string>(local.GetBaseWorkingDirectory) }, null);
-            }
-            return serviceType.IsInstanceOfType(this) ? this : null;
+                return new LocalFileOperations(local);
+            return null;
         }
+    }
 
-        Task<object> Privobex.Agents.IRemoteMethodExecuter.InvokeMethodAsync(MethodBase method, object instance, object[] parameters)
+    /// <summary>The file operations of this machine in the newer form, each handed to the older executer.</summary>
+    internal sealed class LocalFileOperations : Privobex.Agents.IFileOperationsExecuter
+    {
+        private readonly Synchronous.IFileOperationsExecuter ops;
+
+        public LocalFileOperations(Synchronous.IFileOperationsExecuter ops) => this.ops = ops;
+
+        public char DirectorySeparator => this.ops.GetDirectorySeparator();
+        public string NewLine => this.ops.GetNewLine();
+        public string CombinePath(string path1, string path2) => this.ops.CombinePath(path1, path2);
+        public Task<string> GetBaseWorkingDirectoryAsync() => Run(this.ops.GetBaseWorkingDirectory);
+        public Task<Stream> OpenFileAsync(string path, FileMode fileMode, FileAccess fileAccess) => Run(() => this.ops.OpenFile(path, fileMode, fileAccess));
+        public Task ClearDirectoryAsync(string path) => Run(() => this.ops.ClearFolder(path));
+        public Task CopyFileAsync(string sourcePath, string targetPath, bool overwrite) => Run(() => this.ops.CopyFile(sourcePath, targetPath, overwrite));
+        public Task CreateDirectoryAsync(string path) => Run(() => this.ops.CreateDirectory(path));
+        public Task CreateZipFileAsync(string sourcePath, string targetFileName) => Run(() => System.IO.Compression.ZipFile.CreateFromDirectory(sourcePath, targetFileName));
+        public Task DeleteDirectoriesAsync(string[] directoryNames) => Run(() => this.ops.DeleteDirectories(directoryNames));
+        public Task DeleteFilesAsync(string[] fileNames) => Run(() => this.ops.DeleteFiles(fileNames));
+        public Task<bool> DirectoryExistsAsync(string path) => Run(() => this.ops.DirectoryExists(path));
+        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, bool overwrite) => Run(() => Util.Files.ExtractZipFile(sourceFileName, targetPath, overwrite));
+        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, Privobex.IO.FileCreationOptions options) => Run(() => Util.Files.ExtractZipFile(sourceFileName, targetPath, options));
+        public Task FileCopyBatchAsync(string sourceDirName, string[] sourceFileNames, string destDirName, string[] destFileNames, bool overwrite, bool createDirectory) =>
+            Run(() => this.ops.FileCopyBatch(sourceDirName, sourceFileNames, destDirName, destFileNames, overwrite, createDirectory));
+        public Task<bool> FileExistsAsync(string path) => Run(() => this.ops.FileExists(path));
+        public Task<FileAttributes> GetAttributesAsync(string path) => Run(() => this.ops.GetFileInfo(path).Attributes);
+        public Task<Privobex.IO.SlimDirectoryInfo> GetDirectoryInfoAsync(string path) => Run(() => this.ops.GetDirectoryInfo(path));
+        public Task<Privobex.IO.SlimFileInfo> GetFileInfoAsync(string path) => Run(() => this.ops.GetFileInfo(path));
+        public Task<IList<Privobex.IO.SlimFileSystemInfo>> GetFileSystemInfosAsync(string path, Privobex.IO.MaskingContext mask) => Run(() => this.ops.GetFileSystemInfos(path, mask));
+        public Task MoveDirectoryAsync(string sourceDirName, string destDirName) => Run(() => this.ops.MoveDirectory(sourceDirName, destDirName));
+        public Task MoveFileAsync(string sourceFileName, string targetFileName, bool overwrite) => Run(() => this.ops.MoveFile(sourceFileName, targetFileName, overwrite));
+        public Task SetAttributesAsync(string path, FileAttributes fileAttributes) => Run(() => this.ops.SetAttributes(path, null, fileAttributes));
+        public Task SetLastWriteTimeAsync(string path, DateTime lastModified) => Run(() => this.ops.SetAttributes(path, lastModified, null));
+
+        private static Task Run(Action action) => Run(() => { action(); return true; });
+        private static Task<T> Run<T>(Func<T> f)
         {
             try
             {
-                return Task.FromResult(method.Invoke(instance, parameters));
+                return Task.FromResult(f());
             }
-            catch (TargetInvocationException ex)
+            catch (Exception ex)
             {
-                return Task.FromException<object>(ex.InnerException);
+                return Task.FromException<T>(ex);
             }
         }
     }
