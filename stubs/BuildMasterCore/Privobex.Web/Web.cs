@@ -4,14 +4,6 @@ using Privobex.Extensibility.SecureResources;
 
 namespace Privobex.Web
 {
-    /// <summary>The editor control of a component.</summary>
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class CustomEditorAttribute : Attribute
-    {
-        public CustomEditorAttribute(Type editorType) => this.EditorType = editorType;
-        public Type EditorType { get; }
-    }
-
     /// <summary>The control that sets the value of a variable of this type.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class CustomSetterAttribute : Attribute
