@@ -2,6 +2,7 @@
 using System.IO;
 using System.Reflection;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Host;
 using Privobex.Extensibility;
 
@@ -34,13 +35,16 @@ public static partial class BmHost
         string workdir = options["workdir"];
         if (workdir != null)
             BuildMaster.CoreConfig.BaseWorkingDirectory = workdir;
+        int? serverId = Id(options["server"], "Servers", "Server_Id", "Server_Name");
         return new StandardContext
         {
+            // The agent of the server in context; without one, this machine's.
+            Agent = serverId == null ? BuildMasterAgent.CreateLocalAgent() : BuildMasterAgent.Create(serverId.Value),
             ApplicationId = app?.Application_Id,
             ReleaseId = release?.Release_Id,
             BuildId = build?.Build_Id,
             EnvironmentId = Id(options["env"], "Environments", "Environment_Id", "Environment_Name"),
-            ServerId = Id(options["server"], "Servers", "Server_Id", "Server_Name"),
+            ServerId = serverId,
             DeployableId = Id(options["deployable"], "Deployables", "Deployable_Id", "Deployable_Name"),
             ExecutionId = AH.ParseInt(options["execution"]),
             PipelineStageName = options["stage"],
