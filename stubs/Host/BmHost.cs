@@ -22,6 +22,8 @@ public static partial class BmHost
         ["edit"] = Edit,
         ["function"] = Function,
         ["list"] = List,
+        ["monitor"] = Monitor,
+        ["requirement"] = Requirement,
     };
 
     private static Assembly extensions;

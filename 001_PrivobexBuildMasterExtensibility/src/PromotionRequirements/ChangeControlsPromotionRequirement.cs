@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Data;
 using Privobex.Documentation;
@@ -13,6 +13,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
 {
     [DisplayName("Change Controls Performed")]
     [Description("Verifies that change controls have been performed.")]
+    [Privobex.Web.CustomEditor(typeof(ChangeControlsPromotionRequirementEditor))]
     public sealed class ChangeControlsPromotionRequirement : PromotionRequirement
     {
         [Persistent]

@@ -13,6 +13,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
 {
     [DisplayName("Issues in Status")]
     [Description("Verifies that issues are in a certain status before a promotion to the pipeline stage.")]
+    [Privobex.Web.CustomEditor(typeof(IssueTrackerPromotionRequirementEditor))]
     public sealed class IssueTrackerPromotionRequirement : PromotionRequirement
     {
         [Persistent]

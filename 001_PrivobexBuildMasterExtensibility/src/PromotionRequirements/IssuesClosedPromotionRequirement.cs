@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.Documentation;
 using Privobex.Extensibility.PromotionRequirements;
 

@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
                 int weekOfMonth = (now.Day / 7) + 1;
                 if (weekOfMonth != this.WeekOfMonth)
                 {
-                    return new PromotionRequirementStatus(PromotionRequirementState.NotApproved, new RichDescription("It is not week ", new Hilite(weekOfMonth.ToString()), " of the month."));
+                    return new PromotionRequirementStatus(PromotionRequirementState.NotApproved, new RichDescription("It is not week ", new Hilite(this.WeekOfMonth.ToString()), " of the month."));
                 }
             }
 

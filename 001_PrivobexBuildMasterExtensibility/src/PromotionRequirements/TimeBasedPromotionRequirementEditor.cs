@@ -4,6 +4,8 @@ using System.Web;
 using System.Web.UI.WebControls;
 using Privobex.Web.Controls;
 using Privobex.Web.Editors;
+using InfoBox = Privobex.BuildMaster.Web.Controls.InfoBox;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
 {

@@ -13,6 +13,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
 {
     [DisplayName("Unit Tests")]
     [Description("Verifies that unit tests have passed in the last execution.")]
+    [Privobex.Web.CustomEditor(typeof(UnitTestsPromotionRequirementEditor))]
     public sealed class UnitTestsPromotionRequirement : PromotionRequirement
     {
         [Persistent]

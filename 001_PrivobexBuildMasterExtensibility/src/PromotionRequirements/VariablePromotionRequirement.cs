@@ -4,12 +4,14 @@ using Privobex.BuildMaster.Variables;
 using Privobex.Documentation;
 using Privobex.Extensibility.PromotionRequirements;
 using Privobex.ExecutionEngine.Variables;
+using Privobex.Extensibility;
 using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
 {
     [DisplayName("Variable")]
     [Description("Ensures a specified variable value before promotion to the pipeline stage.")]
+    [Privobex.Web.CustomEditor(typeof(VariablePromotionRequirementEditor))]
     public sealed class VariablePromotionRequirement : PromotionRequirement
     {
         [Persistent]

@@ -12,9 +12,11 @@ namespace Privobex.Documentation
     /// <summary>A description made of texts and highlighted parts.</summary>
     public partial class RichDescription
     {
-        private readonly object[] contents;
-        public RichDescription(params object[] contents) => this.contents = contents;
-        public override string ToString() => string.Concat(this.contents);
+        private readonly List<object> contents = new();
+        public RichDescription(params object[] contents) => this.AppendContent(contents);
+        public void AppendContent(params object[] contents) => this.contents.AddRange(contents);
+        /// <summary>The parts in a row; a part that is itself a list of parts is written as one.</summary>
+        public override string ToString() => string.Concat(this.contents.Select(c => c is object[] parts ? new RichDescription(parts) : c));
     }
 
     /// <summary>A highlighted list of values.</summary>

@@ -1,8 +1,8 @@
-// Plain stand-in of the host's web controls (Privobex.BuildMaster.Web.Controls): a labelled row of an editor form.
+// Plain stand-in of the host's web controls (Privobex.Web.Controls): a labelled row of an editor form.
 using System.Web;
 using System.Web.UI;
 
-namespace Privobex.BuildMaster.Web.Controls
+namespace Privobex.Web.Controls
 {
     public partial class SlimFormField : Control
     {
