@@ -25,7 +25,9 @@ public static partial class BmHost
         ["execution"] = Execution,
         ["function"] = Function,
         ["list"] = List,
+        ["monitor"] = Monitor,
         ["operation"] = Operation,
+        ["requirement"] = Requirement,
         ["users"] = Users,
     };
 

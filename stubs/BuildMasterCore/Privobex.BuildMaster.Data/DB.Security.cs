@@ -17,11 +17,6 @@ namespace Privobex.BuildMaster.Data
             }
         }
 
-        public sealed partial class ApplicationData
-        {
-            public Applications_Extended[] Applications_Extended { get; set; }
-        }
-
         /// <summary>One row per task of a role, the privileges with the names of their role and scope, and all tasks.</summary>
         public static Outputs.PrivilegesAndRoles Security_GetPrivilegesAndRoles()
         {
@@ -90,11 +85,6 @@ namespace Privobex.BuildMaster.Data
             RemoveRows("Privileges", r => (int)r["Role_Id"] == roleId);
         }
 
-        public static ApplicationData Applications_GetApplication(int? applicationId, string applicationName) => new ApplicationData
-        {
-            Applications_Extended = Applications_GetApplications().Where(a => a.Application_Id == applicationId || Eq(a.Application_Name, applicationName)).ToArray()
-        };
-
         public sealed partial class Context
         {
             public Task<Outputs.PrivilegesAndRoles> Security_GetPrivilegesAndRolesAsync() => Task.FromResult(DB.Security_GetPrivilegesAndRoles());
@@ -104,7 +94,6 @@ namespace Privobex.BuildMaster.Data
                 Task.FromResult(DB.Security_AddPrivilege(a, principalName, principalTypeCode, roleId, applicationGroupId, applicationId, environmentId, privilegeTypeCode, b));
             public Task Security_RemovePrivilegeAsync(int privilegeId) => Completed(() => DB.Security_RemovePrivilege(privilegeId));
             public Task Security_DeleteRoleAsync(int roleId) => Completed(() => DB.Security_DeleteRole(roleId));
-            public Task<ApplicationData> Applications_GetApplicationAsync(int? applicationId, string applicationName) => Task.FromResult(DB.Applications_GetApplication(applicationId, applicationName));
         }
     }
 }

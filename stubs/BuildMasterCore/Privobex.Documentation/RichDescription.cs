@@ -7,7 +7,8 @@ namespace Privobex.Documentation
         private readonly List<object> content = new();
         public RichDescription(params object[] content) => this.AppendContent(content);
         public void AppendContent(params object[] content) => this.content.AddRange(content);
-        public override string ToString() => string.Concat(this.content);
+        /// <summary>The parts in a row; a part that is itself a list of parts is written as one.</summary>
+        public override string ToString() => string.Concat(this.content.Select(c => c is object[] parts ? new RichDescription(parts) : c));
     }
 
     /// <summary>A short description and an optional longer one.</summary>
