@@ -100,6 +100,14 @@ public class VariableFunctionTests
     public void FollowsItsRules(string context, string expected, params string[] function) => Assert.Equal(expected, Function(context, function));
 
     [Fact]
+    public void AgentDirectoriesInAnOperation()
+    {
+        var data = Data();
+        Run("--data", data, "--app", "Accounts", "--release", "1.1.0", "--execution", "10", "--workdir", "/w", "operation", "Set-ReleaseVariable", "Variable=Dir", "Value=$ApplicationDirectory|$BaseWorkingDirectory");
+        Assert.Contains("\"/w/_E10/|/w/\"", System.IO.File.ReadAllText(data));
+    }
+
+    [Fact]
     public void DatesAreTodays()
     {
         Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), Function("", "Date1"));
