@@ -13,9 +13,11 @@ public static partial class BmHost
     /// <summary>agent-service tcp --port N [--token T] [--bin DIR]: serves the TCP agent on 127.0.0.1 until the process ends.</summary>
     private static int AgentService(HostOptions options, string[] args, TextWriter output)
     {
+        if (args.FirstOrDefault() == "soap")
+            return SoapAgentService(args, output);
         var o = VerbOptions(args.Skip(1));
         if (args.FirstOrDefault() != "tcp" || AH.ParseInt(o["port"]) is not int port)
-            throw new ArgumentException("usage: agent-service tcp --port N [--token T] [--bin DIR]");
+            throw new ArgumentException("usage: agent-service tcp|soap --port N [--token T] [--bin DIR]");
 
         var host = new AgentServiceHost(o["bin"] ?? Path.Combine(Path.GetTempPath(), "bmhost", "agent-bin"));
         var listener = new TcpListener(IPAddress.Loopback, port);

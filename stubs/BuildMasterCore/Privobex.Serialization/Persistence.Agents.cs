@@ -1,6 +1,6 @@
 // Plain stand-in of the host's serialization (Privobex.Serialization): persisted object XML and the slim serializer's
 // attributes. Not the real server. A persisted object is one element named after the type's full name, with an Assembly
-// attribute and one attribute per persistent property that has a value.
+// attribute and one attribute per persistent property that has a value (other values: Persistence.Soap.cs).
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
@@ -28,9 +28,9 @@ namespace Privobex.Serialization
                 XmlConvert.EncodeLocalName(type.FullName),
                 new XAttribute("Assembly", type.Assembly.GetName().Name),
                 type.GetPersistentProperties(true)
-                    .Select(p => (p.Name, Value: p.GetValue(obj)))
+                    .Select(p => (Property: p, Value: p.GetValue(obj)))
                     .Where(p => p.Value != null)
-                    .Select(p => new XAttribute(p.Name, Convert.ToString(p.Value, CultureInfo.InvariantCulture)))
+                    .Select(p => ToPersisted(p.Property, p.Value))
             ).ToString(SaveOptions.DisableFormatting);
         }
 
@@ -43,6 +43,11 @@ namespace Privobex.Serialization
             var obj = Activator.CreateInstance(type);
             foreach (var p in type.GetPersistentProperties(true))
             {
+                if (element.Element(p.Name) is { } complex)
+                {
+                    p.SetValue(obj, FromPersisted(p, complex));
+                    continue;
+                }
                 var value = (string)element.Attribute(p.Name);
                 if (value == null)
                     continue;

@@ -179,6 +179,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
                 {
                 }
             }
+            this.OnExited(EventArgs.Empty);
         }
     }
 }

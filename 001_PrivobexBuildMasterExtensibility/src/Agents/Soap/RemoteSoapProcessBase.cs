@@ -108,7 +108,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
             // afterwards, not streamed.
             var results = (SoapProcessResults)agent.ExecuteAgentCommand(command);
             // Exit is marked before the output events are raised, so handlers already see
-            // ExitCode. The Exited event is not raised here.
+            // ExitCode. The Exited event follows the output.
             this.hasExited = true;
             this.exitCode = results.ExitCode;
 
@@ -128,6 +128,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
                 }
                 catch { }
             }
+            this.OnExited(EventArgs.Empty);
         }
 
         public async Task WaitAsync(CancellationToken cancellationToken)

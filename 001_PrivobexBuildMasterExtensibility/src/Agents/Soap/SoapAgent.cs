@@ -10,6 +10,7 @@ using Privobex.Agents;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Extensibility.Agents.Soap.Commands;
 using Privobex.BuildMaster.Files;
+using HostedAgentInfo = Privobex.BuildMaster.Extensibility.Agents.Tcp.FullHostedAgentInfo;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.Serialization;

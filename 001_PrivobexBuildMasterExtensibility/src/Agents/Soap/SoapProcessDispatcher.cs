@@ -12,9 +12,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
         /// Every access to this map holds a lock on the map itself, because the Exited handler runs
         /// on another thread.
         /// </summary>
-        private static readonly Dictionary<Guid, LocalProcess> RunningProcesses = new Dictionary<Guid, LocalProcess>();
+        private static readonly Dictionary<Guid, IProcess> RunningProcesses = new Dictionary<Guid, IProcess>();
 
-        public static void Start(Guid id, LocalProcess process)
+        public static void Start(Guid id, IProcess process)
         {
             // The handler is attached before Start so an exit that happens right away still
             // removes the entry.
@@ -43,7 +43,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
                 {
                     // An unknown or already finished ID throws KeyNotFoundException, which is
                     // ignored. Kill of a missing process does nothing.
-                    RunningProcesses[processId].Terminate();
+                    RunningProcesses[processId].Kill();
                 }
                 catch { }
             }

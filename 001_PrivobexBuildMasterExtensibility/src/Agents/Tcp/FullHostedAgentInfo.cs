@@ -14,6 +14,17 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         public FullHostedAgentInfo()
         {
         }
+        /// <summary>
+        /// From the full names of the extension and core (bin) assemblies, as the SOAP agent
+        /// reports them.
+        /// </summary>
+        public FullHostedAgentInfo(string[] extensionAssemblyFullNames, string[] binDllFullNames, ExtendedFileEntryInfo[] extensionFiles, string platform)
+        {
+            this.ExtensionAssemblies = extensionAssemblyFullNames.Select(n => new System.Reflection.AssemblyName(n)).ToArray();
+            this.CoreAssemblies = binDllFullNames.Select(n => new System.Reflection.AssemblyName(n)).ToArray();
+            this.ExtensionFiles = extensionFiles;
+            this.Platform = platform;
+        }
 
         /// <summary>
         /// Plain arrays are used for serialization. The explicit interface members below expose

@@ -1,4 +1,3 @@
-using Privobex.BuildMaster.Util;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Privobex.BuildMaster.Files;
+using HostedAgentInfo = Privobex.BuildMaster.Extensibility.Agents.Tcp.FullHostedAgentInfo;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Soap.Commands
 {
@@ -31,7 +32,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap.Commands
                     })
                     .Where(s => !string.IsNullOrEmpty(s))
                     .ToArray(),
-                Privobex.BuildMaster.Util.Files.GetDirectoryEntry(
+                Util.Files.GetDirectoryEntry(
                         new GetDirectoryEntryCommand
                         {
                             Path = ExtensionsManager.ExtensionsPath,
