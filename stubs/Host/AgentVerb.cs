@@ -11,7 +11,7 @@ namespace Privobex.Host;
 public static partial class BmHost
 {
     private const string AgentUsage = "usage: agent SERVER status|dir PATH [MASK]|read FILE|write FILE TEXT|copy SRC DST|move SRC DST|delete PATH|mkdir DIR"
-        + "|zip DIR ZIPFILE|unzip ZIPFILE DIR|run FILE [ARG ...]|kill FILE [ARG ...]|env NAME|invoke TYPE METHOD [ARG ...]|job DIR|restart|update ZIPFILE";
+        + "|zip DIR ZIPFILE|unzip ZIPFILE DIR|run FILE [ARG ...]|kill FILE [ARG ...]|env NAME|invoke TYPE METHOD [ARG ...]|job DIR|restart [GRACE_SECONDS]|update ZIPFILE";
 
     /// <summary>agent SERVER CALL ...: connects to the agent of the server and prints the result of the call.</summary>
     private static int Agent(HostOptions options, string[] args, TextWriter output)
@@ -28,8 +28,8 @@ public static partial class BmHost
         switch (call)
         {
             case "status":
-                output.WriteLine(agent is AgentBase old ? old.GetAgentStatus(null)
-                    : "BuildMasterCore " + Need<IHostedLegacyAgent>(agent).GetHostedAgentInfo(null).CoreAssemblies.First(n => n.Name == "BuildMasterCore").Version);
+                output.WriteLine(agent.GetService<AgentConnection>()?.Endpoint ?? (agent is AgentBase old ? old.GetAgentStatus(null)
+                    : "BuildMasterCore " + Need<IHostedLegacyAgent>(agent).GetHostedAgentInfo(null).CoreAssemblies.First(n => n.Name == "BuildMasterCore").Version));
                 break;
             case "dir" or "read" or "write" or "copy" or "move" or "delete" or "mkdir" or "zip" or "unzip":
                 if (agent.GetService<IFileOperationsExecuter>() is { } ops)
@@ -57,7 +57,10 @@ public static partial class BmHost
                 output.WriteLine(count + " files");
                 break;
             case "restart":
-                Need<Sync.IHostedAgent>(agent).Restart(null);
+                if (agent.GetService<AgentConnection>() is { } connection)
+                    connection.RestartAsync(TimeSpan.FromSeconds(AH.ParseInt(a2) ?? 0), CancellationToken.None).GetAwaiter().GetResult();
+                else
+                    Need<Sync.IHostedAgent>(agent).Restart(null);
                 output.WriteLine("restarted");
                 break;
             case "update":

@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents
                 await this.client.ConnectAsync(this.isolated, this.userName, this.password).ConfigureAwait(false);
 
             if (serviceType == typeof(IFileOperationsExecuter))
-                return new RemoteFileOperationsExecuter(this.client);
+                return new Privobex.Agents.RemoteFileOperationsExecuter(this.client);
             else if (serviceType == typeof(IRemoteProcessExecuter))
                 return (IRemoteProcessExecuter)this;
             else if (serviceType == typeof(IRemoteJobExecuter))

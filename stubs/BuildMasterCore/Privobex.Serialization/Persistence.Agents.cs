@@ -1,6 +1,6 @@
 // Plain stand-in of the host's serialization (Privobex.Serialization): persisted object XML and the slim serializer's
 // attributes. Not the real server. A persisted object is one element named after the type's full name, with an Assembly
-// attribute and one attribute per persistent property that has a value.
+// attribute and one attribute per persistent property that has a value (bytes in base64).
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
@@ -30,7 +30,7 @@ namespace Privobex.Serialization
                 type.GetPersistentProperties(true)
                     .Select(p => (p.Name, Value: p.GetValue(obj)))
                     .Where(p => p.Value != null)
-                    .Select(p => new XAttribute(p.Name, Convert.ToString(p.Value, CultureInfo.InvariantCulture)))
+                    .Select(p => new XAttribute(p.Name, p.Value is byte[] bytes ? Convert.ToBase64String(bytes) : Convert.ToString(p.Value, CultureInfo.InvariantCulture)))
             ).ToString(SaveOptions.DisableFormatting);
         }
 
@@ -47,7 +47,7 @@ namespace Privobex.Serialization
                 if (value == null)
                     continue;
                 var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
-                p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
+                p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : t == typeof(byte[]) ? Convert.FromBase64String(value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
             }
             return obj;
         }
