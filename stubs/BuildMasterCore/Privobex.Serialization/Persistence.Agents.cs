@@ -1,6 +1,6 @@
 // Plain stand-in of the host's serialization (Privobex.Serialization): persisted object XML and the slim serializer's
 // attributes. Not the real server. A persisted object is one element named after the type's full name, with an Assembly
-// attribute and one attribute per persistent property that has a value (other values: Persistence.Soap.cs).
+// attribute and one attribute per persistent property that has a value (bytes in base64; other values: Persistence.Soap.cs).
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
@@ -52,7 +52,7 @@ namespace Privobex.Serialization
                 if (value == null)
                     continue;
                 var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
-                p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
+                p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : t == typeof(byte[]) ? Convert.FromBase64String(value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
             }
             return obj;
         }

@@ -43,6 +43,8 @@ namespace Privobex.Serialization
         {
             if (CustomSerializer(property) is { } serializer)
                 return new XElement(property.Name, serializer.Serialize(value));
+            if (value is byte[] bytes)
+                return new XAttribute(property.Name, Convert.ToBase64String(bytes));
             if (value is IConvertible)
                 return new XAttribute(property.Name, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
             if (value.GetType().IsDefined(typeof(SlimSerializableAttribute), true))
