@@ -29,6 +29,7 @@ public static partial class BmHost
         ["operation"] = Operation,
         ["requirement"] = Requirement,
         ["users"] = Users,
+        ["webhook"] = Webhook,
     };
 
     private static Assembly extensions;
