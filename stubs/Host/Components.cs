@@ -22,7 +22,7 @@ public static partial class BmHost
         return pairs;
     }
 
-    /// <summary>Sets the component's properties from the pairs: lists from comma-separated values, enums by name.</summary>
+    /// <summary>Sets the component's properties from the pairs: lists from comma-separated values, enums by name, bytes from base64.</summary>
     private static void SetProperties(object component, IReadOnlyDictionary<string, string> pairs)
     {
         foreach (var pair in pairs)
@@ -31,6 +31,7 @@ public static partial class BmHost
             var type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
             p.SetValue(component, type == typeof(string[]) ? pair.Value.Split(',')
                 : type.IsEnum ? Enum.Parse(type, pair.Value, true)
+                : type == typeof(byte[]) ? Convert.FromBase64String(pair.Value)
                 : Convert.ChangeType(pair.Value, type, CultureInfo.InvariantCulture));
         }
     }

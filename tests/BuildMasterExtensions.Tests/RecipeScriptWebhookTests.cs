@@ -83,4 +83,17 @@ public class RecipeScriptWebhookTests
         var output = Run("--data", data, "webhook", "hub", "--body", Body(push), Signature(push));
         Assert.Equal(push.Contains("tags") ? "HTTP 200" : Lines("HTTP 200", "created: build 2 of release 1.1 (execution 1, plan Build)", "Branch = main", "GitHub = %(Ref: refs/heads/main)"), output);
     }
+
+    [Theory]
+    [InlineData("PublicKey=AQID", "<pre style=\"line-height: 150%;\">ssh-rsa AQID</pre>")]
+    [InlineData("PublicKey=", null)]
+    public void PrivateKeyCredentialsEditorShowsThePublicKeyAndReadsBackTheUserName(string publicKey, string line)
+    {
+        var output = Run("--data", Data(Json), "edit", "PrivateKeyCredentials", "UserName=ann", publicKey, "PrivateKey=BAUG", "--post", "ctl00$ctl01=bob");
+        Assert.Contains("<input type=\"text\" name=\"ctl00$ctl01\" value=\"ann\">", output);
+        Assert.Equal(line != null, output.Contains("Public key:"));
+        Assert.True(line == null || output.Contains(line));
+        Assert.DoesNotContain("BAUG", output);
+        Assert.EndsWith(Lines("PrivateKey=", "PublicKey=", "UserName=bob"), output);
+    }
 }
