@@ -28,6 +28,7 @@ public static partial class BmHost
         ["monitor"] = Monitor,
         ["operation"] = Operation,
         ["requirement"] = Requirement,
+        ["script"] = Script,
         ["users"] = Users,
         ["webhook"] = Webhook,
     };

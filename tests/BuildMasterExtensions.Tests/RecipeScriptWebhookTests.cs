@@ -96,4 +96,13 @@ public class RecipeScriptWebhookTests
         Assert.DoesNotContain("BAUG", output);
         Assert.EndsWith(Lines("PrivateKey=", "PublicKey=", "UserName=bob"), output);
     }
+
+    private const string Language = "OtterScript (.otter, syntax otterscript): called by OSCallOperation; parameters Supported, Required; icon image/svg+xml, 85 bytes";
+
+    [Theory]
+    [InlineData("##AH:Description Greets\n##AH:Parameter $Name = world\n##AH:Parameter out $Result?\nLog-Information $Name;", Language, "Description: Greets", "Parameter: $Name = world", "Parameter: out $Result?")]
+    [InlineData("##AH:description lower\n##AH:Parameter 1bad\n##AH:Parameter $A\n", Language, "Parameter: $A", "Warning: ##AH #1 format error: Invalid parameter declaration: 1bad")]
+    [InlineData("##AH:Description d\n(((", Language, "Error: Invalid statement: (((")]
+    public void OtterScriptLanguageReadsTheHeaders(string script, params string[] expected) =>
+        Assert.Equal(Lines(expected), Run("--data", Data(Json), "script", "OtterScriptLanguage", Body(script)));
 }
