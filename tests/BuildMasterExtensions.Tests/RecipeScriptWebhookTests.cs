@@ -105,4 +105,10 @@ public class RecipeScriptWebhookTests
     [InlineData("##AH:Description d\n(((", Language, "Error: Invalid statement: (((")]
     public void OtterScriptLanguageReadsTheHeaders(string script, params string[] expected) =>
         Assert.Equal(Lines(expected), Run("--data", Data(Json), "script", "OtterScriptLanguage", Body(script)));
+
+    [Theory]
+    [InlineData("#!/bin/sh\necho \"$1 $2\"\necho\necho \"   \"\n", "Information: -who world", "Information:    ", "Exit: 0 (success)")]
+    [InlineData("#!/bin/sh\nnosuchcommand\necho \"   \" >&2\nexit 3\n", "Error: 2: nosuchcommand: not found", "Exit: 3 (failure)")]
+    public void ShellScriptTypeRunsTheScriptOnThisMachine(string script, params string[] expected) =>
+        Assert.Equal(Lines(expected), Run("--data", Data(Json), "script", "ShellScriptType", Body(script), "who=world"));
 }

@@ -45,6 +45,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents
         {
             var local = (Synchronous.IFileOperationsExecuter)Assembly.Load("BuildMasterExtensions")
                 .GetType("Privobex.BuildMaster.Extensibility.Agents.LocalFileOperationsExecuter", true).GetField("Instance").GetValue(null);
+            if (serviceType == typeof(Privobex.Agents.IRemoteProcessExecuter))
+                return new Privobex.Agents.LocalRemoteProcessExecuter();
             if (serviceType == typeof(Synchronous.IFileOperationsExecuter))
                 return local;
             if (serviceType == typeof(Privobex.Agents.IFileOperationsExecuter))
