@@ -20,6 +20,7 @@ public static partial class BmHost
     {
         ["db"] = Db,
         ["edit"] = Edit,
+        ["event"] = Event,
         ["function"] = Function,
         ["list"] = List,
     };

@@ -34,6 +34,7 @@ public static partial class BmHost
         string workdir = options["workdir"];
         if (workdir != null)
             BuildMaster.CoreConfig.BaseWorkingDirectory = workdir;
+        BuildMaster.Configuration.CoreExConfig.SmtpPickupDirectory = options["mail"];
         return new StandardContext
         {
             ApplicationId = app?.Application_Id,

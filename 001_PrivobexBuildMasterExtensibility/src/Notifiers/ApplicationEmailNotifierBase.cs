@@ -1,4 +1,5 @@
 using System;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

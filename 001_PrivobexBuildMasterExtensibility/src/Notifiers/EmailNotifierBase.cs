@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using System.Xml.XPath;
 using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Web;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

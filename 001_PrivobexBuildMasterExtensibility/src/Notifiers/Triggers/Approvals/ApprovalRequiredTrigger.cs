@@ -13,6 +13,7 @@ using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Web.Controls;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Approvals
 {
@@ -35,9 +36,9 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Approvals
         public override void EventOccured(NotificationContext context)
         {
             var ds = StoredProcs.Builds_GetBuild(
-                    context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Application_Id),
-                    context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Release_Number),
-                    context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Build_Number)
+                    (int)context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Application_Id),
+                    (string)context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Release_Number),
+                    (string)context.GetDetail(EventTypes.Build_Promotion_Completed.EventDetails.Build_Number)
                 ).ExecuteDataSet("Builds_Extended");
 
             // First() assumes the build exists; an empty result throws rather than skipping the

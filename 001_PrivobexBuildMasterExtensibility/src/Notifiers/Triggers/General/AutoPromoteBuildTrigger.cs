@@ -5,6 +5,8 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Web;
+using Privobex.Serialization;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {

@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
             {
                 // Only active environments are listed; a saved trigger pointing to an inactive
                 // environment has no matching item to select.
-                if (object.Equals(row["Active_Indicator"], Domains.YN.Yes))
+                if (object.Equals(row["Active_Indicator"], Data.Domains.YN.Yes))
                 {
                     this.ddlFromEnvironment.Items.Add(new ListItem(row["Environment_Name"].ToString(), row["Environment_Id"].ToString()));
                     this.ddlToEnvironment.Items.Add(new ListItem(row["Environment_Name"].ToString(), row["Environment_Id"].ToString()));

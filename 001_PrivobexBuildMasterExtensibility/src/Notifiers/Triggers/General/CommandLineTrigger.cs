@@ -11,6 +11,8 @@ using Privobex.BuildMaster.Web;
 using Events = Privobex.BuildMaster.Events;
 using System.Diagnostics;
 using System.IO;
+using Privobex.Serialization;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {

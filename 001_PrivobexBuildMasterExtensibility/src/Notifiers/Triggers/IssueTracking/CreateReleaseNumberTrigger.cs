@@ -8,10 +8,12 @@ using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Extensibility.Providers.IssueTracking;
 using Privobex.BuildMaster.Proxies;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
+using Privobex.Serialization;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.IssueTracking
 {
@@ -30,14 +32,14 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.IssueTracking
         /// When non-zero, matched against the event's application id before any group check; zero
         /// means no application was chosen.
         /// </summary>
-        [BuildMaster.Persistent]
+        [Persistent]
         public int ApplicationId { get; set; }
 
         /// <summary>
         /// Consulted only when the event's application differs from ApplicationId; zero or below
         /// disables group matching.
         /// </summary>
-        [BuildMaster.Persistent]
+        [Persistent]
         public int ApplicationGroupId { get; set; }
 
         public override EventType[] Events { get { return new[] { EventTypes.Release_Created }; } }

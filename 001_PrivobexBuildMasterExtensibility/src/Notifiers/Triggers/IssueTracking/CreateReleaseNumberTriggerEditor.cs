@@ -5,7 +5,7 @@ using System.Web.UI.WebControls;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Extensibility.Providers.IssueTracking;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 
@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.IssueTracking
                 }
                 // A provider is instantiated just to test whether it implements
                 // IReleaseNumberCreator.
-                if (!(Providers.CreateProviderFromId<IssueTrackingProviderBase>((int)row["IssueTracking_Provider_Id"]) is IReleaseNumberCreator))
+                if (!(Util.Providers.CreateProviderFromId<IssueTrackingProviderBase>((int)row["IssueTracking_Provider_Id"]) is IReleaseNumberCreator))
                 {
                     e.ValidLevel = ValidationLevel.Error;
                     e.Message = "The selected application's issue tracking provider does not support creating new release numbers.";

@@ -1,0 +1,15 @@
+// Plain stand-in of the host's settings (Privobex.BuildMaster.Configuration): the ones notifiers read; the host program
+// sets the mail pickup folder (--mail).
+namespace Privobex.BuildMaster.Configuration
+{
+    public static partial class CoreExConfig
+    {
+        public static string BuildMaster_BaseUrl { get; set; } = "http://localhost:8622";
+        public static string EmailFromAddress { get; set; } = "buildmaster@localhost";
+        /// <summary>The user directory of the server: the built-in one (users and groups of the store).</summary>
+        public static int UserDirectoryId { get; set; } = 1;
+        public static string ArtifactsBasePath => CoreConfig.ArtifactsBasePath;
+        /// <summary>The SMTP setting: mail is written as .eml files to this folder (no mail server).</summary>
+        public static string SmtpPickupDirectory { get; set; }
+    }
+}
