@@ -18,11 +18,18 @@ public static partial class BmHost
     /// <summary>The kinds of component: verb → entry point.</summary>
     private static readonly Dictionary<string, Verb> Verbs = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["agent"] = Agent,
+        ["agent-service"] = AgentService,
         ["db"] = Db,
         ["edit"] = Edit,
         ["event"] = Event,
+        ["execution"] = Execution,
         ["function"] = Function,
         ["list"] = List,
+        ["monitor"] = Monitor,
+        ["operation"] = Operation,
+        ["requirement"] = Requirement,
+        ["users"] = Users,
     };
 
     private static Assembly extensions;

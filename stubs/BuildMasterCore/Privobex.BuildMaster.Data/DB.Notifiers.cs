@@ -8,11 +8,6 @@ namespace Privobex.BuildMaster.Data
 {
     public static partial class DB
     {
-        public sealed partial class ApplicationData
-        {
-            public Applications_Extended[] Applications_Extended { get; set; }
-        }
-
         public sealed partial class ApprovalData
         {
             public BuildPromotionRequirements_Extended[] BuildPromotionRequirements_Extended { get; set; }
@@ -23,9 +18,6 @@ namespace Privobex.BuildMaster.Data
         {
             public WorkflowSteps_Extended[] WorkflowSteps_Extended { get; set; }
         }
-
-        public static ApplicationData Applications_GetApplication(int? applicationId) =>
-            new ApplicationData { Applications_Extended = Applications_GetApplications().Where(a => a.Application_Id == applicationId).ToArray() };
 
         public static ApplicationGroups[] ApplicationGroups_GetApplicationGroup(int? applicationGroupId) =>
             ApplicationGroups_GetApplicationGroups().Where(g => g.ApplicationGroup_Id == applicationGroupId).ToArray();

@@ -30,8 +30,6 @@ namespace Privobex.BuildMaster.Data.Tables
     /// (current), the one after it (next) and the workflow's last (final).</summary>
     public partial class Builds_Extended
     {
-        public string Application_Name { get; set; }
-        public string Release_Name { get; set; }
         public string Release_Notes_Text { get; set; }
         public string Workflow_Name { get; set; }
         public int? Current_Environment_Id { get; set; }
