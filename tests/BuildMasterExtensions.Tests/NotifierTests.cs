@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -53,9 +54,11 @@ public class NotifierTests
         return (output, JObject.Parse(File.ReadAllText(data)));
     }
 
+    /// <summary>The mails the output names, as written.</summary>
+    private static List<string> RawMails(string output) => Regex.Matches(output, @"mail: (.+)").Cast<Match>().Select(m => File.ReadAllText(m.Groups[1].Value.Trim())).ToList();
+
     /// <summary>The mails the output names, quoted-printable decoded.</summary>
-    private static List<string> Mails(string output) => Regex.Matches(output, @"mail: (.+)").Cast<Match>()
-        .Select(m => Regex.Replace(File.ReadAllText(m.Groups[1].Value.Trim()), @"=\r?\n", "").Replace("=3D", "=")).ToList();
+    private static List<string> Mails(string output) => RawMails(output).Select(m => Regex.Replace(m, @"=\r?\n", "").Replace("=3D", "=")).ToList();
 
     [Fact]
     public void ApprovalReceivedMailsTheTemplateFilled()
@@ -132,6 +135,94 @@ public class NotifierTests
         var (_, store) = Raise($$"""[ { "Notifier_Id": 1, "Notifier_Type": "AutoPromoteBuildTrigger", "Configuration": {{configuration}} } ]""", Promoted);
         var promotions = store["BuildPromotions"].Select(p => (int)p["Environment_Id"]).ToList();
         Assert.Equal(promotedTo == null ? new[] { 1 } : new[] { 1, promotedTo.Value }, promotions);
+    }
+
+    private const string Execution = """
+    {
+      "BuildExecutions": [ { "Execution_Id": 20, "Application_Id": 1, "Release_Number": "1.0", "Build_Number": "3", "Environment_Id": 2,
+                             "ExecutionStatus_Name": "Failed", "CreatedBy_User_Name": "ann", "CreatedOn_Date": "2024-05-01T10:00:00Z",
+                             "ExecutionStart_Date": "2024-05-01T10:02:00Z", "ExecutionEnded_Date": "2024-05-01T10:05:00Z", "Initial_BuildExecution_DeploymentPlan_Id": 1 } ],
+      "BuildExecution_DeploymentPlanActionGroups": [ { "Execution_Id": 20, "BuildExecution_DeploymentPlan_Id": 1, "Original_DeploymentPlanActionGroup_Sequence": 1,
+                                                     "Original_DeploymentPlanActionGroup_Name": "Deploy" } ],
+      "BuildExecution_ActionGroupActions": [ { "Execution_Id": 20, "BuildExecution_ActionGroupAction_Id": 7, "BuildExecution_DeploymentPlan_Id": 1,
+                                               "Original_DeploymentPlanActionGroup_Sequence": 1, "Original_Action_Sequence": 2, "Attempt_Sequence": 1,
+                                               "ExecutionStatus_Name": "Failed", "ExecutionAction_Description": "Copy files" } ],
+      "BuildExecution_ActionGroupActionLogEntries": [
+        { "Execution_Id": 20, "BuildExecution_ActionGroupAction_Id": 7, "LogEntry_Sequence": 1, "LogEntry_Level": 0, "LogEntry_Text": "copying a.txt" },
+        { "Execution_Id": 20, "BuildExecution_ActionGroupAction_Id": 7, "LogEntry_Sequence": 2, "LogEntry_Level": 30, "LogEntry_Text": "Access denied" } ],
+      "Privileges": [ { "User_Name": "cat", "Task_Name": "Execution_Debug", "Application_Id": 1 } ]
+    }
+    """;
+
+    [Theory]
+    [InlineData("Failed", "bob", false, "ERROR: Access denied")]
+    [InlineData("Failed", "cat", false, "DEBUG: copying a.txt")]
+    [InlineData("Failed", "nobody", false, null)]
+    [InlineData("Succeeded", "cat", false, null)]
+    [InlineData("Succeeded", "cat", true, "** Execution Details **")]
+    [InlineData("Canceled", "cat", true, null)]
+    public void ExecutionCompletedMailsTheFailureAndItsLogAsTheOwnerMaySeeIt(string status, string owner, bool notifyOnSuccess, string mailed)
+    {
+        var (output, _) = Raise($$"""
+            [ { "Notifier_Id": 1, "Notifier_Type": "ExecutionCompletedNotifier", "Owner_User_Name": "{{owner}}",
+                "Configuration": { "EmailAddresses": "ops@example.test", "AttachLog": "OnlyOnFailure", "NotifyOnSuccess": {{(notifyOnSuccess ? "true" : "false")}} } } ]
+            """, new[] { "ExecutionComplete", "Execution_Id=20" }, s =>
+            {
+                s.Merge(JObject.Parse(Execution));
+                s["BuildExecutions"][0]["ExecutionStatus_Name"] = status;
+            });
+        Assert.Equal(mailed == null ? 0 : 1, Mails(output).Count);
+        if (mailed == null)
+            return;
+        var mail = Mails(output)[0];
+        Assert.Contains($"Subject: Accounts First Build 3 to Testing {status}", mail);
+        Assert.Equal(status == "Failed", mail.Contains("filename=executionlog.txt"));
+        var attachment = status == "Failed" ? Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(RawMails(output)[0], @"filename=executionlog.txt\s+([A-Za-z0-9+/=\s]+?)\s+--").Groups[1].Value)) : null;
+        if (mailed.StartsWith("ERROR"))
+        {
+            Assert.Contains("ERROR: Access denied", mail);
+            Assert.DoesNotContain("copying a.txt", mail + attachment);
+        }
+        else if (mailed.StartsWith("DEBUG"))
+            Assert.Contains("    DEBUG: copying a.txt", attachment);
+        else
+            Assert.Contains(mailed, mail);
+    }
+
+    [Fact]
+    public void ServerErrorMailsTheAgentsUrl()
+    {
+        var (output, _) = Raise("""[ { "Notifier_Id": 1, "Notifier_Type": "ServerErrorNotifier", "Configuration": { "EmailAddresses": "ops@example.test" } } ]""",
+            new[] { "ServerError", "Server_Id=4" }, s => s["Servers"] = JArray.Parse("""
+                [ { "Server_Id": 4, "Server_Name": "web04",
+                    "Agent_Configuration": "<Privobex.BuildMaster.Extensibility.Agents.Tcp.TcpAgent Assembly=\"BuildMasterExtensions\" HostName=\"web04.example.test\" PortNumber=\"46336\" />" } ]
+                """));
+        var mail = Assert.Single(Mails(output));
+        Assert.Contains("Subject: Error with BuildMaster agent 4: web04", mail);
+        Assert.Contains("<p>The BuildMaster service can not access the agent of server web04 (4) at bmx://web04.example.test:46336/.</p>", mail);
+    }
+
+    [Theory]
+    [InlineData("BuildRejected", "BuildRejected", "2", true)]
+    [InlineData("BuildRejected", "BuildPromotionCompleted", "3", false)]
+    [InlineData("ReleaseDeployed", "BuildPromotionCompleted", "3", true)]
+    [InlineData("ReleaseDeployed", "BuildRejected", "2", false)]
+    public void PurgeArtifactsEmptiesTheRejectedBuildsFolders(string mode, string eventCode, string build, bool purged)
+    {
+        var folder = Path.Combine(Privobex.BuildMaster.CoreConfig.ArtifactsBasePath, "1", "1.0");
+        Directory.CreateDirectory(Path.Combine(folder, "2"));
+        Directory.CreateDirectory(Path.Combine(folder, "3"));
+        File.WriteAllText(Path.Combine(folder, "2", "Site.zip"), "rejected");
+        File.WriteAllText(Path.Combine(folder, "3", "Site.zip"), "deployed");
+        Raise($$"""[ { "Notifier_Id": 1, "Notifier_Type": "PurgeArtifactsTrigger", "Configuration": { "PurgeArtifactTriggerType": "{{mode}}" } } ]""",
+            new[] { eventCode, "Application_Id=1", "Release_Number=1.0", "Build_Number=" + build }.Concat(eventCode == "BuildRejected" ? new string[0] : new[] { "Environment_Id=1" }).ToArray(),
+            s =>
+            {
+                s["Builds"][0]["BuildStatus_Name"] = "Deployed";
+                ((JArray)s["Builds"]).Add(JObject.Parse("""{ "Build_Id": 2, "Release_Id": 1, "Build_Number": "2", "BuildStatus_Name": "Rejected" }"""));
+            });
+        Assert.Equal(!purged, File.Exists(Path.Combine(folder, "2", "Site.zip")));
+        Assert.True(File.Exists(Path.Combine(folder, "3", "Site.zip")));
     }
 
     [Theory]
@@ -231,6 +322,10 @@ public class NotifierTests
         "ApplicationId=1 EmailAddresses=a@example.test,b@example.test EnvironmentId=2")]
     [InlineData("ApprovalRequiredNotifier EmailAddresses=a@example.test ApplicationId=1", "ApplicationId=1 EmailAddresses=a@example.test EnvironmentId=0")]
     [InlineData("ReleaseDeployedNotifier EmailAddresses=a@example.test ApplicationId=1", "ApplicationId=1 EmailAddresses=a@example.test EnvironmentId=0")]
+    [InlineData("ExecutionCompletedNotifier EmailAddresses=a@example.test AttachLog=OnlyOnFailure NotifyOnSuccess=True",
+        "ApplicationId=0 AttachLog=OnlyOnFailure EmailAddresses=a@example.test EnvironmentId=0 NotifyOnSuccess=True")]
+    [InlineData("ServerErrorNotifier EmailAddresses=a@example.test", "EmailAddresses=a@example.test")]
+    [InlineData("PurgeArtifactsTrigger PurgeArtifactTriggerType=BuildRejected", "PurgeArtifactTriggerType=BuildRejected")]
     [InlineData("ApprovalRequiredTrigger EnvironmentId=3", "ApplicationId=0 EmailAddresses= EnvironmentId=3")]
     [InlineData("AutoPromoteBuildTrigger ApplicationId=1 FromEnvironmentId=1 RequiredVariables=A=1", "ApplicationId=1 FromEnvironmentId=1 RequiredVariables=A=1 ToEnvironmentId=")]
     [InlineData("CommandLineTrigger Arguments=-x EventCodes=BuildRejected,ReleaseCreated ExePath=/bin/true FailOnStandardError=True SuccessExitCode=NonZero Timeout=5",

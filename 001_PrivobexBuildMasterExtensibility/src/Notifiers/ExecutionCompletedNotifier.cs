@@ -17,6 +17,8 @@ using Privobex.IO;
 using Privobex.BuildMaster.Events;
 using System;
 using System.IO;
+using Privobex.Serialization;
+using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

@@ -14,6 +14,19 @@ namespace Privobex.BuildMaster.Data
             public BuildApprovalsReceived_Extended[] BuildApprovalsReceived_Extended { get; set; }
         }
 
+        public sealed partial class ExecutionLogData
+        {
+            public BuildExecutions_Extended[] BuildExecutions_Extended { get; set; }
+            public BuildExecution_DeploymentPlanActionGroups[] BuildExecution_DeploymentPlanActionGroups { get; set; }
+            public BuildExecution_ActionGroupActions[] BuildExecution_ActionGroupActions { get; set; }
+            public BuildExecution_ActionGroupActionLogEntries[] BuildExecution_ActionGroupActionLogEntries { get; set; }
+        }
+
+        public sealed partial class ServerData
+        {
+            public Servers[] Servers { get; set; }
+        }
+
         public sealed partial class WorkflowData
         {
             public WorkflowSteps_Extended[] WorkflowSteps_Extended { get; set; }
@@ -27,6 +40,28 @@ namespace Privobex.BuildMaster.Data
             Rows<Environments_Extended>("Environments").Where(e => e.Active_Indicator || includeInactive != false).ToArray();
 
         public static Tables.Providers[] Providers_GetProvider(int? providerId) => Rows<Tables.Providers>("Providers").Where(p => p.Provider_Id == providerId).ToArray();
+
+        /// <summary>An older execution (table BuildExecutions, with its application, release and environment names) and its
+        /// action groups, actions and log entries (tables of the same names), each row carrying its Execution_Id.</summary>
+        public static ExecutionLogData Builds_GetExecutionLog(int executionId)
+        {
+            var executions = Rows<BuildExecutions_Extended>("BuildExecutions").Where(e => e.Execution_Id == executionId).ToArray();
+            foreach (var e in executions)
+            {
+                e.Application_Name = Applications_GetApplication(e.Application_Id).Applications_Extended.FirstOrDefault()?.Application_Name;
+                e.Release_Name = Releases_GetReleaseSlim(e.Application_Id, e.Release_Number)?.Release_Name;
+                e.Environment_Name = Rows<Environments_Extended>("Environments").FirstOrDefault(x => x.Environment_Id == e.Environment_Id)?.Environment_Name;
+            }
+            return new ExecutionLogData
+            {
+                BuildExecutions_Extended = executions,
+                BuildExecution_DeploymentPlanActionGroups = Rows<BuildExecution_DeploymentPlanActionGroups>("BuildExecution_DeploymentPlanActionGroups").Where(g => g.Execution_Id == executionId).ToArray(),
+                BuildExecution_ActionGroupActions = Rows<BuildExecution_ActionGroupActions>("BuildExecution_ActionGroupActions").Where(a => a.Execution_Id == executionId).ToArray(),
+                BuildExecution_ActionGroupActionLogEntries = Rows<BuildExecution_ActionGroupActionLogEntries>("BuildExecution_ActionGroupActionLogEntries").Where(l => l.Execution_Id == executionId).ToArray(),
+            };
+        }
+
+        public static ServerData Environments_GetServer(int serverId) => new ServerData { Servers = Rows<Servers>("Servers").Where(s => s.Server_Id == serverId).ToArray() };
 
         /// <summary>The workflow's environments in step order, each with the one after it.</summary>
         public static WorkflowSteps_Extended[] Workflows_GetWorkflowSteps(int? workflowId)

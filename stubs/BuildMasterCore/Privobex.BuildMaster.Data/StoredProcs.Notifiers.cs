@@ -15,6 +15,9 @@ namespace Privobex.BuildMaster.Data
         public static StoredProc<Environments_Extended[]> Environments_GetEnvironments(YNIndicator? includeInactive) => new(() => DB.Environments_GetEnvironments(includeInactive));
         public static StoredProc<Tables.Providers[]> Providers_GetProvider(int? providerId) => new(() => DB.Providers_GetProvider(providerId));
 
+        public static StoredProc<DB.ExecutionLogData> Builds_GetExecutionLog(int executionId, int? a, int? b, int? c) => new(() => DB.Builds_GetExecutionLog(executionId));
+        public static StoredProc<DB.ServerData> Environments_GetServer(int serverId, int a) => new(() => DB.Environments_GetServer(serverId));
+
         /// <summary>The build (none or one) with where it stands in its release's workflow.</summary>
         public static StoredProc<Builds_Extended[]> Builds_GetBuild(int? applicationId, string releaseNumber, string buildNumber) =>
             new(() => DB.Builds_GetBuilds(applicationId, releaseNumber).Where(b => string.Equals(b.Build_Number, buildNumber, StringComparison.OrdinalIgnoreCase)).Select(DB.WithWorkflow).ToArray());

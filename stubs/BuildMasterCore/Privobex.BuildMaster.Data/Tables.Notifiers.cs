@@ -107,3 +107,72 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Value_Text { get; set; }
     }
 }
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    /// <summary>An execution of a build's deployment plan (older form: plans of action groups of actions).</summary>
+    public partial class BuildExecutions_Extended
+    {
+        public int Execution_Id { get; set; }
+        public string ExecutionStatus_Name { get; set; }
+        public int Application_Id { get; set; }
+        public int Environment_Id { get; set; }
+        public string Application_Name { get; set; }
+        public string Release_Name { get; set; }
+        public string Build_Number { get; set; }
+        public string Environment_Name { get; set; }
+        public string CreatedBy_User_Name { get; set; }
+        public DateTime CreatedOn_Date { get; set; }
+        public DateTime? Promoted_Date { get; set; }
+        public string PromotedBy_Name { get; set; }
+        public DateTime? ExecutionStart_Date { get; set; }
+        public DateTime? ExecutionEnded_Date { get; set; }
+        public int? Initial_BuildExecution_DeploymentPlan_Id { get; set; }
+    }
+
+    public partial class BuildExecution_DeploymentPlanActionGroups
+    {
+        public int Execution_Id { get; set; }
+        public int BuildExecution_DeploymentPlan_Id { get; set; }
+        public int Original_DeploymentPlanActionGroup_Sequence { get; set; }
+        public string Original_DeploymentPlanActionGroup_Name { get; set; }
+    }
+
+    public partial class BuildExecution_ActionGroupActions
+    {
+        public int Execution_Id { get; set; }
+        public int BuildExecution_ActionGroupAction_Id { get; set; }
+        public int BuildExecution_DeploymentPlan_Id { get; set; }
+        public int Original_DeploymentPlanActionGroup_Sequence { get; set; }
+        public int Original_Action_Sequence { get; set; }
+        public int Attempt_Sequence { get; set; }
+        public DateTime? ExecutionStarted_Date { get; set; }
+        public string ExecutionStatus_Name { get; set; }
+        public string ExecutionAction_Description { get; set; }
+        public int? Nested_BuildExecution_DeploymentPlan_Id { get; set; }
+    }
+
+    /// <summary>A log line of an action; its level is 0 debug, 10 information, 20 warning, 30 error.</summary>
+    public partial class BuildExecution_ActionGroupActionLogEntries
+    {
+        public int Execution_Id { get; set; }
+        public int BuildExecution_ActionGroupAction_Id { get; set; }
+        public int LogEntry_Sequence { get; set; }
+        public int LogEntry_Level { get; set; }
+        public string LogEntry_Text { get; set; }
+    }
+}
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    public partial class BuildExecutions_Extended
+    {
+        public string Release_Number { get; set; }
+    }
+
+    public partial class Servers
+    {
+        public int Server_Id { get; set; }
+        public string Server_Name { get; set; }
+    }
+}
