@@ -11,17 +11,17 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
-    /// <summary>edit TYPE [Prop=Value ...] [--setter [--default VALUE]] [--post FIELD=VALUE ...] [--html FILE]: creates
+    /// <summary>edit TYPE [Prop=Value ...] [--setter [--default VALUE] | --property NAME] [--post FIELD=VALUE ...] [--html FILE]: creates
     /// the component from the pairs and its editor (its [CustomEditor]; with --setter the [CustomSetter] of a variable
     /// type, bound to the variable and the default value), binds it, renders the form (printed, or written to FILE),
     /// loads the posted fields (by name or ID), and prints what the form reads back: the component's persisted
-    /// properties, or the setter's VariableValue.</summary>
+    /// properties, or the setter's VariableValue; with --property, the editor of that property (EditProperty).</summary>
     private static int Edit(HostOptions options, string[] args, TextWriter output)
     {
         if (args.Length == 0)
-            throw new ArgumentException("usage: edit TYPE [Prop=Value ...] [--setter [--default VALUE]] [--post FIELD=VALUE ...] [--html FILE]");
+            throw new ArgumentException("usage: edit TYPE [Prop=Value ...] [--setter [--default VALUE] | --property NAME] [--post FIELD=VALUE ...] [--html FILE]");
         bool setter = false;
-        string defaultValue = null, html = null;
+        string defaultValue = null, html = null, property = null;
         var posted = new NameValueCollection();
         var pairs = new List<string>();
         for (int i = 1; i < args.Length; i++)
@@ -29,6 +29,7 @@ public static partial class BmHost
             if (args[i] == "--setter") setter = true;
             else if (args[i] == "--default") defaultValue = args[++i];
             else if (args[i] == "--html") html = args[++i];
+            else if (args[i] == "--property") property = args[++i];
             else if (args[i] != "--post") pairs.Add(args[i]);
             else
             {
@@ -41,6 +42,9 @@ public static partial class BmHost
         var type = FindComponent<object>(args[0]);
         var component = Activator.CreateInstance(type);
         SetProperties(component, Pairs(pairs));
+        SetRequest(null);
+        if (property != null)
+            return EditProperty(options, component, property, posted, html, output);
 
         var controlType = AttributeType(type, setter ? "CustomSetterAttribute" : "CustomEditorAttribute")
             ?? throw new ArgumentException($"{type.Name} has no {(setter ? "setter" : "editor")}.");
@@ -63,6 +67,7 @@ public static partial class BmHost
         else
             output.WriteLine(text);
 
+        SetRequest(posted);
         foreach (string field in posted)
         {
             var handler = Descendants(control).OfType<IPostBackDataHandler>().FirstOrDefault(c => ((Control)c).UniqueID == field || ((Control)c).ID == field)
@@ -79,7 +84,7 @@ public static partial class BmHost
     }
 
     /// <summary>The Type argument of the component's attribute of that name (the editor or setter class).</summary>
-    private static Type AttributeType(Type type, string attributeName) => type.GetCustomAttributes(true)
+    private static Type AttributeType(MemberInfo type, string attributeName) => type.GetCustomAttributes(true)
         .Where(a => a.GetType().Name == attributeName)
         .Select(a => (Type)a.GetType().GetProperties().First(p => p.PropertyType == typeof(Type)).GetValue(a))
         .FirstOrDefault();

@@ -1,11 +1,13 @@
 // The short host program (bmhost): a server event raised with its details and handed, as the server does, to each
-// notifier or trigger of the store's Notifiers table that subscribes to it.
+// notifier or trigger (store table Notifiers) and event listener (EventListeners) that subscribes to it.
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Events;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Notifiers;
 
 namespace Privobex.Host;
@@ -13,8 +15,9 @@ namespace Privobex.Host;
 public static partial class BmHost
 {
     /// <summary>event CODE [Detail=Value ...]: raises the event (details converted to the event's detail types) and runs
-    /// each subscribed notifier (rows of Notifiers: Notifier_Id, Notifier_Type, Owner_User_Name, Configuration {Property: value});
-    /// prints for each its description and what it did: the mail it wrote (--mail folder), or the error it raised.</summary>
+    /// each subscribed notifier (rows of Notifiers: Notifier_Id, Notifier_Type, Owner_User_Name, Configuration {Property: value})
+    /// and event listener (rows of EventListeners: EventListener_Id, EventListener_Type, Owner_User_Name, Configuration);
+    /// prints for each its description and what it did: its log, the mail it wrote (--mail folder), or the error it raised.</summary>
     private static int Event(HostOptions options, string[] args, TextWriter output)
     {
         if (args.Length == 0)
@@ -34,8 +37,7 @@ public static partial class BmHost
         foreach (JObject row in DB.Table("Notifiers"))
         {
             var notifier = (NotifierBase)Activator.CreateInstance(FindComponent<NotifierBase>((string)row["Notifier_Type"]));
-            SetProperties(notifier, ((JObject)row["Configuration"] ?? new JObject()).Properties()
-                .ToDictionary(p => p.Name, p => p.Value is JArray list ? string.Join(",", list) : (string)p.Value));
+            SetProperties(notifier, Configuration(row));
             if (!notifier.Events.Any(e => e.EventCode == eventType.EventCode))
                 continue;
             ran++;
@@ -43,11 +45,31 @@ public static partial class BmHost
             failed += RunSubscriber(() => notifier.EventOccured(new NotificationContext(eventType, details, (string)row["Owner_User_Name"])), options["mail"], output);
         }
 
+        var occurrence = BuildMasterEvent.Create(eventType, details);
+        foreach (JObject row in DB.Table("EventListeners"))
+        {
+            var listener = (EventListenerBase)Activator.CreateInstance(FindComponent<EventListenerBase>((string)row["EventListener_Type"]));
+            SetProperties(listener, Configuration(row));
+            listener.GetType().GetProperty("OwnerUsername")?.SetValue(listener, (string)row["Owner_User_Name"]);
+            if (!listener.GetEventTypes().Contains(eventType.EventCode, StringComparer.OrdinalIgnoreCase))
+                continue;
+            ran++;
+            var description = listener.GetType().GetMethod("GetCustomDescription", Type.EmptyTypes).Invoke(listener, null)
+                ?? listener.GetType().GetCustomAttribute<DisplayNameAttribute>()?.DisplayName;
+            output.WriteLine($"Event listener #{row["EventListener_Id"]} {listener.GetType().Name}: {description}");
+            listener.MessageLogged += (_, m) => output.WriteLine($"  {m.Level}: {m.Message}");
+            failed += RunSubscriber(() => listener.EventOccurred(occurrence), options["mail"], output);
+        }
+
         if (ran == 0)
             output.WriteLine($"Nothing subscribes to {eventType.EventCode}.");
         SaveData(options);
         return failed == 0 ? 0 : 1;
     }
+
+    /// <summary>The row's Configuration as Name=Value pairs (lists comma-separated).</summary>
+    private static Dictionary<string, string> Configuration(JObject row) => ((JObject)row["Configuration"] ?? new JObject()).Properties()
+        .ToDictionary(p => p.Name, p => p.Value is JArray list ? string.Join(",", list) : (string)p.Value);
 
     /// <summary>Runs a subscriber; prints the mails it wrote to the pickup folder and its error, or done. 1 when it failed.</summary>
     private static int RunSubscriber(Action run, string mailFolder, TextWriter output)

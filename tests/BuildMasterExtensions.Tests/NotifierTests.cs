@@ -13,7 +13,7 @@ public class NotifierTests
 {
     // Build 3 of Accounts 1.0 was promoted to Integration; its workflow goes on to Testing (bob, and one of QA: cat, must
     // approve; bob has) and Production.
-    private const string Json = """
+    internal const string Json = """
     {
       "ApplicationGroups": [ { "ApplicationGroup_Id": 1, "ApplicationGroup_Name": "Web" } ],
       "Applications": [ { "Application_Id": 1, "Application_Name": "Accounts", "ApplicationGroup_Id": 1, "Active_Indicator": true,
@@ -40,10 +40,10 @@ public class NotifierTests
     }
     """;
 
-    private static readonly string[] Promoted = { "BuildPromotionCompleted", "Application_Id=1", "Release_Number=1.0", "Build_Number=3", "Environment_Id=1" };
+    internal static readonly string[] Promoted = { "BuildPromotionCompleted", "Application_Id=1", "Release_Number=1.0", "Build_Number=3", "Environment_Id=1" };
 
     /// <summary>Raises the event on the data with these notifiers (type, owner, configuration); gives the output and the saved store.</summary>
-    private static (string Output, JObject Store) Raise(string notifiers, string[] eventArgs, Action<JObject> edit = null)
+    internal static (string Output, JObject Store) Raise(string notifiers, string[] eventArgs, Action<JObject> edit = null)
     {
         var store = JObject.Parse(Json);
         store["Notifiers"] = JArray.Parse(notifiers);
@@ -55,10 +55,10 @@ public class NotifierTests
     }
 
     /// <summary>The mails the output names, as written.</summary>
-    private static List<string> RawMails(string output) => Regex.Matches(output, @"mail: (.+)").Cast<Match>().Select(m => File.ReadAllText(m.Groups[1].Value.Trim())).ToList();
+    internal static List<string> RawMails(string output) => Regex.Matches(output, @"mail: (.+)").Cast<Match>().Select(m => File.ReadAllText(m.Groups[1].Value.Trim())).ToList();
 
     /// <summary>The mails the output names, quoted-printable decoded.</summary>
-    private static List<string> Mails(string output) => RawMails(output).Select(m => Regex.Replace(m, @"=\r?\n", "").Replace("=3D", "=")).ToList();
+    internal static List<string> Mails(string output) => RawMails(output).Select(m => Regex.Replace(m, @"=\r?\n", "").Replace("=3D", "=")).ToList();
 
     [Fact]
     public void ApprovalReceivedMailsTheTemplateFilled()

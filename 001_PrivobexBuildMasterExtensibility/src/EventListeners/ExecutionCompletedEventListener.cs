@@ -2,10 +2,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net.Mail;
 using System.Text;
+using System.Web;
+using Privobex.BuildMaster.Configuration;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Web;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
@@ -20,6 +24,7 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners;
 [DisplayName("Email Notification: Deployment Execution Completed")]
 [Description("Sends an email when a deployment execution has completed or has been canceled.")]
 [EventListenerProperties(RequiresManageAllPrivileges = false)]
+[CustomEditor(typeof(ExecutionCompletedEventListenerEditor))]
 public sealed class ExecutionCompletedEventListener : EmailEventListenerBase<ExecutionCompleteEvent>
 {
     /// <summary>
@@ -64,6 +69,60 @@ public sealed class ExecutionCompletedEventListener : EmailEventListenerBase<Exe
         }
 
         return r;
+    }
+
+    /// <summary>
+    /// Mails a deployment's outcome (failures always, successes when NotifyOnSuccess), with the log of its failed scopes in
+    /// the body when IncludeActionLogInEmailBody and the full log attached as AttachLog says; debug entries only for an
+    /// owner with the Execution_Debug privilege (or with no owner), and nothing for an owner the user directory lacks.
+    /// </summary>
+    public override void EventOccurred(ExecutionCompleteEvent eventDetails)
+    {
+        var execution = DB.Builds_GetPipelineStageTargetExecution(eventDetails.ExecutionId);
+        if (execution == null)
+            return;
+
+        bool failed = execution.ExecutionStatus_Code == Data.Domains.ExecutionStatus.Error;
+        if (!failed && !this.NotifyOnSuccess)
+            return;
+
+        var build = DB.Builds_GetBuildById(execution.Build_Id);
+        bool canViewDebug = true;
+        if (!string.IsNullOrEmpty(this.OwnerUsername))
+        {
+            var owner = WebUserContext.GetUserDirectory(CoreExConfig.UserDirectoryId).TryGetUser(this.OwnerUsername);
+            if (owner == null)
+                return;
+            canViewDebug = TaskChecker.Create(CoreExConfig.UserDirectoryId).IsAuthorizedForTask(owner, SecuredTask.Execution_Debug, null, build.Application_Id, execution.Environment_Id, null);
+        }
+
+        var formatter = LogFormatter.Create(execution, canViewDebug);
+        var environmentName = DB.Environments_GetEnvironment(execution.Environment_Id).Environments_Extended.FirstOrDefault()?.Environment_Name;
+        var title = $"{ApplicationCache.GetApplication(build.Application_Id)?.Application_Name} {build.Release_Number} Build {build.Build_Number} to {execution.PipelineStage_Name} ({environmentName})";
+        var status = Data.Domains.ExecutionStatus.GetName(execution.ExecutionStatus_Code);
+        var deployables = "Deployables: " + FormatReleaseDeployables(DB.Releases_GetReleaseDeployables(build.Application_Id, build.Release_Id), "none");
+
+        var text = new StringWriter();
+        text.WriteLine($"Execution {status}: {title}");
+        text.WriteLine(deployables);
+        var html = new StringWriter();
+        html.Write($"<h3>Execution {HttpUtility.HtmlEncode(status)}</h3><h4>{HttpUtility.HtmlEncode(title)}</h4><p>{HttpUtility.HtmlEncode(deployables)}</p>");
+        if (this.IncludeActionLogInEmailBody)
+        {
+            text.WriteLine();
+            formatter.BuildTextBody(text);
+            formatter.BuildHtmlBody(html);
+        }
+
+        var attachments = new List<Attachment>();
+        if (this.AttachLog == LogAttachmentOptions.Always || (this.AttachLog == LogAttachmentOptions.OnlyOnFailure && failed))
+        {
+            var log = new StringWriter();
+            formatter.WriteFullLog(log);
+            attachments.Add(Attachment.CreateAttachmentFromString(log.ToString(), "executionlog.txt"));
+        }
+
+        this.SendMail(this.Recipients, title + " " + status, text.ToString(), html.ToString(), attachments.ToArray());
     }
 
     /// <summary>
@@ -207,7 +266,7 @@ public sealed class ExecutionCompletedEventListener : EmailEventListenerBase<Exe
                             // Information colour.
                             w.WriteAttribute(
                                 "style",
-                                "color=" + ((AH.ISwitch<string>)AH.Switch<MessageLevel, string>((MessageLevel)entry.LogEntry_Level)
+                                "color:" + ((AH.ISwitch<string>)AH.Switch<MessageLevel, string>((MessageLevel)entry.LogEntry_Level)
                                     .Case(MessageLevel.Debug, "#bbbbbb")
                                     .Case(MessageLevel.Information, "#333333")
                                     .Case(MessageLevel.Warning, "#FF9E28")

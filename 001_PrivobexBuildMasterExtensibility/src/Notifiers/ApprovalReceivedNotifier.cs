@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.BuildMaster.Templating;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

@@ -10,7 +10,6 @@ using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Templating;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

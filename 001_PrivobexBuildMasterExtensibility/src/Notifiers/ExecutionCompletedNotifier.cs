@@ -18,7 +18,6 @@ using Privobex.BuildMaster.Events;
 using System;
 using System.IO;
 using Privobex.Serialization;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Templating;
 using Privobex.BuildMaster.Web;
 using Privobex.Data;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

@@ -35,10 +35,6 @@ namespace Privobex.BuildMaster.Data
         public static ApplicationGroups[] ApplicationGroups_GetApplicationGroup(int? applicationGroupId) =>
             ApplicationGroups_GetApplicationGroups().Where(g => g.ApplicationGroup_Id == applicationGroupId).ToArray();
 
-        /// <summary>The environments; only the active ones when <paramref name="includeInactive"/> is N.</summary>
-        public static Environments_Extended[] Environments_GetEnvironments(YNIndicator? includeInactive = null) =>
-            Rows<Environments_Extended>("Environments").Where(e => e.Active_Indicator || includeInactive != false).ToArray();
-
         public static Tables.Providers[] Providers_GetProvider(int? providerId) => Rows<Tables.Providers>("Providers").Where(p => p.Provider_Id == providerId).ToArray();
 
         /// <summary>An older execution (table BuildExecutions, with its application, release and environment names) and its

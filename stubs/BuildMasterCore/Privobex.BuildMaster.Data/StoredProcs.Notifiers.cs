@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster.Data
         public static StoredProc<ApplicationGroups[]> ApplicationGroups_GetApplicationGroup(int? applicationGroupId) => new(() => DB.ApplicationGroups_GetApplicationGroup(applicationGroupId));
         public static StoredProc<ApplicationGroups[]> ApplicationGroups_GetApplicationGroups() => new(DB.ApplicationGroups_GetApplicationGroups);
         public static StoredProc<DB.EnvironmentData> Environments_GetEnvironment(int? environmentId) => new(() => DB.Environments_GetEnvironment(environmentId));
-        public static StoredProc<Environments_Extended[]> Environments_GetEnvironments(YNIndicator? includeInactive) => new(() => DB.Environments_GetEnvironments(includeInactive));
+        public static StoredProc<Environments_Extended[]> Environments_GetEnvironments(YNIndicator? includeInactive) => new(() => DB.Environments_GetEnvironments().Where(e => e.Active_Indicator || includeInactive != false).ToArray());
         public static StoredProc<Tables.Providers[]> Providers_GetProvider(int? providerId) => new(() => DB.Providers_GetProvider(providerId));
 
         public static StoredProc<DB.ExecutionLogData> Builds_GetExecutionLog(int executionId, int? a, int? b, int? c) => new(() => DB.Builds_GetExecutionLog(executionId));

@@ -47,8 +47,9 @@ namespace Privobex.BuildMaster.Events
         public static readonly EventType Release_Modified = new("ReleaseModified", "Release modified", false, App, Release);
         public static readonly EventType Release_Deployed = new("ReleaseDeployed", "Release deployed", false, App, Release, ("Release_Revision", typeof(int)), ("Stage_Id", typeof(int)));
         public static readonly EventType Server_Error = new("ServerError", "Server error", false, ("Server_Id", typeof(int)));
+        public static readonly EventType Deployment_Plan_Modified = new("DeploymentPlanModified", "Deployment plan modified", false, ("Plan_Id", typeof(int)));
 
-        public static EventType[] ToArray() => new[] { Build_Approval_Added, Build_Promotion_Completed, Build_Rejected, Execution_Canceled, Execution_Complete, Release_Created, Release_Modified, Release_Deployed, Server_Error };
+        public static EventType[] ToArray() => new[] { Build_Approval_Added, Build_Promotion_Completed, Build_Rejected, Execution_Canceled, Execution_Complete, Release_Created, Release_Modified, Release_Deployed, Server_Error, Deployment_Plan_Modified };
 
         public static EventType FromCode(string code) => ToArray().FirstOrDefault(e => string.Equals(e.EventCode, code, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException("Unknown event code: " + code);

@@ -34,7 +34,7 @@ namespace Privobex.Serialization
             ).ToString(SaveOptions.DisableFormatting);
         }
 
-        public static object DeserializeFromPersistedObjectXml(string xml)
+        public static object DeserializeFromPersistedObjectXml(this string xml)
         {
             var element = XElement.Parse(xml);
             string typeName = XmlConvert.DecodeName(element.Name.LocalName), assemblyName = (string)element.Attribute("Assembly");

@@ -19,7 +19,7 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners.Artifacts
     /// after each rejection, depending on PurgeEvent.
     /// </summary>
     [EventListenerProperties("Purge Artifacts", "Purges build artifacts created in rejected builds after the build or release is deployed.")]
-    [Privobex.BuildMaster.Web.CustomEditor(typeof(PurgeArtifactsEventListenerEditor))]
+    [CustomEditor(typeof(PurgeArtifactsEventListenerEditor))]
     public sealed class PurgeArtifactsEventListener : EventListenerBase
     {
         [Persistent]

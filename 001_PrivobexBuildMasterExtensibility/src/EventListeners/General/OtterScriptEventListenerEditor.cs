@@ -55,9 +55,10 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners.General
                 ? BuildMasterEvent.GetWorkflowOnlyBuildMasterEvents()
                 : BuildMasterEvent.GetBuildMasterEvents();
 
-            // The static client ID keeps the posted field name as "lstEvents", which
-            // CreateFromForm reads from the raw form.
+            // The static client ID keeps the element id "lstEvents"; the name attribute makes the browser post the
+            // field under "lstEvents", which CreateFromForm reads from the raw form.
             this.lstEvents = new TagTextBox(events.Select(e => e.EventDescription)) { ID = "lstEvents", ClientIDMode = ClientIDMode.Static };
+            this.lstEvents.Attributes.Add("name", "lstEvents");
 
             this.Controls.Add(
                 new SlimFormField("Plan:", this.txtPlanName),

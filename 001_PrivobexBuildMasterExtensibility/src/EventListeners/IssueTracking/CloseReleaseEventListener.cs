@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Extensibility.IssueTrackerConnections;
 using Privobex.BuildMaster.Extensibility.Providers.IssueTracking;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.EventListeners.IssueTracking
@@ -39,7 +39,7 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners.IssueTracking
                 return;
 
             // The provider is disposed when the block ends, whichever branch runs.
-            using (var provider = BuildMaster.Util.Providers.CreateProviderFromId<IssueTrackingProviderBase>(application.IssueTracking_Provider_Id.Value))
+            using (var provider = Util.Providers.CreateProviderFromId<IssueTrackingProviderBase>(application.IssueTracking_Provider_Id.Value))
             {
                 // The category filter is applied before any release call so the call uses the
                 // application's categories. A null category list is deserialized from an empty

@@ -13,7 +13,6 @@ using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Web.Controls;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Approvals
 {

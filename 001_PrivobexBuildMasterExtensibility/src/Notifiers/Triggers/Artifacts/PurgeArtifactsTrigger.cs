@@ -11,7 +11,6 @@ using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Events.Internal;
 using Privobex.BuildMaster.Configuration;
 using Privobex.Serialization;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Artifacts
 {

@@ -6,7 +6,6 @@ using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Web;
 using Privobex.Serialization;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {

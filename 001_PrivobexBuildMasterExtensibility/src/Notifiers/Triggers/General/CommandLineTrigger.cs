@@ -12,7 +12,6 @@ using Events = Privobex.BuildMaster.Events;
 using System.Diagnostics;
 using System.IO;
 using Privobex.Serialization;
-using Privobex.Web;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {
