@@ -24,6 +24,7 @@ public static partial class BmHost
         ["edit"] = Edit,
         ["execution"] = Execution,
         ["function"] = Function,
+        ["importer"] = Importer,
         ["list"] = List,
         ["monitor"] = Monitor,
         ["operation"] = Operation,

@@ -10,11 +10,11 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
-    /// <summary>A public, non-abstract <typeparamref name="T"/> of the plug-in, by script alias (also Namespace::Alias) or type name.</summary>
+    /// <summary>A non-abstract, non-nested <typeparamref name="T"/> of the plug-in (public or internal, as the server loads both), by script alias (also Namespace::Alias) or type name.</summary>
     private static Type FindComponent<T>(string name)
     {
         string alias = name.Contains("::") ? name.Substring(name.IndexOf("::") + 2) : name;
-        var types = Extensions.GetTypes().Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract && t.IsPublic).ToList();
+        var types = Extensions.GetTypes().Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract && !t.IsNested).ToList();
         return types.FirstOrDefault(t => t.GetCustomAttributes<ScriptAliasAttribute>().Any(a => string.Equals(a.Alias, alias, StringComparison.OrdinalIgnoreCase)))
             ?? types.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(t.FullName, name, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException($"No {typeof(T).Name} named {name} in {Extensions.GetName().Name}.");

@@ -18,6 +18,8 @@ public static partial class BmHost
     {
         if (args.Length == 0)
             throw new ArgumentException("usage: monitor TYPE [Prop=Value ...]");
+        if (typeof(Privobex.Extensibility.ResourceMonitors.ResourceMonitor).IsAssignableFrom(FindComponent<object>(args[0])))
+            return CheckResourceMonitor(options, FindComponent<Privobex.Extensibility.ResourceMonitors.ResourceMonitor>(args[0]), args.Skip(1), output);
         var context = CreateContext(options);
         var type = FindComponent<RepositoryMonitor>(args[0]);
         var monitor = (RepositoryMonitor)Activator.CreateInstance(type);

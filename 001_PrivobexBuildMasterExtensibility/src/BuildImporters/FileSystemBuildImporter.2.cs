@@ -9,6 +9,7 @@ using Privobex.Documentation;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Extensibility.BuildImporters
 {

@@ -94,9 +94,8 @@ namespace Privobex.BuildMaster.Extensibility.ResourceMonitors
                             break;
                         }
 
-                        // The wildcard is tested on the actual value; the filter value "*" reaches
-                        // the prefix test below with an empty prefix and matches anything.
-                        if (actualValue == "*")
+                        // The filter value "*" accepts any value.
+                        if (value == "*")
                             continue;
 
                         // Trailing '*' is a case-insensitive prefix match: "release*" accepts

@@ -168,7 +168,7 @@ namespace Privobex.BuildMaster.Files
     }
 
     [Serializable]
-    public sealed partial class ExtendedFileEntryInfo : SystemEntryInfo
+    public sealed partial class ExtendedFileEntryInfo : FileEntryInfo
     {
         public ExtendedFileEntryInfo(string name, string path, long size, DateTime lastModifiedDate, FileAttributes attributes)
         {
