@@ -54,7 +54,7 @@ public static partial class BmHost
 
         importer.Sink = new ExecutionLog(output);
         importer.Import(context);
-        foreach (var artifact in DB.Artifacts_GetArtifactsForBuild(context.BuildId))
+        foreach (var artifact in DB.Artifacts_GetArtifactsForBuild(context.BuildId).OrderBy(a => a.Artifact_Name, StringComparer.OrdinalIgnoreCase))
         {
             using var zip = ZipFile.OpenRead(Artifact.GetArtifact(context.BuildId.Value, artifact.Artifact_Name).FullPath);
             output.WriteLine($"artifact {artifact.Artifact_Name}: {string.Join(", ", zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal))}");
