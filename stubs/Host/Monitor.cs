@@ -10,7 +10,7 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
-    /// <summary>monitor TYPE [Prop=Value ...]: one check of a repository monitor. Prints each commit it reports and, where
+    /// <summary>monitor TYPE [Prop=Value ...]: one check of a repository monitor (of a resource monitor: CheckResourceMonitor). Prints each commit it reports and, where
     /// that differs from the commit the last check saw (table RepositoryMonitorCommits), what the server starts: a build
     /// in --app's --release for a build trigger, the scheduled job for a system-only monitor (its
     /// [RepositoryMonitorProperties]).</summary>
