@@ -25,6 +25,7 @@ public static partial class BmHost
         ["event"] = Event,
         ["execution"] = Execution,
         ["function"] = Function,
+        ["importer"] = Importer,
         ["list"] = List,
         ["monitor"] = Monitor,
         ["operation"] = Operation,

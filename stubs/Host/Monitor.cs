@@ -10,7 +10,7 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
-    /// <summary>monitor TYPE [Prop=Value ...]: one check of a repository monitor. Prints each commit it reports and, where
+    /// <summary>monitor TYPE [Prop=Value ...]: one check of a repository monitor (of a resource monitor: CheckResourceMonitor). Prints each commit it reports and, where
     /// that differs from the commit the last check saw (table RepositoryMonitorCommits), what the server starts: a build
     /// in --app's --release for a build trigger, the scheduled job for a system-only monitor (its
     /// [RepositoryMonitorProperties]).</summary>
@@ -18,6 +18,8 @@ public static partial class BmHost
     {
         if (args.Length == 0)
             throw new ArgumentException("usage: monitor TYPE [Prop=Value ...]");
+        if (typeof(Privobex.Extensibility.ResourceMonitors.ResourceMonitor).IsAssignableFrom(FindComponent<object>(args[0])))
+            return CheckResourceMonitor(options, FindComponent<Privobex.Extensibility.ResourceMonitors.ResourceMonitor>(args[0]), args.Skip(1), output);
         var context = CreateContext(options);
         var type = FindComponent<RepositoryMonitor>(args[0]);
         var monitor = (RepositoryMonitor)Activator.CreateInstance(type);
