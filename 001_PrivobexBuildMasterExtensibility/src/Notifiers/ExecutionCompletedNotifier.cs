@@ -17,6 +17,7 @@ using Privobex.IO;
 using Privobex.BuildMaster.Events;
 using System;
 using System.IO;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers
 {

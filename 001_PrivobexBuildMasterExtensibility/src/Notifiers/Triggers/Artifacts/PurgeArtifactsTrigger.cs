@@ -10,6 +10,7 @@ using System.Web.UI.WebControls;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Events.Internal;
 using Privobex.BuildMaster.Configuration;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Artifacts
 {

@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Notifiers;
 using Privobex.BuildMaster.Events;
 using Privobex.BuildMaster.Web;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {

@@ -11,6 +11,7 @@ using Privobex.BuildMaster.Web;
 using Events = Privobex.BuildMaster.Events;
 using System.Diagnostics;
 using System.IO;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {

@@ -12,6 +12,7 @@ using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Web.Controls;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 {
