@@ -29,6 +29,7 @@ public static partial class BmHost
         ["list"] = List,
         ["monitor"] = Monitor,
         ["operation"] = Operation,
+        ["recipe"] = Recipe,
         ["requirement"] = Requirement,
         ["script"] = Script,
         ["users"] = Users,

@@ -111,4 +111,108 @@ public class RecipeScriptWebhookTests
     [InlineData("#!/bin/sh\nnosuchcommand\necho \"   \" >&2\nexit 3\n", "Error: 2: nosuchcommand: not found", "Exit: 3 (failure)")]
     public void ShellScriptTypeRunsTheScriptOnThisMachine(string script, params string[] expected) =>
         Assert.Equal(Lines(expected), Run("--data", Data(Json), "script", "ShellScriptType", Body(script), "who=world"));
+
+    private const string RecipeJson = """
+    {
+      "ApplicationGroups": [ { "ApplicationGroup_Id": 1, "ApplicationGroup_Name": "Web" } ],
+      "Applications": [ { "Application_Id": 7, "Application_Name": "Shop", "Active_Indicator": true },
+                        { "Application_Id": 8, "Application_Name": "Blog", "Active_Indicator": true } ],
+      "Environments": [ { "Environment_Id": 1, "Environment_Name": "Test" }, { "Environment_Id": 2, "Environment_Name": "Prod" } ],
+      "Releases": [ { "Release_Id": 1, "Application_Id": 7, "Release_Number": "1.0", "Release_Sequence": 1 },
+                    { "Release_Id": 2, "Application_Id": 8, "Release_Number": "2.0", "Release_Sequence": 1 } ],
+      "Builds": [ { "Build_Id": 1, "Release_Id": 1, "Build_Number": "1", "BuildStatus_Name": "Rejected" },
+                  { "Build_Id": 2, "Release_Id": 1, "Build_Number": "2", "BuildStatus_Name": "Active" },
+                  { "Build_Id": 3, "Release_Id": 2, "Build_Number": "1", "BuildStatus_Name": "Rejected" } ],
+      "Artifacts": [ { "Build_Id": 1, "Artifact_Name": "Web" }, { "Build_Id": 1, "Artifact_Name": "Db" }, { "Build_Id": 2, "Artifact_Name": "Web" }, { "Build_Id": 3, "Artifact_Name": "Web" } ],
+      "Servers": [
+        { "Server_Id": 1, "Server_Name": "local", "ServerType_Code": "S", "Active_Indicator": true,
+          "Agent_Configuration": "<Privobex.BuildMaster.Extensibility.Agents.Soap.SoapAgent Assembly=\"BuildMasterExtensions\" HostName=\"h1\" PortNumber=\"81\" AgentSecurityToken=\"t1\"/>" },
+        { "Server_Id": 2, "Server_Name": "soapy", "ServerType_Code": "S", "Active_Indicator": true,
+          "Agent_Configuration": "<Privobex.BuildMaster.Extensibility.Agents.Soap.SoapAgent Assembly=\"BuildMasterExtensions\" HostName=\"h2\" PortNumber=\"82\" AgentSecurityToken=\"t2\" UseHttps=\"True\"/>" },
+        { "Server_Id": 3, "Server_Name": "tcpy", "ServerType_Code": "S", "Active_Indicator": true,
+          "Agent_Configuration": "<Privobex.BuildMaster.Extensibility.Agents.Tcp.TcpAgent Assembly=\"BuildMasterExtensions\" HostName=\"h3\" PortNumber=\"83\" SecurityToken=\"t3\"/>" },
+        { "Server_Id": 4, "Server_Name": "farm", "ServerType_Code": "G", "Active_Indicator": true } ]
+    }
+    """;
+
+    private static (string Output, JObject Store) Recipe(string args, string json = RecipeJson)
+    {
+        var data = Data(json);
+        var output = Run(new[] { "--data", data, "recipe" }.Concat(args.Split(' ')).ToArray());
+        return (output, JObject.Parse(File.ReadAllText(data)));
+    }
+
+    private static string Column(JObject store, string table, string column) => string.Join(",", (store[table] ?? new JArray()).Select(r => (string)r[column]));
+
+    [Fact]
+    public void EmptyApplicationRecipeCreatesOnlyTheApplication() =>
+        Assert.Equal(Lines("Applications: {\"Application_Name\":\"Cart\",\"ApplicationGroup_Id\":1,\"Active_Indicator\":true,\"ReleaseNumber_Scheme_Name\":null,\"Application_Id\":9}",
+            "Redirect: /applications/9/application-health"), Recipe("EmptyApplicationRecipe ApplicationName=Cart ApplicationGroup=Web").Output);
+
+    [Fact]
+    public void NewApplicationRecipesStopAtTheLicensedNumberOfApplications()
+    {
+        var html = Path.GetTempFileName();
+        var (output, store) = Recipe("StandardApplicationRecipe ApplicationName=Cart --html " + html,
+            RecipeJson.Replace("\"ApplicationGroups\"", "\"Configuration\": [ { \"Key_Name\": \"Licensing.MaxApplications\", \"Value_Text\": \"2\" } ], \"ApplicationGroups\""));
+        Assert.Equal("Error: You have reached the maximum number of applications as permitted by the license.", output);
+        Assert.Contains("<div class=\"info-box error\">You have reached the maximum number of applications as permitted by the license.</div>", File.ReadAllText(html));
+        Assert.Equal("Shop,Blog", Column(store, "Applications", "Application_Name"));
+    }
+
+    [Theory]
+    [InlineData(RecipeJson, "1,2", "1,2", "1,1,1,1,1,2,2,2", "2", "0.1")]
+    [InlineData("{}", "", "", "", "", "0.1")]
+    public void StandardApplicationRecipeCreatesAStepAndPlanPerEnvironmentAndASetupRelease(string json, string steps, string plans, string groups, string requirement, string release)
+    {
+        var (output, store) = Recipe("StandardApplicationRecipe ApplicationName=Cart ReleaseNumberScheme=MajorMinor", json);
+        Assert.Equal("Redirect: ", output.Split('\n').Last());
+        Assert.Equal(steps, Column(store, "WorkflowSteps", "Environment_Id"));
+        Assert.Equal(plans, Column(store, "WorkflowSteps", "DeploymentPlan_Id"));
+        Assert.Equal(groups, Column(store, "DeploymentPlanActionGroups", "DeploymentPlan_Id"));
+        Assert.Equal(steps == "" ? "" : "Get Cart Source,Build Cart,Stop Application,Deploy Cart,Start Application,Stop Application,Deploy Cart,Start Application",
+            Column(store, "DeploymentPlanActionGroups", "ActionGroup_Name"));
+        Assert.Equal(requirement, Column(store, "PromotionRequirements", "Environment_Id"));
+        Assert.Equal(requirement == "" ? "" : "All issues are closed.", Column(store, "PromotionRequirements", "Requirement_Description"));
+        var app = store["Applications"].Last;
+        var setup = store["Releases"].Last;
+        Assert.Equal((release, (int)app["Application_Id"], (int)store["Workflows"].Last["Workflow_Id"]), ((string)setup["Release_Number"], (int)setup["Application_Id"], (int)setup["Workflow_Id"]));
+        Assert.Equal("Cart", Column(store, "Deployables", "Deployable_Name").Split(',').Last());
+        Assert.Equal((int)store["Deployables"].Last["Deployable_Id"], (int)store["ReleaseDeployables"].Last["Deployable_Id"]);
+    }
+
+    [Fact]
+    public void ForceServerUpdatesRecipeMarksEveryServerButGroups()
+    {
+        var (output, store) = Recipe("ForceServerUpdatesRecipe");
+        Assert.EndsWith("Redirect: /Administration/Environments/ServerOverview.aspx", output);
+        Assert.Equal("ForcingUpdate,ForcingUpdate,ForcingUpdate,", Column(store, "Servers", "ServerStatus_Code"));
+    }
+
+    [Theory]
+    [InlineData("--post ctl00$ctl03=on --post ctl00$ctl02=on", "SoapAgent,TcpAgent,TcpAgent,")]
+    [InlineData("--post ctl00$ctl01=soap --post ctl00$ctl02=on", "SoapAgent,SoapAgent,SoapAgent,")]
+    public void SwitchAgentTypeRecipeConvertsTheCheckedServersButServer1(string post, string types)
+    {
+        var (output, store) = Recipe("SwitchAgentTypeRecipe " + post);
+        Assert.EndsWith("Redirect: /administration/environments/servers", output);
+        Assert.Equal(types, string.Join(",", store["Servers"].Select(r => System.Text.RegularExpressions.Regex.Match((string)r["Agent_Configuration"] ?? "", @"(\w+) Assembly").Groups[1].Value)));
+        if (types.Contains("Tcp"))
+            Assert.Matches("HostName=\"h2\".*SecurityToken=\"t2\" UseSsl=\"True\"", (string)store["Servers"][1]["Agent_Configuration"]);
+    }
+
+    [Theory]
+    [InlineData("", false, true, false)]
+    [InlineData("--post ctl00$ctl01=7", false, true, true)]
+    public void PurgeArtifactsRecipeDeletesTheFoldersOfRejectedBuilds(string post, bool rejected, bool active, bool otherApplication)
+    {
+        var folders = new[] { "7/1.0/1", "7/1.0/2", "8/2.0/1" }.Select(f => Path.Combine(Privobex.BuildMaster.CoreConfig.ArtifactsBasePath, f)).ToArray();
+        foreach (var folder in folders)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Web.zip"), "zip");
+        }
+        Recipe(("PurgeArtifactsRecipe " + post).Trim());
+        Assert.Equal(new[] { rejected, active, otherApplication }, folders.Select(Directory.Exists));
+    }
 }

@@ -3,7 +3,7 @@ using System.Web.UI;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Extensibility.Recipes;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;

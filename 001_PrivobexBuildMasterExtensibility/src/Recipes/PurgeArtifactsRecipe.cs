@@ -7,7 +7,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Recipes;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
@@ -34,12 +34,12 @@ namespace Privobex.BuildMaster.Extensibility.Recipes
             // produce the same folder path; Distinct deletes each folder once.
             foreach (string artifactPath in StoredProcs.Artifacts_GetArtifactsByBuildStatus(this.ApplicationId, this.ReleaseNumber, BuildStatus.Rejected)
                 .Execute()
-                .Select(a => a.Application_Id + @"\" + a.Release_Number + @"\" + a.Build_Number)
+                .Select(a => Path.Combine(a.Application_Id.ToString(), a.Release_Number, a.Build_Number))
                 .Distinct())
             {
                 // A folder is relative to the configured artifacts base path, e.g. application 3,
                 // release 1.2, build 7 gives base\3\1.2\7.
-                Files.DeleteFolder(Path.Combine(CoreExConfig.ArtifactsBasePath, artifactPath));
+                Util.Files.DeleteFolder(Path.Combine(CoreExConfig.ArtifactsBasePath, artifactPath));
             }
         }
     }

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.PromotionRequirements;
-using Privobex.BuildMaster.Util;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Recipes
 {
-    using Recipes = Privobex.BuildMaster.Util.Recipes;
+    using Recipes = Privobex.Util.Recipes;
 
     /// <summary>
     /// Builds one workflow step per environment, in the order the stored procedure returns them,

@@ -7,7 +7,7 @@ using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Extensibility.Recipes;
-using Privobex.BuildMaster.Util;
+using Privobex.Serialization;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Extensibility.Recipes
                 {
                     var source = Persistence.DeserializeFromPersistedObjectXml(server.Agent_Configuration);
 
-                    AgentBase target;
+                    BuildMasterAgent target;
 
                     // The cast below throws if the stored agent is not a SoapAgent, which stops
                     // the loop; servers converted earlier stay converted.

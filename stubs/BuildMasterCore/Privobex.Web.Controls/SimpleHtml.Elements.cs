@@ -1,4 +1,4 @@
-// Plain stand-in of the host's web controls (Privobex.Web.Controls.SimpleHtml): a text input, preformatted text, italics.
+// Plain stand-in of the host's web controls (Privobex.Web.Controls.SimpleHtml): a text input, preformatted text, italics, a span.
 using System.Collections.Specialized;
 using System.Web;
 using System.Web.UI;
@@ -41,5 +41,13 @@ namespace Privobex.Web.Controls.SimpleHtml
     public partial class I : SimpleHtmlElement
     {
         public I(params object[] contents) : base("i", contents) { }
+    }
+}
+
+namespace Privobex.Web.Controls.SimpleHtml
+{
+    public partial class Span : SimpleHtmlElement
+    {
+        public Span(params object[] contents) : base("span", contents) { }
     }
 }

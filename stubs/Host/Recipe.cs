@@ -1,0 +1,111 @@
+// The short host program (bmhost): recipes, read back from their editor and run as the server's recipe page runs them.
+using System.Collections.Specialized;
+using System.IO;
+using System.Reflection;
+using System.Web.UI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.Recipes;
+using Privobex.BuildMaster.Web.Controls.Extensions;
+
+namespace Privobex.Host;
+
+public static partial class BmHost
+{
+    /// <summary>recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]: builds the recipe's editor (and its
+    /// wizard steps), loads the posted fields (by name or ID) before and after the form's Load, writes the form to FILE,
+    /// reads the recipe back, sets the pairs on it and runs the editor's check; for a recipe that creates an application,
+    /// creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme). Runs the recipe, saves the store and
+    /// prints each row it added or changed (Table: row) and where the server then goes.</summary>
+    private static int Recipe(HostOptions options, string[] args, TextWriter output)
+    {
+        if (args.Length == 0)
+            throw new ArgumentException("usage: recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]");
+        string html = null;
+        var posted = new NameValueCollection();
+        var pairs = new List<string>();
+        for (int i = 1; i < args.Length; i++)
+        {
+            if (args[i] == "--html") html = args[++i];
+            else if (args[i] != "--post") pairs.Add(args[i]);
+            else
+            {
+                var field = args[++i].Split(new[] { '=' }, 2);
+                posted.Add(field[0], field.Length > 1 ? field[1] : string.Empty);
+            }
+        }
+
+        CreateContext(options);
+        var before = options["data"] != null && File.Exists(options["data"]) ? JObject.Parse(File.ReadAllText(options["data"])) : new JObject();
+        var type = FindComponent<RecipeBase>(args[0]);
+        var editor = (RecipeEditorBase)Activator.CreateInstance(AttributeType(type, "CustomEditorAttribute") ?? throw new ArgumentException(type.Name + " has no editor."), true);
+        var page = new Page { EnableEventValidation = false };
+        page.Controls.Add(editor);
+        if (editor.DisplayAsWizard && editor.GetWizardStepsControl() is { } steps)
+            page.Controls.Add(steps);
+        var ensure = typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic);
+        void Ensure(Control control)
+        {
+            ensure.Invoke(control, null);
+            foreach (Control child in control.Controls)
+                Ensure(child);
+        }
+        Ensure(page);
+        Post(editor, posted, false);
+        typeof(Control).GetMethod("OnLoad", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(editor, new object[] { EventArgs.Empty });
+        Post(editor, posted, true);
+        if (html != null)
+        {
+            var text = new StringWriter();
+            foreach (Control control in page.Controls)
+                control.RenderControl(new HtmlTextWriter(text, string.Empty));
+            File.WriteAllText(html, text.ToString());
+        }
+
+        var recipe = editor.CreateFromForm();
+        SetProperties(recipe, Pairs(pairs));
+        var check = editor.Validate(recipe);
+        if (check.ValidLevel == ValidationLevel.Error)
+        {
+            output.WriteLine("Error: " + check.Message);
+            return 1;
+        }
+        if (recipe is IApplicationCreatingRecipe application)
+        {
+            if (string.IsNullOrEmpty(application.ApplicationName))
+                throw new ArgumentException(type.Name + " creates an application: give its ApplicationName.");
+            application.ApplicationId = DB.Insert("Applications", "Application_Id", new
+            {
+                Application_Name = application.ApplicationName,
+                ApplicationGroup_Id = Id(application.ApplicationGroup, "ApplicationGroups", "ApplicationGroup_Id", "ApplicationGroup_Name"),
+                Active_Indicator = true,
+                ReleaseNumber_Scheme_Name = (application as IExtendedApplicationCreatingRecipe)?.ReleaseNumberScheme,
+            });
+        }
+        recipe.Execute();
+        SaveData(options);
+
+        var after = options["data"] != null ? JObject.Parse(File.ReadAllText(options["data"])) : new JObject();
+        foreach (var table in after.Properties())
+        {
+            var old = new HashSet<string>((before[table.Name] as JArray ?? new JArray()).Select(r => r.ToString(Formatting.None)));
+            foreach (var row in ((JArray)table.Value).Select(r => r.ToString(Formatting.None)).Where(r => !old.Contains(r)))
+                output.WriteLine(table.Name + ": " + row);
+        }
+        output.WriteLine("Redirect: " + recipe.RedirectUrl);
+        return 0;
+    }
+
+    /// <summary>Hands the posted fields to the form's controls of that name or ID (before Load, to those there are).</summary>
+    private static void Post(Control form, NameValueCollection posted, bool all)
+    {
+        foreach (string field in posted)
+        {
+            var handler = Descendants(form).OfType<IPostBackDataHandler>().FirstOrDefault(c => ((Control)c).UniqueID == field || ((Control)c).ID == field);
+            if (handler == null && all)
+                throw new ArgumentException($"The form has no field {field}.");
+            handler?.LoadPostData(field, posted);
+        }
+    }
+}
