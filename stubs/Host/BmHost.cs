@@ -18,6 +18,7 @@ public static partial class BmHost
     /// <summary>The kinds of component: verb → entry point.</summary>
     private static readonly Dictionary<string, Verb> Verbs = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["action"] = Action,
         ["agent"] = Agent,
         ["agent-service"] = AgentService,
         ["db"] = Db,

@@ -35,6 +35,7 @@ public static partial class BmHost
         string workdir = options["workdir"];
         if (workdir != null)
             BuildMaster.CoreConfig.BaseWorkingDirectory = workdir;
+        BuildMaster.BuildMasterConfig.Smtp.PickupDirectory = options["mail"];
         int? serverId = Id(options["server"], "Servers", "Server_Id", "Server_Name");
         return new StandardContext
         {

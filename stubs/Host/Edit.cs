@@ -73,7 +73,18 @@ public static partial class BmHost
         if (setter)
             output.WriteLine("VariableValue=" + (((IVariableSetter)control).VariableValue ?? "(null)"));
         else
-            PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+        {
+            // The posted page's request, while the form is read (an editor may read the posted form from it).
+            System.Web.HttpContext.Current = new System.Web.HttpContext(new System.Web.HttpRequest(string.Empty, "http://localhost/", string.Empty), new System.Web.HttpResponse(TextWriter.Null));
+            try
+            {
+                PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+            }
+            finally
+            {
+                System.Web.HttpContext.Current = null;
+            }
+        }
         SaveData(options);
         return 0;
     }

@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Data
             return obj;
         }
 
-        public static IReadOnlyList<Releases_Extended> Releases_GetReleases(int applicationId, string releaseStatus) => Releases_GetReleases((int?)applicationId, releaseStatus, null, null, null).ToList();
+        public static List<Releases_Extended> Releases_GetReleases(int applicationId, string releaseStatus) => Releases_GetReleases((int?)applicationId, releaseStatus, null, null, null).ToList();
 
         /// <summary>Builds of the application (and release) in that status, with application, release and pipeline names.</summary>
         public static IReadOnlyList<Builds_Extended> Builds_GetBuilds(int applicationId, string releaseNumber, string buildStatus) =>

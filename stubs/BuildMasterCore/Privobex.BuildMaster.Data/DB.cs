@@ -141,7 +141,7 @@ namespace Privobex.BuildMaster.Data
         public static BuildPromotions_Extended[] Builds_GetPromotions(int? buildId) => Rows<BuildPromotions_Extended>("BuildPromotions").Where(p => p.Build_Id == buildId).ToArray();
 
         // Executions
-        public static Executions_Extended Builds_GetExecution(int? executionId) => Executions_GetExecution(executionId);
+        public static BuildExecutions_Extended Builds_GetExecution(int? executionId) => WithBuild(Rows<BuildExecutions_Extended>("Executions").FirstOrDefault(e => e.Execution_Id == executionId));
         public static Executions_Extended Executions_GetExecution(int? executionId) => Rows<Executions_Extended>("Executions").FirstOrDefault(e => e.Execution_Id == executionId);
         public static PipelineStageTargetExecutions_Extended Builds_GetPipelineStageTargetExecution(int? executionId) =>
             Rows<PipelineStageTargetExecutions_Extended>("PipelineStageTargetExecutions").FirstOrDefault(e => e.Execution_Id == executionId);

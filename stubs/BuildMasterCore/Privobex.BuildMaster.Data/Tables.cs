@@ -33,9 +33,8 @@ namespace Privobex.BuildMaster.Data.Tables
         public string ReleaseStatus_Name { get; set; }
     }
 
-    public partial class Releases_Extended : Releases
+    public partial class Releases_Extended : Releases_Slim
     {
-        public string Application_Name { get; set; }
         public string Latest_Build_Number { get; set; }
         public string Furthest_Build_Number { get; set; }
     }

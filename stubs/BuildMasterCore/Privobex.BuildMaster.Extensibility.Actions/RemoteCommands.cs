@@ -13,11 +13,6 @@ namespace Privobex.BuildMaster.Extensibility.Actions
     public abstract partial class RemoteActionBase : IExtensible
     {
         public event EventHandler BeforeProcessRemoteCommand;
-        public event EventHandler<LogReceivedEventArgs> LogReceived;
-
-        public IActionExecutionContext Context { get; set; }
-
-        public void Log(MessageLevel level, string message) => this.LogReceived?.Invoke(this, new LogReceivedEventArgs(level, message));
 
         protected internal abstract string ProcessRemoteCommand(string name, string[] args);
 

@@ -49,6 +49,10 @@ namespace Privobex.BuildMaster.Extensibility.Agents
                 return local;
             if (serviceType == typeof(Privobex.Agents.IFileOperationsExecuter))
                 return new LocalFileOperations(local);
+            if (serviceType == typeof(IRemoteProcessExecuter<ITextDataProcess>))
+                return new LocalProcessExecuter();
+            if (serviceType == typeof(IRemoteCommandExecuter))
+                return new LocalRemoteCommandExecuter();
             return null;
         }
     }

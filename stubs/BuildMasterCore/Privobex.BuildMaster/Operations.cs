@@ -51,6 +51,21 @@ namespace Privobex.BuildMaster
         }
     }
 
+    /// <summary>A deployable of a new release; a referenced one comes from another application's release.</summary>
+    public sealed partial class ReleaseDeployable
+    {
+        public ReleaseDeployable(int deployableId, int? referencedApplicationId, string referencedReleaseNumber)
+        {
+            this.Deployable_Id = deployableId;
+            this.Referenced_Application_Id = referencedApplicationId;
+            this.Referenced_Release_Number = referencedReleaseNumber;
+        }
+
+        public int Deployable_Id { get; }
+        public int? Referenced_Application_Id { get; }
+        public string Referenced_Release_Number { get; }
+    }
+
     public static partial class API
     {
         public static partial class Releases
@@ -118,21 +133,6 @@ namespace Privobex.BuildMaster.Applications
         {
             ReleaseUsage = Enum.TryParse(application.ReleaseUsage_Name, true, out ReleaseUsageSettings usage) ? usage : ReleaseUsageSettings.Unused,
         };
-    }
-
-    /// <summary>A deployable of a new release; a referenced one comes from another application's release.</summary>
-    public sealed partial class ReleaseDeployable
-    {
-        public ReleaseDeployable(int deployableId, int? referencedApplicationId, string referencedReleaseNumber)
-        {
-            this.Deployable_Id = deployableId;
-            this.Referenced_Application_Id = referencedApplicationId;
-            this.Referenced_Release_Number = referencedReleaseNumber;
-        }
-
-        public int Deployable_Id { get; }
-        public int? Referenced_Application_Id { get; }
-        public string Referenced_Release_Number { get; }
     }
 
     /// <summary>A release template: a ReleaseTemplate raft item whose content is {"Variables": {name: value}}.</summary>

@@ -43,12 +43,22 @@ namespace Privobex.Serialization
             var obj = Activator.CreateInstance(type);
             foreach (var p in type.GetPersistentProperties(true))
             {
+                // A property with a custom serializer is saved as the content of an element of its name.
+                if (p.GetCustomAttributes(typeof(PersistentAttribute), true).Cast<PersistentAttribute>().First().CustomSerializer is Type serializer)
+                {
+                    p.SetValue(obj, ((ICustomPersistentSerializer)Activator.CreateInstance(serializer)).Deserialize(element.Element(p.Name)));
+                    continue;
+                }
                 var value = (string)element.Attribute(p.Name);
                 if (value == null)
                     continue;
                 var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
                 p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
             }
+            // Saved values of properties the type no longer has.
+            var missing = element.Attributes().Where(a => a.Name != "Assembly" && type.GetProperty(a.Name.LocalName) == null).ToDictionary(a => a.Name.LocalName, a => a.Value);
+            if (obj is IMissingPersistentPropertyHandler handler && missing.Count > 0)
+                handler.OnDeserializedMissingProperties(missing);
             return obj;
         }
     }

@@ -7,6 +7,7 @@ using Privobex.Web;
 using Privobex.Serialization;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
+using Domains = Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Extensibility;
@@ -66,9 +67,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 
                     foreach (var group in groups.Values)
                     {
-                        // Tests OtherApplicationId against each group, not ApplicationGroupId. In
-                        // this branch OtherApplicationId is not positive.
-                        if (groupChain.IsDescendantOfGroup(this.OtherApplicationId, group.ApplicationGroup_Id))
+                        // Takes each group that is the selected one or lies below it.
+                        if (groupChain.IsDescendantOfGroup(this.ApplicationGroupId, group.ApplicationGroup_Id))
                         {
                             foreach (var app in appLookup[group.ApplicationGroup_Id])
                             {
@@ -84,6 +84,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                     releases = releasesToCreate;
                 }
             }
+
+            releases = releases?.Where(r => this.IsReleaseIncluded(r.Release_Number)).ToList();
 
             // build a list of created builds in other applications...
             var newBuilds = new List<CreatedBuild>();
@@ -113,7 +115,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
             {
                 // build a dependent release list...
                 this.LogDebug("Getting dependent releases...");
-                var dependentReleases = API.Releases.GetDependentReleases(this.Context.ApplicationId, this.Context.ReleaseNumber);
+                var dependentReleases = API.Releases.GetDependentReleases(this.Context.ApplicationId, this.Context.ReleaseNumber).Where(r => this.IsReleaseIncluded(r.ReleaseNumber)).ToList();
 
                 if (dependentReleases.Count == 0)
                 {

@@ -70,7 +70,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                 ApplicationGroupId = appGroupId,
                 WaitUntilExecutionCompletes = this.chkWaitUntilExecutionCompletes.Checked,
                 ReleaseNumber = releaseNumber,
-                VariablesXml = SerializeVariablesToXml(this.txtVariables.Text)
+                VariablesXml = CreateOrPromoteBuildActionBase.SerializeVariablesToXml(this.txtVariables.Text)
             };
         }
     }

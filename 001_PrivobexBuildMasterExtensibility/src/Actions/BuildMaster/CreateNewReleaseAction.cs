@@ -168,7 +168,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                     applicationId: application.Application_Id,
                     pipelineId: pipeline.Pipeline_Id,
                     releaseNumber: this.ReleaseNumber,
-                    deployables: GetDefaultDeployables(application.Application_Id)
+                    deployables: GetDefaultDeployables(application.Application_Id),
+                    releaseName: this.ReleaseName
                 );
 
                 this.LogDebug("Release {0} created in application \"{1}\".", releaseNumber, application.Application_Name);

@@ -36,6 +36,9 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 
         protected abstract override void Execute();
 
+        /// <summary>Whether a release passes the release filter: all do when ReleaseNumber is not set.</summary>
+        internal bool IsReleaseIncluded(string releaseNumber) => string.IsNullOrEmpty(this.ReleaseNumber) || string.Equals(this.ReleaseNumber, releaseNumber, StringComparison.OrdinalIgnoreCase);
+
         /// <summary>
         /// Polls every listed execution until each has succeeded or failed, checking every five
         /// seconds; returns early on the first failure when FailIfExecutionFail is set.

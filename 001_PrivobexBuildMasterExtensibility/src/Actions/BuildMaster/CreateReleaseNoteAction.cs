@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Privobex.BuildMaster.Data;
 using Privobex.Documentation;
+using Privobex.Extensibility;
 using Privobex.Serialization;
 using Privobex.Web;
 

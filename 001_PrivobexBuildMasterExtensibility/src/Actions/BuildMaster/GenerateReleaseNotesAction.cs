@@ -11,6 +11,7 @@ using Privobex.Documentation;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 {

@@ -3,6 +3,7 @@ using System.Web.UI.WebControls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 {

@@ -19,6 +19,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.SimplePersistence;
 using Tables = Privobex.BuildMaster.Data.Tables;
+using Domains = Privobex.BuildMaster.Data.Domains;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 {
@@ -75,9 +76,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 
                     foreach (var appGroup in apps.Values)
                     {
-                        // The test is made with OtherApplicationId, which is zero or less in this
-                        // branch, not with ApplicationGroupId.
-                        if (appGroupChain.IsDescendantOfGroup(this.OtherApplicationId, appGroup.ApplicationGroup_Id))
+                        // Takes each group that is the selected one or lies below it.
+                        if (appGroupChain.IsDescendantOfGroup(this.ApplicationGroupId, appGroup.ApplicationGroup_Id))
                         {
                             foreach (var app in appsByGroup[appGroup.ApplicationGroup_Id])
                             {
@@ -90,6 +90,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                 }
             }
 
+            releaseOverride = releaseOverride?.Where(r => this.IsReleaseIncluded(r.Release_Number)).ToList();
             var executionIds = new List<int>();
 
             // A non-null list, even an empty one, means an application or group was chosen, so the
@@ -179,7 +180,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
             {
                 this.LogDebug("Getting dependent releases...");
 
-                var relData = API.Releases.GetDependentReleases(this.Context.ApplicationId, this.Context.ReleaseNumber);
+                var relData = API.Releases.GetDependentReleases(this.Context.ApplicationId, this.Context.ReleaseNumber).Where(r => this.IsReleaseIncluded(r.ReleaseNumber)).ToList();
                 // With no dependent releases the step ends early, logging an error only when
                 // FailIfCannotPromote is set.
                 if (relData.Count == 0)

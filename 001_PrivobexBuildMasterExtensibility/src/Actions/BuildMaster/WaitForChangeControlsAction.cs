@@ -12,6 +12,7 @@ using Privobex.Documentation;
 using Privobex.Serialization;
 using Privobex.Web;
 using Tables = Privobex.BuildMaster.Data.Tables;
+using Domains = Privobex.BuildMaster.Data.Domains;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
 {

@@ -6,6 +6,8 @@ using Privobex.BuildMaster.Web.Controls.Extensions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Privobex.Web.Controls;
+using Privobex.Documentation;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.Files
 {
@@ -27,7 +29,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Files
 
         private const string DefaultMarkerFileName = "marker";
 
-        protected internal override string ProcessRemoteCommand(string name, string[] args)
+        protected override string ProcessRemoteCommand(string name, string[] args)
         {
             if (!"mark".Equals(name))
                 throw new ArgumentException("The only valid execution command for the CreateMarkerFilesAction is \"mark\".", "name");

@@ -1,9 +1,12 @@
 using System;
 using Privobex.BuildMaster.Extensibility.Agents;
+using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Documentation;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.General
 {

@@ -190,7 +190,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.General
                 // The HTML view carries the embedded logo, which the template can reference by
                 // content id "BuildMasterLogo".
                 var alternate = AlternateView.CreateAlternateViewFromString(email.Body, new ContentType("text/html"));
-                var logo = new LinkedResource(typeof(Privobex.BuildMaster.Util).Assembly.GetManifestResourceStream("Privobex.BuildMaster.Resources.BuildMasterHeaderLogo.png")) { ContentId = "BuildMasterLogo", ContentType = new ContentType("image/png") };
+                var logo = new LinkedResource(typeof(Privobex.Util).Assembly.GetManifestResourceStream("Privobex.BuildMaster.Resources.BuildMasterHeaderLogo.png")) { ContentId = "BuildMasterLogo", ContentType = new ContentType("image/png") };
                 alternate.LinkedResources.Add(logo);
 
                 email.AlternateViews.Add(alternate);

@@ -136,21 +136,25 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Variables
                 {
                     this.LogWarning("This variable is out of scope, and thus a new, execution-scoped variable will be created.");
                     this.SetExecutionVariable();
+                    return;
                 }
-                else if (scope == VariableScope.Release && execution.ReleaseStatus_Name != BuildMaster.Data.Domains.ReleaseStatus.Active)
+                else if (scope == VariableScope.Release && execution.ReleaseStatus_Name != Privobex.BuildMaster.Data.Domains.ReleaseStatus.Active)
                 {
                     this.LogWarning("The release status is not Active (variables of non-active releases cannot be modified), and thus a new, execution-scoped variable will be created.");
                     this.SetExecutionVariable();
+                    return;
                 }
-                else if (scope == VariableScope.Build && execution.BuildStatus_Name != BuildMaster.Data.Domains.BuildStatus.Active)
+                else if (scope == VariableScope.Build && execution.BuildStatus_Name != Privobex.BuildMaster.Data.Domains.BuildStatus.Active)
                 {
                     this.LogWarning("The build status is not Active (variables of non-active builds cannot be modified), and thus a new, execution-scoped variable will be created.");
                     this.SetExecutionVariable();
+                    return;
                 }
                 else if (scope == VariableScope.Promotion && execution.PromotionStatus_Name != PromotionStatus.AwaitingExecution)
                 {
                     this.LogWarning("The promotion status is not Awaiting Execution (variables of completed promotions cannot be modified), and thus a new, execution-scoped variable will be created.");
                     this.SetExecutionVariable();
+                    return;
                 }
                 else
                 {
@@ -170,7 +174,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Variables
             {
                 // Each match is paired with its scope code and display name so the chosen entry
                 // can be logged after ordering.
-                var varsPrioritized = variables.Select(v => new { info = v, code = v.Scope_Code }).Select(v => new { info = v.info, code = v.code, name = BuildMaster.Data.Domains.VariableScope.GetName(v.code) });
+                var varsPrioritized = variables.Select(v => new { info = v, code = v.Scope_Code }).Select(v => new { info = v.info, code = v.code, name = Privobex.BuildMaster.Data.Domains.VariableScope.GetName(v.code) });
 
                 this.LogDebug("There are {0} existing variables named \"{1}\":", varsPrioritized.Count(), this.VariableName);
 
