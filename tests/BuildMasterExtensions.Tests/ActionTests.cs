@@ -38,7 +38,8 @@ public class ActionTests
       "ChangeControlPerformances": [ { "ChangeControl_Id": 1, "Environment_Id": 1 } ],
       "Variables": [ { "Variable_Name": "Color", "Build_Id": 1, "Variable_Value": "red" }, { "Variable_Name": "Owner", "Application_Id": 1, "Variable_Value": "web team" } ],
       "DeploymentPlans": [ { "DeploymentPlan_Id": 4, "DeploymentPlan_Name": "Notes" } ],
-      "DeploymentPlanActions": [ { "DeploymentPlan_Id": 4, "Action_Sequence": 1, "Action_Configuration": "<Privobex.BuildMaster.Extensibility.Actions.BuildMaster.CreateReleaseNoteAction Assembly=\"BuildMasterExtensions\" ReleaseNote=\"from plan\" />" } ]
+      "DeploymentPlanActions": [ { "DeploymentPlan_Id": 4, "Action_Sequence": 2, "Action_Configuration": "<Privobex.BuildMaster.Extensibility.Actions.BuildMaster.CreateReleaseNoteAction Assembly=\"BuildMasterExtensions\" ReleaseNote=\"for $Stage\" />" },
+                                 { "DeploymentPlan_Id": 4, "Action_Sequence": 1, "Action_Configuration": "<Privobex.BuildMaster.Extensibility.Actions.Variables.SetVariableAction Assembly=\"BuildMasterExtensions\" VariableName=\"Stage\" VariableValue=\"qa\" />" } ]
     }
     """;
 
@@ -110,8 +111,8 @@ public class ActionTests
     public void ExecuteDeploymentPlanRunsTheActionsOfThePlan()
     {
         var output = Bm("action", "ExecuteDeploymentPlanAction", "DeploymentPlanId=4");
-        Assert.StartsWith("Action: Execute Notes Deployment Plan" + Environment.NewLine + "Action: Attach Release Note", output);
-        Assert.Equal(new[] { "from plan" }, Column("ReleaseNotes", "Notes_Text"));
+        Assert.StartsWith("Action: Execute Notes Deployment Plan" + Environment.NewLine + "Action: Set $Stage = qa", output);
+        Assert.Equal(new[] { "for qa" }, Column("ReleaseNotes", "Notes_Text"));
     }
 
     [Fact]

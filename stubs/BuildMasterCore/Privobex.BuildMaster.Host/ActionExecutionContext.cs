@@ -2,6 +2,7 @@
 // host program builds: its directories (the action's overridden ones taken into account), cancellation and the
 // execution's variables.
 using System.IO;
+using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Actions;
 
 namespace Privobex.BuildMaster.Host
@@ -19,6 +20,8 @@ namespace Privobex.BuildMaster.Host
             this.SourceDirectory ??= Path.Combine(this.BaseWorkingDirectory, "SRC");
             this.TargetDirectory ??= Path.Combine(this.BaseWorkingDirectory, "TRG");
             this.TempDirectory ??= Path.Combine(this.BaseWorkingDirectory, "TMP");
+            foreach (var v in DB.Table("ExecutionVariables").Where(r => (int?)r["Execution_Id"] == this.ExecutionId))
+                this.Variables[(string)v["Variable_Name"]] = (string)v["Variable_Value"];
             if (action is AgentBasedActionBase agentBased)
             {
                 this.SourceDirectory = Path.Combine(this.SourceDirectory, agentBased.OverriddenSourceDirectory ?? string.Empty);
@@ -27,7 +30,7 @@ namespace Privobex.BuildMaster.Host
         }
 
         public CancellationToken CancellationToken { get; }
-        /// <summary>The variables the execution has set at run time.</summary>
+        /// <summary>The variables the execution has set at run time (rows of ExecutionVariables).</summary>
         public IDictionary<string, string> Variables { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 }

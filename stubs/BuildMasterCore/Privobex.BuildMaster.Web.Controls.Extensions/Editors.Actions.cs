@@ -24,7 +24,6 @@ namespace Privobex.BuildMaster.Web.Controls.Extensions
         public abstract void BindToForm(ActionBase extension);
         public abstract ActionBase CreateFromForm();
 
-        protected virtual void OnValidateBeforeSave(ValidationEventArgs<ActionBase> e) => this.ValidateBeforeSave?.Invoke(this, e);
         protected virtual void OnValidateBeforeCreate(ValidationEventArgs<ActionBase> e) => this.ValidateBeforeCreate?.Invoke(this, e);
     }
 
@@ -53,7 +52,7 @@ namespace Privobex.BuildMaster.Web.Controls.Extensions
         }
     }
 
-    public enum PrincipalPickerFilter { Users, Groups, UsersAndGroups }
+    public enum PrincipalPickerFilter { UsersAndGroups }
 
     /// <summary>The name of a user or group, typed in; posted under its name.</summary>
     public partial class PrincipalPicker : Control, IPostBackDataHandler

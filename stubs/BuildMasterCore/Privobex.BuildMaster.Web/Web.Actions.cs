@@ -7,13 +7,13 @@ using System.Text.RegularExpressions;
 
 namespace Privobex.BuildMaster.Web
 {
-    public enum DateTimeFormat { Default, ReleasesPage }
+    public enum DateTimeFormat { ReleasesPage }
 
     public static partial class WUtil
     {
-        /// <summary>The releases page writes the date only.</summary>
+        /// <summary>The date only, as the releases page writes it.</summary>
         public static string FormatUtcDateTime(DateTime value, DateTimeFormat format) =>
-            format == DateTimeFormat.ReleasesPage ? (value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : FormatUtcDateTime(value);
+            (value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         /// <summary>"user on date".</summary>
         public static string FormatFriendlyUserActionTime(string userName, DateTime value) => userName + " on " + FormatUtcDateTime(value);
