@@ -26,6 +26,9 @@ public static partial class BmHost
         var saved = new XElement(XmlConvert.EncodeLocalName(type.FullName), new XAttribute("Assembly", type.Assembly.GetName().Name));
         foreach (var pair in Pairs(args.Skip(1)))
         {
+            // A name the action has no property for is an older one only for an action that takes such names.
+            if (type.GetProperty(pair.Key) == null && !typeof(IMissingPersistentPropertyHandler).IsAssignableFrom(type))
+                throw new ArgumentException($"{type.Name} has no property {pair.Key}.");
             bool custom = type.GetProperty(pair.Key)?.GetCustomAttribute<PersistentAttribute>()?.CustomSerializer != null;
             saved.Add(custom ? new XElement(pair.Key, XElement.Parse("<v>" + pair.Value + "</v>").Nodes()) : new XAttribute(pair.Key, pair.Value));
         }
