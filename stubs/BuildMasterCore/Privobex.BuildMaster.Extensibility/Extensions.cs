@@ -4,8 +4,8 @@ using System.Reflection;
 
 namespace Privobex.BuildMaster.Extensibility
 {
-    /// <summary>The editor control of a component.</summary>
-    [AttributeUsage(AttributeTargets.Class)]
+    /// <summary>The editor control of a component (or of an operation's argument).</summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property)]
     public sealed partial class CustomEditorAttribute : Attribute
     {
         public CustomEditorAttribute(Type editorType) => this.EditorType = editorType;

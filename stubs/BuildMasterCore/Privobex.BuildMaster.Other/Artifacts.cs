@@ -29,9 +29,10 @@ namespace Privobex.BuildMaster.Artifacts
         /// <summary>The artifact if the build has it: its file is A{app}/{release}/{build}/{name}.zip under the library.</summary>
         public static Artifact GetArtifact(int applicationId, string releaseNumber, string buildNumber, string artifactName)
         {
-            if (!DB.Artifacts_GetArtifacts(applicationId, releaseNumber, buildNumber, artifactName, null).Any())
+            var row = DB.Artifacts_GetArtifacts(applicationId, releaseNumber, buildNumber, artifactName, null).FirstOrDefault();
+            if (row == null)
                 return null;
-            return new Artifact(Path.Combine(CoreConfig.ArtifactsBasePath, "A" + applicationId, releaseNumber, buildNumber, artifactName + ".zip"));
+            return new Artifact(Path.Combine(CoreConfig.ArtifactsBasePath, "A" + applicationId, releaseNumber, buildNumber, artifactName + ".zip")) { Name = row.Artifact_Name, DeployableId = row.Deployable_Id };
         }
     }
 }

@@ -52,8 +52,8 @@ namespace Privobex.ExecutionEngine.Executer
             }
         }
 
-        /// <summary>Sets each property by one of its script aliases (a null name: the [DefaultProperty]); a [Required]
-        /// property left unset fails.</summary>
+        /// <summary>Sets each property by one of its script aliases (a null name: the [DefaultProperty]), the others by
+        /// their [DefaultValue]; a [Required] property left unset fails.</summary>
         private static void SetArguments(ExecuteOperation operation, IEnumerable<KeyValuePair<string, string>> arguments, IOperationExecutionContext context)
         {
             var type = operation.GetType();
@@ -75,6 +75,20 @@ namespace Privobex.ExecutionEngine.Executer
                     throw new ExecutionFailureException($"Invalid value of {argument.Key ?? property.Name}: {ex.Message}");
                 }
                 set.Add(property);
+            }
+
+            // An argument left out takes its [DefaultValue]; a text default is a script literal ("$Commit").
+            foreach (var property in properties.Where(p => !set.Contains(p) && p.GetCustomAttribute<DefaultValueAttribute>()?.Value != null))
+            {
+                var value = property.GetCustomAttribute<DefaultValueAttribute>().Value;
+                try
+                {
+                    property.SetValue(operation, value is string text ? Convert(ScriptText.Evaluate(text, context), property.PropertyType) : value);
+                }
+                catch (Exception ex)
+                {
+                    throw new ExecutionFailureException($"Invalid value of {property.GetCustomAttribute<ScriptAliasAttribute>()?.Alias ?? property.Name}: {ex.Message}");
+                }
             }
 
             var missing = properties.FirstOrDefault(p => p.IsDefined(typeof(RequiredAttribute)) && !set.Contains(p));

@@ -13,7 +13,7 @@ namespace Privobex.Extensibility.Operations
         string WorkingDirectory { get; }
         Agent Agent { get; }
         RuntimeValue ExpandVariables(string text);
-        int? ExecutionId { get; }
+        int ExecutionId { get; }
         CancellationToken CancellationToken { get; }
         /// <summary>Sets a runtime variable of the execution.</summary>
         void SetVariableValue(RuntimeVariableName name, RuntimeValue value);

@@ -130,7 +130,8 @@ namespace Privobex.IO
     public enum FileCreationOptions
     {
         None = 0,
-        Overwrite = 1
+        Overwrite = 1,
+        OverwriteReadOnly = 2
     }
 }
 
@@ -229,8 +230,17 @@ namespace Privobex
                 }
             }
 
-            public static void ExtractZipFile(string fileName, string targetDirectory, Privobex.IO.FileCreationOptions options) =>
+            /// <summary>As above; with OverwriteReadOnly, read-only files that the zip replaces are made writable first.</summary>
+            public static void ExtractZipFile(string fileName, string targetDirectory, Privobex.IO.FileCreationOptions options)
+            {
+                if (options.HasFlag(Privobex.IO.FileCreationOptions.OverwriteReadOnly))
+                {
+                    using var zip = ZipFile.OpenRead(fileName);
+                    foreach (var file in zip.Entries.Select(e => new FileInfo(Path.Combine(targetDirectory, e.FullName))).Where(f => f.Exists && f.IsReadOnly))
+                        file.IsReadOnly = false;
+                }
                 ExtractZipFile(fileName, targetDirectory, options.HasFlag(Privobex.IO.FileCreationOptions.Overwrite));
+            }
         }
     }
 }

@@ -8,8 +8,11 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
     /// </summary>
     public sealed class ServerAcquisition : System.IEquatable<ServerAcquisition>
     {
-        public ServerAcquisition(Servers server, int executionId, string token)
+        public ServerAcquisition(Data.Tables.Servers server, int executionId, string token)
         {
+            this.Server = new ServerInfo(server);
+            this.ExecutionId = executionId;
+            this.Token = token;
         }
 
         public string Token { get; }

@@ -1,4 +1,4 @@
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Data;
 
@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
         public int Id { get; }
         public string Name { get; }
 
-        public ServerInfo(Servers server)
+        public ServerInfo(Data.Tables.Servers server)
         {
             if (server == null)
                 throw new System.ArgumentNullException(nameof(server));

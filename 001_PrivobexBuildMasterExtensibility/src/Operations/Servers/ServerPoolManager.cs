@@ -4,10 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Data;
 using Privobex.Diagnostics;
+using Privobex.Extensibility.Operations;
 
 namespace Privobex.BuildMaster.Extensibility.Operations.Servers
 {
@@ -47,8 +48,23 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
                 return pool.AcquireAsync(roleName, context, log);
             }
         }
+        /// <summary>
+        /// Releases what the execution holds in the pool of that name (the token, or the role name when
+        /// acquired without one) and drops its wait there, so the next waiter is served.
+        /// </summary>
         public static void ReleaseServer(IOperationExecutionContext context, string name)
         {
+            lock (PoolsByToken)
+                PoolsByToken.GetValueOrDefault(name)?.ReleaseAllForExecution(context.ExecutionId);
+        }
+
+        /// <summary>
+        /// The servers of the role that are held in any pool.
+        /// </summary>
+        public static IEnumerable<ServerInfo> GetAcquisitionsForRole(string roleName)
+        {
+            lock (PoolsByToken)
+                return PoolsByToken.Values.SelectMany(p => p.GetAcquired(roleName)).Distinct().ToList();
         }
     }
 
@@ -107,6 +123,13 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
                 this.queued.Add(q);
                 return q.Task;
             }
+        }
+
+        public IEnumerable<ServerInfo> GetAcquired(string roleName)
+        {
+            var servers = GetServers(roleName, Logger.Null);
+            lock (this.syncLock)
+                return servers.Where(this.acquired.ContainsKey).ToList();
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Plans;
+using Privobex.Web;
 using Privobex.Web.Controls;
 
 namespace Privobex.BuildMaster.Extensibility.Operations.SourceControl
@@ -67,12 +68,12 @@ namespace Privobex.BuildMaster.Extensibility.Operations.SourceControl
         /// <summary>
         /// Implemented explicitly, so the method is reached only through the interface.
         /// </summary>
-        IEnumerable<string> ISuggestionProvider.GetSuggestions(object context)
+        Task<IEnumerable<string>> ISuggestionProvider.GetSuggestionsAsync(IComponentConfiguration config)
         {
             // Lists every configured source control provider by name. The two null filters are
             // passed through unchanged, so the only restriction shown is the provider type. An
             // empty provider list gives no suggestions.
-            return DB.Providers_GetProviders(ProviderTypes.SourceControl, null, null).Select(p => p.Provider_Name);
+            return Task.FromResult(DB.Providers_GetProviders(ProviderTypes.SourceControl, null, null).Select(p => p.Provider_Name));
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.ComponentModel;
-using Privobex.BuildMaster.Execution.ResourcePools;
+using Privobex.BuildMaster.Extensibility.Operations.Servers;
 using Privobex.Documentation;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;
@@ -21,6 +21,6 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Servers
         /// Returns only server names, one per acquisition for the role; an unknown or unacquired
         /// role gives whatever the pool manager returns for it.
         /// </summary>
-        protected override IEnumerable EvaluateVector(IVariableFunctionContext context) => ResourcePoolManager.Instance.GetAcquisitionsForRole(this.Role).Select(s => s.Name);
+        protected override IEnumerable EvaluateVector(IVariableFunctionContext context) => ServerPoolManager.GetAcquisitionsForRole(this.Role).Select(s => s.Name);
     }
 }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
+using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Git;

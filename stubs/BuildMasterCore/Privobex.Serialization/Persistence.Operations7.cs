@@ -1,0 +1,20 @@
+// Plain stand-in of the host's serialization (Privobex.Serialization): a persisted string array is an element with one
+// child element per item.
+using System.Xml.Linq;
+
+namespace Privobex.Serialization
+{
+    public static partial class Persistence
+    {
+        /// <summary>The items of a persisted string array; null for no text.</summary>
+        public static string[] DeserializeToStringArray(string xml) => string.IsNullOrEmpty(xml) ? null : XElement.Parse(xml).Elements().Select(e => e.Value).ToArray();
+    }
+}
+
+namespace Privobex
+{
+    public static partial class Util
+    {
+        public static T GetCustomAttribute<T>(this Type type) where T : Attribute => (T)Attribute.GetCustomAttribute(type, typeof(T));
+    }
+}
