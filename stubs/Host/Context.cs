@@ -35,6 +35,8 @@ public static partial class BmHost
         string workdir = options["workdir"];
         if (workdir != null)
             BuildMaster.CoreConfig.BaseWorkingDirectory = workdir;
+        // The server's working directory exists, as on an installed server.
+        Directory.CreateDirectory(BuildMaster.CoreConfig.BaseWorkingDirectory);
         int? serverId = Id(options["server"], "Servers", "Server_Id", "Server_Name");
         return new StandardContext
         {

@@ -103,6 +103,8 @@ namespace Privobex.ExecutionEngine.Executer
                 return value;
             if (type == typeof(string))
                 return value.ToString();
+            if (type == typeof(System.Security.SecureString))
+                return AH.CreateSecureString(value.ToString());
             if (type.IsAssignableFrom(typeof(Dictionary<string, RuntimeValue>)))
                 return value.AsDictionary()?.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase) ?? throw new FormatException("a map is expected.");
             if (type.IsAssignableFrom(typeof(List<string>)))

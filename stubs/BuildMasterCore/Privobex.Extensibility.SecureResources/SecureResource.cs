@@ -26,7 +26,7 @@ namespace Privobex.Extensibility.SecureResources
             {
                 var value = (string)row.Row["Configuration"]?[p.Name];
                 if (value != null)
-                    p.SetValue(resource, p.PropertyType == typeof(SecureString) ? ToSecureString(value) : Convert.ChangeType(value, p.PropertyType));
+                    p.SetValue(resource, p.PropertyType == typeof(SecureString) ? AH.CreateSecureString(value) : Convert.ChangeType(value, p.PropertyType));
             }
             return resource;
         }
@@ -47,15 +47,6 @@ namespace Privobex.Extensibility.SecureResources
         private static Type FindType(string name) => AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
             .FirstOrDefault(t => typeof(SecureResource).IsAssignableFrom(t) && !t.IsAbstract && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        private static SecureString ToSecureString(string value)
-        {
-            var s = new SecureString();
-            foreach (char c in value)
-                s.AppendChar(c);
-            s.MakeReadOnly();
-            return s;
-        }
     }
 
     /// <summary>The names of the resources of type <typeparamref name="T"/> for the edited component's application.</summary>

@@ -10,11 +10,3 @@ namespace Privobex.Serialization
         public static string[] DeserializeToStringArray(string xml) => string.IsNullOrEmpty(xml) ? null : XElement.Parse(xml).Elements().Select(e => e.Value).ToArray();
     }
 }
-
-namespace Privobex
-{
-    public static partial class Util
-    {
-        public static T GetCustomAttribute<T>(this Type type) where T : Attribute => (T)Attribute.GetCustomAttribute(type, typeof(T));
-    }
-}

@@ -198,24 +198,27 @@ public sealed class DeployArtifactOperation : ExecuteOperation
 
         this.LogInformation("Artifact deployed.");
 
-        // Copies the whole artifact to the agent, optionally clears the target, then extracts it.
-        // The staged file is deleted even on failure. A delete error only logs a warning, so it
-        // never hides the original exception.
-        async Task DeployStagedArtifactAsync(string stagedZipFile, bool clearTarget)
+        // Copies the whole artifact to the agent (unless the zip is staged already), optionally clears
+        // the target, then extracts it. The staged file is deleted even on failure. A delete error
+        // only logs a warning, so it never hides the original exception.
+        async Task DeployStagedArtifactAsync(string stagedZipFile, bool clearTarget, bool staged = false)
         {
             this.LogInformation($"Deploying all files in {this.ArtifactName} artifact to {AH.CoalesceString(this.TargetDirectory, "working directory")}...");
 
             try
             {
-                this.LogDebug("Staging artifact on agent at: " + stagedZipFile);
-                using (var sourceStream = await artifact.OpenAsync(default))
-                using (var targetStream = await fileOps.OpenFileAsync(stagedZipFile, FileMode.Create, FileAccess.Write))
+                if (!staged)
                 {
-                    this.LogDebug("Transferring artifact file...");
-                    await sourceStream.CopyToAsync(targetStream, 65536, context.CancellationToken);
-                }
+                    this.LogDebug("Staging artifact on agent at: " + stagedZipFile);
+                    using (var sourceStream = await artifact.OpenAsync(default))
+                    using (var targetStream = await fileOps.OpenFileAsync(stagedZipFile, FileMode.Create, FileAccess.Write))
+                    {
+                        this.LogDebug("Transferring artifact file...");
+                        await sourceStream.CopyToAsync(targetStream, 65536, context.CancellationToken);
+                    }
 
-                this.LogDebug("Artifact transferred.");
+                    this.LogDebug("Artifact transferred.");
+                }
 
                 if (clearTarget)
                 {
@@ -365,7 +368,7 @@ public sealed class DeployArtifactOperation : ExecuteOperation
 
             // Clearing is false here because stale items were already removed selectively. A full
             // clear would throw away the files that were skipped as unchanged.
-            await DeployStagedArtifactAsync(stagedZipFile, false);
+            await DeployStagedArtifactAsync(stagedZipFile, false, staged: true);
         }
 
         // Writes each changed file on the agent one at a time. Conflicting file/directory items

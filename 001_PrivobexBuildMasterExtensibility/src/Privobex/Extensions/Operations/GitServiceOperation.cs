@@ -60,5 +60,17 @@ namespace Privobex.Extensions.Operations
         [DisplayName("Repository name")]
         [PlaceholderText("Use repository from repository connection")]
         public string RepositoryName { get; set; }
+
+        /// <summary>
+        /// The repository connection with the identity properties that are set here in place of its own.
+        /// </summary>
+        protected GitServiceRepository WithIdentity(GitServiceRepository repository)
+        {
+            repository.UserName = AH.CoalesceString(this.UserName, repository.UserName);
+            repository.Password = this.Password ?? repository.Password;
+            repository.NamespaceName = AH.CoalesceString(this.NamespaceName, repository.NamespaceName);
+            repository.RepositoryName = AH.CoalesceString(this.RepositoryName, repository.RepositoryName);
+            return repository;
+        }
     }
 }

@@ -79,7 +79,7 @@ namespace Privobex.Extensions.Operations
             // HeadCommit is passed so the service can refuse the merge when the pull request head
             // has moved; Method and CommitMessage are forwarded unchanged, with null meaning the
             // service default.
-            await serviceRepo.MergePullRequestAsync(context, this.PullId, this.HeadCommit, this.CommitMessage, this.Method, context.CancellationToken).ConfigureAwait(false);
+            await this.WithIdentity(serviceRepo).MergePullRequestAsync(context, this.PullId, this.HeadCommit, this.CommitMessage, this.Method, context.CancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace Privobex.Extensions.Operations
 
             // AdditionalContext goes to the service so several statuses on one commit can be told
             // apart; null leaves a single default context.
-            await serviceRepo.SetCommitStatusAsync(context, this.Commit, status, description, this.AdditionalContext, context.CancellationToken).ConfigureAwait(false);
+            await this.WithIdentity(serviceRepo).SetCommitStatusAsync(context, this.Commit, status, description, this.AdditionalContext, context.CancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
