@@ -8,7 +8,7 @@ namespace BuildMasterExtensions.Tests;
 
 /// <summary>Operations on artifacts, issue trackers, source control, git services and the server pool, through bmhost's
 /// operation and function verbs. The tracker, the repository (a folder) and the git service are the stand-in's.</summary>
-public class ServiceOperationTests
+public class ServiceOperationTests : IDisposable
 {
     private const string Json = """
     {
@@ -75,6 +75,8 @@ public class ServiceOperationTests
         Zip("1/Evil.zip", ("../evil.txt", "x"));
     }
 
+    public void Dispose() => Directory.Delete(this.root, true);
+
     private void Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(this.root, path)));
@@ -97,11 +99,11 @@ public class ServiceOperationTests
     private string Data() => HostRun.Data(Json.Replace("{root}", this.root));
 
     private string Operation(string data, string context, params string[] operation) =>
-        Run(new[] { "--data", data }.Concat(context.Replace("{root}", this.root).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Concat(new[] { "operation" }).Concat(operation.Select(a => a.Replace("{root}", this.root))).ToArray());
+        Run(new[] { "--data", data }.Concat(context.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Concat(new[] { "operation" }).Concat(operation).Select(a => a.Replace("{root}", this.root)).ToArray());
 
     private static string Store(string data, string path) => string.Join(", ", JObject.Parse(File.ReadAllText(data)).SelectTokens(path).Select(t => t.ToString()));
 
-    private string File_(string path) => File.Exists(Path.Combine(this.root, path)) ? File.ReadAllText(Path.Combine(this.root, path)) : "(none)";
+    private string Text(string path) => File.Exists(Path.Combine(this.root, path)) ? File.ReadAllText(Path.Combine(this.root, path)) : "(none)";
 
     /// <summary>Each job from bmhost: its status is Normal and its effect is in the saved store ($...) or in a file under the
     /// test's folder.</summary>
@@ -121,7 +123,7 @@ public class ServiceOperationTests
     {
         var data = this.Data();
         Assert.EndsWith("Status: Normal", this.Operation(data, context, operation));
-        Assert.Equal(expected, check.StartsWith("$") ? Store(data, check) : this.File_(check));
+        Assert.Equal(expected, check.StartsWith("$") ? Store(data, check) : this.Text(check));
     }
 
     /// <summary>The errors the operations check end the run as they say.</summary>
@@ -169,7 +171,7 @@ public class ServiceOperationTests
         File.SetLastWriteTimeUtc(target, time);
         this.Write("out/stale.txt", "stale");
         Assert.EndsWith("Status: Normal", this.Operation(data, Shop, new[] { "Deploy-Artifact", "Name=Site", "To={root}/out" }.Concat(arguments).ToArray()));
-        Assert.Equal((y, stale, "one"), (this.File_("out/y.txt"), this.File_("out/stale.txt"), this.File_("out/a/x.txt")));
+        Assert.Equal((y, stale, "one"), (this.Text("out/y.txt"), this.Text("out/stale.txt"), this.Text("out/a/x.txt")));
     }
 
     /// <summary>The build is the context's, a number, or the release's latest; a zip deploy names the file after the artifact
@@ -183,7 +185,7 @@ public class ServiceOperationTests
     public void FindsTheArtifact(string file, string expected, params string[] arguments)
     {
         Assert.EndsWith("Status: Normal", this.Operation(this.Data(), Shop, new[] { "Deploy-Artifact", "Name=Site", "To={root}/out" }.Concat(arguments).ToArray()));
-        Assert.Equal(expected, file.EndsWith(".zip") && File.Exists(Path.Combine(this.root, file)) ? "exists" : this.File_(file));
+        Assert.Equal(expected, file.EndsWith(".zip") && File.Exists(Path.Combine(this.root, file)) ? "exists" : this.Text(file));
     }
 
     /// <summary>Built-in issues are closed (with the closing build) only where the application allows them, and only the open
@@ -214,12 +216,12 @@ public class ServiceOperationTests
         var data = this.Data();
         this.Write("wd/SRC/old.txt", "old");
         this.Operation(data, "--workdir {root}/wd", "Get-Latest-Source", "Provider=Repo", "From=trunk", "ClearTarget=false");
-        Assert.Equal(("old", "r1"), (this.File_("wd/SRC/old.txt"), this.File_("wd/SRC/f.txt")));
+        Assert.Equal(("old", "r1"), (this.Text("wd/SRC/old.txt"), this.Text("wd/SRC/f.txt")));
         this.Operation(data, "--workdir {root}/wd", "Get-Latest-Source", "Provider=Repo", "From=trunk");
-        Assert.Equal(("(none)", "r1"), (this.File_("wd/SRC/old.txt"), this.File_("wd/SRC/f.txt")));
+        Assert.Equal(("(none)", "r1"), (this.Text("wd/SRC/old.txt"), this.Text("wd/SRC/f.txt")));
 
         Assert.Contains("Already exists: ", this.Operation(data, "", "Apply-Label", "Provider=Repo", "Label=v1", "From=trunk"));
-        Assert.Equal("old", this.File_("repo.labels/v1/trunk/f.txt"));
+        Assert.Equal("old", this.Text("repo.labels/v1/trunk/f.txt"));
     }
 
     /// <summary>Source control operations suggest the source control providers, git operations the repository connections.</summary>
