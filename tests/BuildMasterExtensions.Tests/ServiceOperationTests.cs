@@ -263,7 +263,9 @@ public class ServiceOperationTests : IDisposable
         Assert.Contains("Information: Acquired server web01.", this.Operation(data, "--execution 10", "Acquire-Server", "Token=pool1", "Role=web"));
         Assert.Equal("@(web01)", Run("--data", data, "function", "AcquiredServers", "web"));
 
-        var waiter = Task.Run(() => this.Operation(data, "--execution 11", "Acquire-Server", "Token=pool1", "Role=web"));
+        // The waiter saves its own copy of the data, so that its run and the releasing one never write the same file.
+        var waiterData = this.Data();
+        var waiter = Task.Run(() => this.Operation(waiterData, "--execution 11", "Acquire-Server", "Token=pool1", "Role=web"));
         Assert.False(waiter.Wait(500));
         Assert.Contains("Error: The execution was canceled.", this.Operation(data, "--timeout 0.5", "Acquire-Server", "Token=pool1", "Role=web"));
         this.Operation(data, "--execution 10", "Release-Server", "Token=pool1");
