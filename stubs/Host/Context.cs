@@ -36,6 +36,8 @@ public static partial class BmHost
         if (workdir != null)
             BuildMaster.CoreConfig.BaseWorkingDirectory = workdir;
         BuildMaster.BuildMasterConfig.Smtp.PickupDirectory = options["mail"];
+        // The server's working directory exists, as on an installed server.
+        Directory.CreateDirectory(BuildMaster.CoreConfig.BaseWorkingDirectory);
         int? serverId = Id(options["server"], "Servers", "Server_Id", "Server_Name");
         return new StandardContext
         {

@@ -17,7 +17,7 @@ public class NotifierTests
     {
       "ApplicationGroups": [ { "ApplicationGroup_Id": 1, "ApplicationGroup_Name": "Web" } ],
       "Applications": [ { "Application_Id": 1, "Application_Name": "Accounts", "ApplicationGroup_Id": 1, "Active_Indicator": true,
-                          "IssueTracking_Provider_Id": 1, "IssueTracking_CategoryIdList_Text": "[\"7\"]" },
+                          "IssueTracking_Provider_Id": 1, "IssueTracking_CategoryIdList_Text": "<Array><Item>7</Item></Array>" },
                         { "Application_Id": 2, "Application_Name": "Billing", "Active_Indicator": true } ],
       "Environments": [ { "Environment_Id": 1, "Environment_Name": "Integration" }, { "Environment_Id": 2, "Environment_Name": "Testing" },
                         { "Environment_Id": 3, "Environment_Name": "Production" } ],
@@ -36,7 +36,7 @@ public class NotifierTests
                             "Original_Requirement_Id": 1, "User_Name": "bob" } ],
       "Variables": [ { "Application_Id": 1, "Variable_Name": "Approved", "Variable_Value": "yes" } ],
       "ApplicationStages": [ { "Stage_Id": 1, "Application_Id": 1, "Stage_Sequence": 1 }, { "Stage_Id": 2, "Application_Id": 1, "Stage_Sequence": 2 } ],
-      "Providers": [ { "Provider_Id": 1, "Provider_Name": "Tracker", "Provider_Configuration": "Privobex.BuildMaster.Extensibility.Providers.IssueTracking.StoreIssueTracker" } ]
+      "Providers": [ { "Provider_Id": 1, "Provider_Name": "Tracker", "Provider_Configuration": "<Privobex.BuildMaster.Extensibility.Providers.IssueTracking.StoreIssueTracker Assembly='BuildMasterCore'/>" } ]
     }
     """;
 

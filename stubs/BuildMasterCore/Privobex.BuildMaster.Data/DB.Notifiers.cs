@@ -35,7 +35,6 @@ namespace Privobex.BuildMaster.Data
         public static ApplicationGroups[] ApplicationGroups_GetApplicationGroup(int? applicationGroupId) =>
             ApplicationGroups_GetApplicationGroups().Where(g => g.ApplicationGroup_Id == applicationGroupId).ToArray();
 
-        public static Tables.Providers[] Providers_GetProvider(int? providerId) => Rows<Tables.Providers>("Providers").Where(p => p.Provider_Id == providerId).ToArray();
 
         /// <summary>An older execution (table BuildExecutions, with its application, release and environment names) and its
         /// action groups, actions and log entries (tables of the same names), each row carrying its Execution_Id.</summary>

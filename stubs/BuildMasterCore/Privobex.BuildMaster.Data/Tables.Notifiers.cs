@@ -93,14 +93,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string User_Name { get; set; }
     }
 
-    public partial class Providers
-    {
-        public int Provider_Id { get; set; }
-        public string Provider_Name { get; set; }
-        /// <summary>The provider: the full name of its class.</summary>
-        public string Provider_Configuration { get; set; }
-    }
-
     public partial class VariableValues
     {
         public string Variable_Name { get; set; }

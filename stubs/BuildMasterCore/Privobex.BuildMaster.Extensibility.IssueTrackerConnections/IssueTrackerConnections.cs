@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Extensibility.IssueTrackerConnections
         }
 
         public int? ApplicationGroupId { get; }
-        public int ApplicationId { get; }
+        public int? ApplicationId { get; }
         public string ReleaseNumber { get; }
         public IssueTrackerApplicationConfigurationBase Configuration { get; }
     }

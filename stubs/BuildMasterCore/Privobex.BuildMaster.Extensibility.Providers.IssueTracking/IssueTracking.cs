@@ -1,21 +1,11 @@
 // Plain stand-in of the host's issue tracking SDK (Privobex.BuildMaster.Extensibility.Providers.IssueTracking), and of
-// an issue tracker: StoreIssueTracker keeps its release numbers as rows of the store's IssueTrackerReleases table
+// an issue tracker: StoreIssueTracker keeps its issues as TableIssueTrackingProvider does and its release numbers as rows of the store's IssueTrackerReleases table
 // (Release_Number, Status Open/Closed, Category_Ids).
 using Newtonsoft.Json.Linq;
 using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Extensibility.Providers.IssueTracking
 {
-    public abstract partial class IssueTrackingProviderBase : IDisposable
-    {
-        public virtual void Dispose() { }
-    }
-
-    public partial interface ICategoryFilterable
-    {
-        string[] CategoryIdFilter { get; set; }
-    }
-
     public partial interface IReleaseNumberCloser
     {
         void CloseReleaseNumber(string releaseNumber);
@@ -26,9 +16,9 @@ namespace Privobex.BuildMaster.Extensibility.Providers.IssueTracking
         void CreateReleaseNumber(string releaseNumber);
     }
 
-    public sealed partial class StoreIssueTracker : IssueTrackingProviderBase, ICategoryFilterable, IReleaseNumberCloser, IReleaseNumberCreator
+    /// <summary>The store's issue tracker (its issues: TableIssueTrackingProvider), with release numbers.</summary>
+    public sealed partial class StoreIssueTracker : TableIssueTrackingProvider, IReleaseNumberCloser, IReleaseNumberCreator
     {
-        public string[] CategoryIdFilter { get; set; }
 
         private static JObject Find(string releaseNumber) => DB.Table("IssueTrackerReleases").OfType<JObject>().FirstOrDefault(r => (string)r["Release_Number"] == releaseNumber);
 
