@@ -41,7 +41,7 @@ public class ImporterAndResourceMonitorTests : IDisposable
         File.WriteAllText(Path.Combine(lib, "x.dll"), "x");
         ZipFile.CreateFromDirectory(lib, Path.Combine(this.drop, "lib.zip"));
         Directory.Delete(lib, true);
-        var library = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "A9");
+        var library = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "9");
         if (Directory.Exists(library))
             Directory.Delete(library, true);
     }

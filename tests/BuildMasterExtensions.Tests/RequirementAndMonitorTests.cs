@@ -48,7 +48,7 @@ public class RequirementAndMonitorTests
     /// <summary>Build 1's Site artifact (in the stand-in's artifact library) holds config/app.ini.</summary>
     public RequirementAndMonitorTests()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "A5", "1.0", "1");
+        var folder = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "5", "1.0", "1");
         var content = Path.Combine(Path.GetTempPath(), "bmhost-site");
         Directory.CreateDirectory(Path.Combine(content, "config"));
         File.WriteAllText(Path.Combine(content, "config", "app.ini"), "mode=release");

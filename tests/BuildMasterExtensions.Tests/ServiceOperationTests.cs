@@ -85,7 +85,7 @@ public class ServiceOperationTests : IDisposable
 
     private static void Zip(string path, params (string Name, string Text)[] entries)
     {
-        path = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "A7", "2.0", path);
+        path = Path.Combine(Path.GetTempPath(), "bmhost", "artifacts", "7", "2.0", path);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.Delete(path);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);

@@ -24,7 +24,7 @@ public class VariableFunctionTests
     [InlineData(Build2, "1", "PreviousBuildNumber")]
     [InlineData(Build1, "blue", "BuildVariable", "Color", "2")]
     [InlineData(Build1, "@(1)", "BuildsInRelease", "1.1.0", "Accounts", "active", "Integration")]
-    [InlineData(Build2, "/tmp/bmhost/artifacts/A1/1.1.0/2/Site.zip", "ArtifactPath", "Site")]
+    [InlineData(Build2, "/tmp/bmhost/artifacts/1/1.1.0/2/Site.zip", "ArtifactPath", "Site")]
     [InlineData(Build2, "@(Site)", "ArtifactsInBuild")]
     [InlineData(Build1, "@(Integration, Production)", "ConfigurationFileInstances", "web.config")]
     [InlineData(Build1, "owner=web team", "ConfigurationFileText", "Integration", "web.config")]

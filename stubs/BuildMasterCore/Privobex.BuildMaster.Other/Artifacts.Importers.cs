@@ -28,12 +28,12 @@ namespace Privobex.BuildMaster.Artifacts
 
     public sealed partial class Artifact
     {
-        /// <summary>Stores the zip file of the stream as the build's artifact (A{app}/{release}/{build}/{name}.zip) and adds
+        /// <summary>Stores the zip file of the stream as the build's artifact ({app}/{release}/{build}/{name}.zip) and adds
         /// its row; an existing artifact of that name is replaced only with overwrite.</summary>
         public static void CreateArtifact(int? applicationId, string releaseNumber, string buildNumber, int? deployableId, int? executionId, string artifactName, Stream artifactStream, bool overwrite)
         {
             var build = DB.Builds_GetBuild(applicationId, releaseNumber, buildNumber) ?? throw new InvalidOperationException($"No build {buildNumber} of release {releaseNumber}.");
-            var path = Path.Combine(CoreConfig.ArtifactsBasePath, "A" + applicationId, releaseNumber, buildNumber, artifactName + ".zip");
+            var path = Path.Combine(CoreConfig.ArtifactsBasePath, applicationId.ToString(), releaseNumber, buildNumber, artifactName + ".zip");
             bool exists = DB.Artifacts_GetArtifactsForBuild(build.Build_Id).Any(a => string.Equals(a.Artifact_Name, artifactName, StringComparison.OrdinalIgnoreCase));
             if (exists && !overwrite)
                 throw new InvalidOperationException($"Build {buildNumber} already has an artifact named {artifactName}.");

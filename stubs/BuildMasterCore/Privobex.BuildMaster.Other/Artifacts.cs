@@ -26,13 +26,13 @@ namespace Privobex.BuildMaster.Artifacts
             return build == null ? null : GetArtifact(build.Application_Id, build.Release_Number, build.Build_Number, artifactName);
         }
 
-        /// <summary>The artifact if the build has it: its file is A{app}/{release}/{build}/{name}.zip under the library.</summary>
+        /// <summary>The artifact if the build has it: its file is {app}/{release}/{build}/{name}.zip under the library, as the purge code clears it.</summary>
         public static Artifact GetArtifact(int applicationId, string releaseNumber, string buildNumber, string artifactName)
         {
             var row = DB.Artifacts_GetArtifacts(applicationId, releaseNumber, buildNumber, artifactName, null).FirstOrDefault();
             if (row == null)
                 return null;
-            return new Artifact(Path.Combine(CoreConfig.ArtifactsBasePath, "A" + applicationId, releaseNumber, buildNumber, artifactName + ".zip")) { Name = row.Artifact_Name, DeployableId = row.Deployable_Id };
+            return new Artifact(Path.Combine(CoreConfig.ArtifactsBasePath, applicationId.ToString(), releaseNumber, buildNumber, artifactName + ".zip")) { Name = row.Artifact_Name, DeployableId = row.Deployable_Id };
         }
     }
 }
