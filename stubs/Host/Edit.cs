@@ -78,7 +78,17 @@ public static partial class BmHost
         if (setter)
             output.WriteLine("VariableValue=" + (((IVariableSetter)control).VariableValue ?? "(null)"));
         else
-            PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+        {
+            // Editors may read the posted form from the page's request while the form is read.
+            try
+            {
+                PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+            }
+            finally
+            {
+                SetRequest(null);
+            }
+        }
         SaveData(options);
         return 0;
     }

@@ -9,7 +9,5 @@ namespace Privobex.BuildMaster.Configuration
         /// <summary>The user directory of the server: the built-in one (users and groups of the store).</summary>
         public static int UserDirectoryId { get; set; } = 1;
         public static string ArtifactsBasePath => CoreConfig.ArtifactsBasePath;
-        /// <summary>The SMTP setting: mail is written as .eml files to this folder (no mail server).</summary>
-        public static string SmtpPickupDirectory { get; set; }
     }
 }

@@ -93,14 +93,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string User_Name { get; set; }
     }
 
-    public partial class Providers
-    {
-        public int Provider_Id { get; set; }
-        public string Provider_Name { get; set; }
-        /// <summary>The provider: the full name of its class.</summary>
-        public string Provider_Configuration { get; set; }
-    }
-
     public partial class VariableValues
     {
         public string Variable_Name { get; set; }
@@ -113,19 +105,9 @@ namespace Privobex.BuildMaster.Data.Tables
     /// <summary>An execution of a build's deployment plan (older form: plans of action groups of actions).</summary>
     public partial class BuildExecutions_Extended
     {
-        public int Execution_Id { get; set; }
-        public string ExecutionStatus_Name { get; set; }
-        public int Application_Id { get; set; }
-        public int Environment_Id { get; set; }
-        public string Application_Name { get; set; }
         public string Release_Name { get; set; }
-        public string Build_Number { get; set; }
-        public string Environment_Name { get; set; }
-        public string CreatedBy_User_Name { get; set; }
-        public DateTime CreatedOn_Date { get; set; }
         public DateTime? Promoted_Date { get; set; }
         public string PromotedBy_Name { get; set; }
-        public DateTime? ExecutionStart_Date { get; set; }
         public DateTime? ExecutionEnded_Date { get; set; }
         public int? Initial_BuildExecution_DeploymentPlan_Id { get; set; }
     }
@@ -165,11 +147,6 @@ namespace Privobex.BuildMaster.Data.Tables
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public partial class BuildExecutions_Extended
-    {
-        public string Release_Number { get; set; }
-    }
-
     public partial class Servers
     {
         public int Server_Id { get; set; }

@@ -5,7 +5,6 @@ namespace Privobex.BuildMaster.Data.Tables
     {
         public string ServerType_Code { get; set; }
         public string Agent_Configuration { get; set; }
-        public bool Active_Indicator { get; set; }
     }
 }
 

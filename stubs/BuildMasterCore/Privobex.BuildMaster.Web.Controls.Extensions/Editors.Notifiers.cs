@@ -12,14 +12,4 @@ namespace Privobex.BuildMaster.Web.Controls.Extensions
         /// <summary>Raised by the server's page with the notifier read back from the form, before it is saved.</summary>
         public event EventHandler<ValidationEventArgs<NotifierBase>> ValidateBeforeSave;
     }
-
-    public enum ValidationLevel { Valid, Warning, Error }
-
-    public sealed partial class ValidationEventArgs<T> : EventArgs
-    {
-        public ValidationEventArgs(T extension) => this.Extension = extension;
-        public T Extension { get; }
-        public ValidationLevel ValidLevel { get; set; }
-        public string Message { get; set; }
-    }
 }

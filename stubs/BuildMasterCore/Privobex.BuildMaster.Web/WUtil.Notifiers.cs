@@ -1,8 +1,6 @@
 // Plain stand-in of the host's web helpers (Privobex.BuildMaster.Web): dates and who acted, as the pages show them.
 namespace Privobex.BuildMaster.Web
 {
-    public enum DateTimeFormat { Default }
-
     public static partial class WUtil
     {
         /// <summary>The date as the pages show it; null for none.</summary>

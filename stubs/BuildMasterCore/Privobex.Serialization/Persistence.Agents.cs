@@ -54,6 +54,10 @@ namespace Privobex.Serialization
                 var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
                 p.SetValue(obj, t.IsEnum ? Enum.Parse(t, value) : t == typeof(byte[]) ? Convert.FromBase64String(value) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
             }
+            // Saved values of properties the type no longer has.
+            var missing = element.Attributes().Where(a => a.Name != "Assembly" && type.GetProperty(a.Name.LocalName) == null).ToDictionary(a => a.Name.LocalName, a => a.Value);
+            if (obj is IMissingPersistentPropertyHandler handler && missing.Count > 0)
+                handler.OnDeserializedMissingProperties(missing);
             return obj;
         }
     }

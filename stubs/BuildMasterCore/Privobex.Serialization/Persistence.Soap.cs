@@ -8,19 +8,6 @@ using System.Xml.Linq;
 
 namespace Privobex.Serialization
 {
-    public sealed partial class PersistentAttribute
-    {
-        /// <summary>An ICustomPersistentSerializer that writes and reads the property's value.</summary>
-        public Type CustomSerializer { get; set; }
-    }
-
-    public partial interface ICustomPersistentSerializer
-    {
-        /// <summary>The content of the property's element.</summary>
-        object Serialize(object instance);
-        object Deserialize(XElement element);
-    }
-
     public static partial class Persistence
     {
         public static string SerializeToBase64String(object obj)

@@ -41,6 +41,8 @@ namespace Privobex.Web
             this.writer.Write("</" + this.open.Pop() + ">");
         }
 
+        public void Write(object value) => this.Write(Convert.ToString(value));
+        public void Flush() => this.writer.Flush();
         public void Dispose() => this.writer.Flush();
 
         private void CloseStartTag()

@@ -33,13 +33,11 @@ namespace Privobex
 
         public static partial class Providers
         {
-            /// <summary>The provider of the Providers row: an instance of the class its configuration names.</summary>
+            /// <summary>The provider of the Providers row, from its configuration (persisted object XML).</summary>
             public static T CreateProviderFromId<T>(int providerId) where T : class
             {
-                var row = DB.Providers_GetProvider(providerId).FirstOrDefault() ?? throw new ArgumentException("No provider " + providerId);
-                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(row.Provider_Configuration)).FirstOrDefault(t => t != null)
-                    ?? throw new InvalidOperationException("No provider class " + row.Provider_Configuration);
-                return (T)Activator.CreateInstance(type);
+                var row = DB.Providers_GetProvider(providerId) ?? throw new ArgumentException("No provider " + providerId);
+                return (T)Serialization.Persistence.DeserializeFromPersistedObjectXml(row.Provider_Configuration);
             }
         }
 

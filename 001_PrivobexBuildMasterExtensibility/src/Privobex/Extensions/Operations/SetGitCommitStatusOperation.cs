@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
+using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Git;
@@ -122,7 +123,7 @@ namespace Privobex.Extensions.Operations
 
             // AdditionalContext goes to the service so several statuses on one commit can be told
             // apart; null leaves a single default context.
-            await serviceRepo.SetCommitStatusAsync(context, this.Commit, status, description, this.AdditionalContext, context.CancellationToken).ConfigureAwait(false);
+            await this.WithIdentity(serviceRepo).SetCommitStatusAsync(context, this.Commit, status, description, this.AdditionalContext, context.CancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
