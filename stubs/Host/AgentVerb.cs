@@ -32,7 +32,8 @@ public static partial class BmHost
                     : "BuildMasterCore " + Need<IHostedLegacyAgent>(agent).GetHostedAgentInfo(null).CoreAssemblies.First(n => n.Name == "BuildMasterCore").Version);
                 break;
             case "dir" or "read" or "write" or "copy" or "move" or "delete" or "mkdir" or "zip" or "unzip":
-                if (agent.GetService<IFileOperationsExecuter>() is { } ops)
+                // --api sync: the older, synchronous file operations of an agent that offers both (the SSH agent).
+                if (options["api"] != "sync" && agent.GetService<IFileOperationsExecuter>() is { } ops)
                     FileCall(ops, call, a2, a3, output);
                 else
                     FileCall(Need<Sync.IFileOperationsExecuter>(agent), agent, call, a2, a3, output);

@@ -73,7 +73,13 @@ public static partial class BmHost
         if (setter)
             output.WriteLine("VariableValue=" + (((IVariableSetter)control).VariableValue ?? "(null)"));
         else
-            PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+        {
+            var created = controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null);
+            // The editor's own check of the form, which the server runs before it saves.
+            if ((control as IValidatingEditor)?.Validate(created) is { } problem)
+                output.WriteLine(problem);
+            PrintPersistentProperties(created, output);
+        }
         SaveData(options);
         return 0;
     }

@@ -11,7 +11,7 @@ namespace Privobex
     {
         public static string CoalesceString(params string[] values) => values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
         public static T NullIf<T>(T value, T nullValue) where T : class => EqualityComparer<T>.Default.Equals(value, nullValue) ? null : value;
-        public static int? ParseInt(string s) => int.TryParse(s, out int i) ? i : null;
+        public static int? ParseInt(this string s) => int.TryParse(s, out int i) ? i : null;
 
         public static string Unprotect(SecureString value)
         {

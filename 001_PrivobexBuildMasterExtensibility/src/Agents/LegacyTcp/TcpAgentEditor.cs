@@ -80,7 +80,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
             this.Controls.Add(
                 new SlimFormField("Host:", this.txtHostName),
                 new SlimFormField("Port:", this.txtPortNumber),
-                new SlimFormField("Security token:", this.txtAgentSecurityToken)
+                new SlimFormField("Security token:", this.txtAgentSecurityToken, generateTokenLink)
                 {
                     HelpText = "If you have specified an agent security token in the configuration for this remote agent, you must enter its value here in order for BuildMaster to communicate with it."
                 },

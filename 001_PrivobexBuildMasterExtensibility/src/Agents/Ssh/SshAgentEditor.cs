@@ -10,6 +10,8 @@ using Privobex.Web.Controls;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
 {
+    using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
+
     internal sealed class SshAgentEditor : AgentEditorBase
     {
         #region Controls

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Privobex.BuildMaster.Extensibility.Agents.Ssh;
 using Privobex.BuildMaster.Files;
+using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
 using Privobex.IO;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -140,7 +141,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
             return this.agent.Sftp.Exists(path);
         }
         /// <summary>
-        /// The trailing slash makes the lookup refer to a directory.
+        /// The trailing slash does not make the lookup refer to a directory (SSH.NET finds a file by "file/" too), so
+        /// the entry found must also be one.
         /// </summary>
         public bool DirectoryExists(string path)
         {
@@ -150,7 +152,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
                 path2 = path + "/";
             }
 
-            return this.agent.Sftp.Exists(path2);
+            return this.agent.Sftp.Exists(path2) && this.agent.Sftp.Get(path2).IsDirectory;
         }
         public void CreateDirectory(string path)
         {
@@ -328,12 +330,12 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
                 .Where(e => e.Path != entry.Path) // the root
                 .Select(e => new { Entry = e, Path = e.Path.Substring(entry.Name.Length + 1) }) // relative path (without entry name)
                 .Where(a => mask.IsMatch(a.Path))
-                .Select(a => new { a.Entry, File = a.Entry as ExtendedFileEntryInfo })
+                .Select(a => new { a.Entry, a.Path, File = a.Entry as ExtendedFileEntryInfo })
                 .Select
                 (
                     a => a.File == null ?
-                        (SlimFileSystemInfo)new SlimDirectoryInfo(this.CombinePath(path, a.Entry.Path), DateTime.UtcNow, FileAttributes.Directory)
-                        : new SlimFileInfo(this.CombinePath(path, a.Entry.Path), a.File.LastModifiedDate, a.File.Size, a.File.Attributes)
+                        (SlimFileSystemInfo)new SlimDirectoryInfo(this.CombinePath(path, a.Path), DateTime.UtcNow, FileAttributes.Directory)
+                        : new SlimFileInfo(this.CombinePath(path, a.Path), a.File.LastModifiedDate, a.File.Size, a.File.Attributes)
                 ).ToList();
         }
         SlimFileInfo IFileOperationsExecuter.GetFileInfo(string path)
@@ -352,7 +354,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
         }
         void IFileOperationsExecuter.MoveFile(string sourceFileName, string targetFileName, bool overwrite)
         {
-            this.agent.Sftp.RenameFile(sourceFileName, targetFileName);
+            this.agent.Sftp.RenameFile(sourceFileName, targetFileName, overwrite);
         }
 
         /// <summary>

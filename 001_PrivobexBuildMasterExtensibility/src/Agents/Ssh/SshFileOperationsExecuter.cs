@@ -344,6 +344,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
             if (result.ExitCode != 0)
                 throw new IOException(string.Join(" ", result.Error));
         }
+        public Task ExtractZipFileAsync(string sourceFileName, string targetPath, FileCreationOptions options) => this.ExtractZipFileAsync(sourceFileName, targetPath, options.HasFlag(FileCreationOptions.Overwrite));
 
         /// <summary>
         /// Lists the whole level first, then descends, so each directory's direct children come

@@ -9,6 +9,8 @@ using Privobex.BuildMaster.Web.Controls.Extensions;
 
 namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 {
+    using Privobex.BuildMaster.Extensibility.Agents.Synchronous;
+
     internal sealed class TcpAgentEditor : AgentEditorBase
     {
         private ValidatingTextBox txtAgentSecurityToken;
@@ -91,7 +93,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             this.Controls.Add(
                 new SlimFormField("Host:", this.txtHostName),
                 new SlimFormField("Port:", this.txtPortNumber),
-                new SlimFormField("Security token:", this.txtAgentSecurityToken)
+                new SlimFormField("Security token:", this.txtAgentSecurityToken, btnGenerateToken)
                 {
                     HelpText = "If you have specified an agent security token in the configuration for this remote agent, you must enter its value here in order for BuildMaster to communicate with it."
                 },
