@@ -14,8 +14,9 @@ public static partial class BmHost
     /// <summary>edit TYPE [Prop=Value ...] [--setter [--default VALUE]] [--post FIELD=VALUE ...] [--html FILE]: creates
     /// the component from the pairs and its editor (its [CustomEditor]; with --setter the [CustomSetter] of a variable
     /// type, bound to the variable and the default value), binds it, renders the form (printed, or written to FILE),
-    /// loads the posted fields (by name or ID), and prints what the form reads back: the component's persisted
-    /// properties, or the setter's VariableValue.</summary>
+    /// loads the posted fields (by name or ID), prints what the editor's own check of the form finds ("Level: message":
+    /// agent editors), and prints what the form reads back: the component's persisted properties, or the setter's
+    /// VariableValue.</summary>
     private static int Edit(HostOptions options, string[] args, TextWriter output)
     {
         if (args.Length == 0)

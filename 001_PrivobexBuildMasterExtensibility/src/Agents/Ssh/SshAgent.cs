@@ -14,8 +14,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
 {
     /// <summary>
     /// A server reached over SSH: files through SFTP and the shell (SshFileOperationsExecuter on a session of its own, or
-    /// the older SshFileOperations on SSH.NET clients), processes through the shell (SshRemoteProcess on sessions of the pool). A key file wins
-    /// over a pasted key, and the password is used when neither is set.
+    /// the older SshFileOperations on SSH.NET clients), processes through the shell (SshRemoteProcess on sessions of the
+    /// pool). A key file wins over a pasted key, and the password is used when neither is set.
     /// </summary>
     [DisplayName("SSH Agent")]
     [Description("A server that BuildMaster reaches over SSH: files over SFTP, commands and processes through the shell.")]
