@@ -14,8 +14,9 @@ public static partial class BmHost
     /// <summary>edit TYPE [Prop=Value ...] [--setter [--default VALUE] | --property NAME] [--post FIELD=VALUE ...] [--html FILE]: creates
     /// the component from the pairs and its editor (its [CustomEditor]; with --setter the [CustomSetter] of a variable
     /// type, bound to the variable and the default value), binds it, renders the form (printed, or written to FILE),
-    /// loads the posted fields (by name or ID), and prints what the form reads back: the component's persisted
-    /// properties, or the setter's VariableValue; with --property, the editor of that property (EditProperty).</summary>
+    /// loads the posted fields (by name or ID), prints what the editor's own check of the form finds ("Level: message":
+    /// agent editors), and prints what the form reads back: the component's persisted properties, or the setter's
+    /// VariableValue; with --property, the editor of that property (EditProperty).</summary>
     private static int Edit(HostOptions options, string[] args, TextWriter output)
     {
         if (args.Length == 0)
@@ -82,7 +83,11 @@ public static partial class BmHost
             // Editors may read the posted form from the page's request while the form is read.
             try
             {
-                PrintPersistentProperties(controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null), output);
+                var created = controlType.GetMethod("CreateFromForm", Type.EmptyTypes).Invoke(control, null);
+                // The editor's own check of the form, which the server runs before it saves.
+                if ((control as IValidatingEditor)?.Validate(created) is { } problem)
+                    output.WriteLine(problem);
+                PrintPersistentProperties(created, output);
             }
             finally
             {

@@ -107,6 +107,7 @@ namespace Privobex.Agents.PowerShell
         public void Start() => this.process.Start();
         public void Terminate() => this.process.Kill();
         public Task WaitAsync(CancellationToken cancellationToken) => Task.Run(() => this.process.WaitForExit(null), cancellationToken);
+        public void Wait(CancellationToken cancellationToken) => this.WaitAsync(cancellationToken).GetAwaiter().GetResult();
         public void Dispose() => this.process.Dispose();
     }
 }

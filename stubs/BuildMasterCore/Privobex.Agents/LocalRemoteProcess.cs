@@ -31,6 +31,7 @@ namespace Privobex.Agents
 
         public void Terminate() => this.process.Kill();
         public Task WaitAsync(CancellationToken cancellationToken) => Task.WhenAny(this.exit, Task.Delay(Timeout.Infinite, cancellationToken)).Unwrap();
+        public void Wait(CancellationToken cancellationToken) => this.WaitAsync(cancellationToken).GetAwaiter().GetResult();
         public void Dispose() => this.process.Dispose();
     }
 

@@ -15,7 +15,6 @@ namespace Privobex.IO
 {
     public static partial class PathEx
     {
-        public static string GetFileName(string path) => System.IO.Path.GetFileName(path);
     }
 }
 
