@@ -127,6 +127,8 @@ namespace Privobex.BuildMaster.Data.Domains
             Environment => "Environment",
             Server => "Server",
             System => "System",
+            ApplicationGroup => "ApplicationGroup",
+            Deployable => "Deployable",
             _ => null,
         };
     }
