@@ -6,7 +6,7 @@ using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility.PromotionRequirements;
 
-namespace Privobex.BuildMaster.Variables
+namespace Privobex.BuildMaster.Extensibility
 {
     /// <summary>The legacy context of a promotion: its application, release and build, and its first target environment.</summary>
     public sealed partial class SimpleBuildMasterContext : IGenericBuildMasterContext
@@ -27,7 +27,10 @@ namespace Privobex.BuildMaster.Variables
         public int? ServerId => null;
         public int? ExecutionId => null;
     }
+}
 
+namespace Privobex.BuildMaster.Variables
+{
     /// <summary>The variables in scope of a context, as the legacy evaluation finds them.</summary>
     public sealed partial class BuildMasterVariableEvaluationContext : IVariableEvaluationContext
     {

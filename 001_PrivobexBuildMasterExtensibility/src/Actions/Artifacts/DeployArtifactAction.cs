@@ -13,7 +13,7 @@ using Privobex.Documentation;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.Artifacts
 {
@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Artifacts
         /// Clearing is the default; the persisted property stores the inverse so a missing saved
         /// value still means clear.
         /// </summary>
-        private bool clearTarget = false;
+        private bool clearTarget = true;
 
         public override ExtendedRichDescription GetActionDescription()
         {

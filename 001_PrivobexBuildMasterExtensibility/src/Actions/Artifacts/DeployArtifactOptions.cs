@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Privobex.BuildMaster.Util;
+using static Privobex.Util;
 
 namespace Privobex.BuildMaster.Extensibility.Actions.Artifacts
 {

@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Files
 
         private const string DefaultMarkerFileName = "marker";
 
-        protected override string ProcessRemoteCommand(string name, string[] args)
+        protected internal override string ProcessRemoteCommand(string name, string[] args)
         {
             if (!"mark".Equals(name))
                 throw new ArgumentException("The only valid execution command for the CreateMarkerFilesAction is \"mark\".", "name");

@@ -1,4 +1,5 @@
 using Privobex.BuildMaster.Extensibility.Actions;
+using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

@@ -210,10 +210,10 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Reporting
             Exception[] prevErrors;
             // Current is the first argument and previous the second, so entries under "deleted"
             // are found only in the previous artifact; the error arrays are not checked.
-            Privobex.BuildMaster.Util.Files.Comparison.CompareDirectories(
-                Privobex.BuildMaster.Util.Files.GetDirectoryEntry(currentExtractPath, out currentErrors, true),
-                Privobex.BuildMaster.Util.Files.GetDirectoryEntry(prevExtractPath, out prevErrors, true),
-                modifiedFiles, modifiedDirectories, deletedFiles, deletedDirectories);
+            Privobex.Util.Files.Comparison.CompareDirectories(
+                Privobex.Util.Files.GetDirectoryEntry(currentExtractPath, out currentErrors, true),
+                Privobex.Util.Files.GetDirectoryEntry(prevExtractPath, out prevErrors, true),
+                modifiedFiles, new List<string>(), deletedFiles, deletedDirectories);
 
             // Modified entries are trimmed against the current root and deleted entries against
             // the previous root, matching the tree each list came from.
@@ -367,10 +367,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Reporting
 
         private string GetArtifactPath(int applicationId, string releaseNumber, string buildNumber, int deployableId)
         {
-            // Layout is BasePath\app\release\build\deployable\ArtifactName.zip; for example 5,
-            // "1.2", "3", 0 and "Web" give "5\1.2\3\0\Web.zip".
-            var artifactDirPath = string.Format(@"{0}\{1}\{2}\{3}\{4}.zip", applicationId, releaseNumber, buildNumber, deployableId, this.ArtifactName);
-            artifactDirPath = Path.Combine(BuildMasterConfig.Artifacts.BasePath, artifactDirPath);
+            // The artifact's file in the artifact library, where Create Build Artifact stores it.
+            var artifactDirPath = Privobex.BuildMaster.Artifacts.Artifact.GetArtifact(applicationId, releaseNumber, buildNumber, this.ArtifactName)?.FullPath;
 
             this.LogDebug("Attempting to search for artifact at path: {0}", artifactDirPath);
 
