@@ -30,6 +30,7 @@ public static partial class BmHost
         ["list"] = List,
         ["monitor"] = Monitor,
         ["operation"] = Operation,
+        ["predicate"] = Predicate,
         ["recipe"] = Recipe,
         ["requirement"] = Requirement,
         ["script"] = Script,

@@ -47,7 +47,9 @@ public static partial class BmHost
         if (property != null)
             return EditProperty(options, component, property, posted, html, output);
 
+        // A group predicate has no [CustomEditor]: its editor is the class named after it.
         var controlType = AttributeType(type, setter ? "CustomSetterAttribute" : "CustomEditorAttribute")
+            ?? (!setter && typeof(BuildMaster.Extensibility.Predicates.GroupPredicateBase).IsAssignableFrom(type) ? type.Assembly.GetType(type.FullName + "Editor") : null)
             ?? throw new ArgumentException($"{type.Name} has no {(setter ? "setter" : "editor")}.");
         var control = (Control)Activator.CreateInstance(controlType, true);
         new Page { EnableEventValidation = false }.Controls.Add(control);

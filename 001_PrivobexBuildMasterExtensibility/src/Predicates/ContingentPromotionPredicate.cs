@@ -67,6 +67,7 @@ namespace Privobex.BuildMaster.Extensibility.Predicates
             this.radioButtons.Items.Add(new ListItem("Promotion is not contingent on another promotion", false.ToString()));
             // Defaults the form to the contingent option.
             this.radioButtons.SelectedValue = true.ToString();
+            this.Controls.Add(this.radioButtons);
         }
     }
 }

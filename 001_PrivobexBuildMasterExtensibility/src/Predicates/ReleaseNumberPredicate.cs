@@ -39,8 +39,8 @@ namespace Privobex.BuildMaster.Extensibility.Predicates
                 return !string.Equals(this.ReleaseNumber, context.ReleaseNumber, StringComparison.OrdinalIgnoreCase);
 
             // Ordering modes compare the context's numeric release number with the sequence of the
-            // current release. The configured ReleaseNumber is not used here.
-            var release = DB.Releases_GetReleaseSlim(context.ApplicationId, context.ReleaseNumber);
+            // configured release.
+            var release = DB.Releases_GetReleaseSlim(context.ApplicationId, this.ReleaseNumber);
             // If no release is found the sequence becomes -1, so for example LessThan is false for
             // any non-negative number.
             long testRelease = release?.Release_Sequence ?? -1;

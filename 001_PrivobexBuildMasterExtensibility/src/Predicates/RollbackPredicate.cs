@@ -74,7 +74,7 @@ namespace Privobex.BuildMaster.Extensibility.Predicates
             {
                 // Builds compare by release sequence first, then by build sequence within the same
                 // release, so only strictly later builds are considered.
-                long releaseSequence = buildFromApp.Release_Sequence;
+                long releaseSequence = buildFromApp.Release_Sequence ?? 0;
                 // The current build itself never counts, because its build sequence is equal, not
                 // greater.
                 if (releaseSequence > context.NumericReleaseNumber || (releaseSequence == context.NumericReleaseNumber && buildFromApp.Build_Sequence > buildSequence))

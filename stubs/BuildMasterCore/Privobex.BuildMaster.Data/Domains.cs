@@ -26,7 +26,7 @@ namespace Privobex.BuildMaster.Data.Domains
         public static string TryParseName(string name) => Names.FirstOrDefault(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public static partial class DeployableInclusionTypes
+    public sealed partial class DeployableInclusionTypes
     {
         public const string Included = "I", Referenced = "R", NotIncluded = "N";
         public static string GetName(string code) => code switch
