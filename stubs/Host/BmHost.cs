@@ -26,6 +26,7 @@ public static partial class BmHost
         ["event"] = Event,
         ["execution"] = Execution,
         ["function"] = Function,
+        ["import-plan"] = ImportPlan,
         ["importer"] = Importer,
         ["list"] = List,
         ["monitor"] = Monitor,

@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
 
             foreach (var a in actions)
             {
-                var s = ActionImporter.ImportAction(a, group);
+                var s = ActionImporter.ImportAction(a, group, this);
                 
                 if (s is AssignVariableStatement assign)
                     this.assignVariableStatements.Add(assign);
@@ -214,18 +214,9 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
             )).ToString();
         }
 
-        /// <summary>
-        /// Subscribing is not supported; messages are only collected in the list.
-        /// </summary>
-        event EventHandler<LogMessageEventArgs> ILogger.MessageLogged
+        void ILogSink.Log(IMessage message)
         {
-            add { throw new NotSupportedException(); }
-            remove { throw new NotSupportedException(); }
-        }
-
-        void ILogger.Log(MessageLevel logLevel, string message)
-        {
-            this.logMessages.Add(new ImportedPlan.LogMessage(logLevel, message));
+            this.logMessages.Add(new ImportedPlan.LogMessage(message.Level, message.Message));
         }
     }
 }

@@ -146,13 +146,12 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
             );
 
         /// <summary>
-        /// The function type must carry ScriptAliasAttribute. Otherwise the null attribute fails on
-        /// .Alias.
+        /// The function type must carry ScriptAliasAttribute; of several aliases, the first is used.
         /// </summary>
         private static string FormatFunction<TFunction>(params string[] args)
             where TFunction : VariableFunction
         {
-            var alias = typeof(TFunction).GetCustomAttribute<ScriptAliasAttribute>().Alias;
+            var alias = typeof(TFunction).GetCustomAttributes(typeof(ScriptAliasAttribute), false).Cast<ScriptAliasAttribute>().First().Alias;
             return FormatFunction2(alias, args);
         }
         /// <summary>

@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter.ActionConverters
                 {
                     ArtifactName = context.ConvertLegacyExpression(action.ArtifactName),
                     TargetDirectory = context.ConvertLegacyExpression(AH.NullIf(action.OverriddenTargetDirectory, string.Empty)),
-                    DeployAsZipFile = action.DeployAsZipFile,
+                    DeployAsZipFile = action.DeployAsZipFile ? "true" : null,
                     DoNotClearTargetDirectory = action.DoNotClearTargetDirectory,
                     BuildNumber = BuildMasterConfig.Artifacts.UseFurthestBuildForReferencedDeployable ? "furthest" : null
                 };
