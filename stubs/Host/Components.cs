@@ -30,6 +30,7 @@ public static partial class BmHost
             var p = component.GetType().GetProperty(pair.Key) ?? throw new ArgumentException($"{component.GetType().Name} has no property {pair.Key}.");
             var type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
             p.SetValue(component, type == typeof(string[]) ? pair.Value.Split(',')
+                : type == typeof(int[]) ? pair.Value.Split(',').Select(int.Parse).ToArray()
                 : type.IsEnum ? Enum.Parse(type, pair.Value, true)
                 : type == typeof(byte[]) ? Convert.FromBase64String(pair.Value)
                 : Convert.ChangeType(pair.Value, type, CultureInfo.InvariantCulture));

@@ -14,9 +14,10 @@ namespace Privobex.Host;
 public static partial class BmHost
 {
     /// <summary>recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]: builds the recipe's editor (and its
-    /// wizard steps), loads the posted fields (by name or ID) before and after the form's Load, writes the form to FILE,
-    /// reads the recipe back, sets the pairs on it and runs the editor's check; for a recipe that creates an application,
-    /// creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme). Runs the recipe, saves the store and
+    /// wizard steps), loads the posted fields (by name or ID) before and after the form's Load, leaves each wizard step in
+    /// turn, writes the form to FILE, reads the recipe back, sets the pairs on it and runs the editor's check; for a recipe
+    /// that creates an application, creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme), then its
+    /// workflow for a recipe that creates one (WorkflowName; WorkflowSteps=ENV_ID,...). Runs the recipe, saves the store and
     /// prints each row it added or changed (Table: row) and where the server then goes.</summary>
     private static int Recipe(HostOptions options, string[] args, TextWriter output)
     {
@@ -52,9 +53,12 @@ public static partial class BmHost
                 Ensure(child);
         }
         Ensure(page);
-        Post(editor, posted, false);
+        Post(page, posted, false);
         typeof(Control).GetMethod("OnLoad", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(editor, new object[] { EventArgs.Empty });
-        Post(editor, posted, true);
+        Post(page, posted, true);
+        if (editor.DisplayAsWizard && editor.GetWizardStepsControl() is { } wizard)
+            foreach (var step in wizard.WizardStepOrder)
+                editor.OnWizardStepChange(step);
         if (html != null)
         {
             var text = new StringWriter();
@@ -83,6 +87,8 @@ public static partial class BmHost
                 ReleaseNumber_Scheme_Name = (application as IExtendedApplicationCreatingRecipe)?.ReleaseNumberScheme,
             });
         }
+        if (recipe is IWorkflowCreatingRecipe workflow)
+            workflow.WorkflowId = DB.Insert("Workflows", "Workflow_Id", new { Application_Id = (recipe as IApplicationRecipe)?.ApplicationId, Workflow_Name = workflow.WorkflowName });
         recipe.Execute();
         SaveData(options);
 

@@ -171,6 +171,7 @@ public class SshAgentTests : IClassFixture<Sshd>
     [InlineData("SshAgent", "AgentHostName=h AgentTempPath=/tmp/w Password=p Port=2222 PrivateKey= PrivateKeyFile= PrivateKeyPassPhrase= UserName=u")]
     [InlineData("Privobex.BuildMaster.Extensibility.Agents.Tcp.TcpAgent", "HostName=h IgnoreCertificateErrors=False PortNumber=7 SecurityToken=T UseSsl=True")]
     [InlineData("LegacyTcpAgent", "HostName=h IgnoreCertificateErrors=True PortNumber=7 SecurityToken=T UseSsl=False")]
+    [InlineData("SoapAgent", "AgentSecurityToken=T HostName=h PortNumber=7 UseHttps=True")]
     public void EditorsRoundTrip(string type, string properties)
     {
         var output = Run(new[] { "edit", type }.Concat(properties.Split(' ')).Concat(new[] { "--html", "/dev/null" }).ToArray());

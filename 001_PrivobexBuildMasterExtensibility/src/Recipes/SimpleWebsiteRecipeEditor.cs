@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Web.Controls.SimpleHtml;
+using Domains = Privobex.BuildMaster.Data.Domains;
 
 namespace Privobex.BuildMaster.Extensibility.Recipes
 {
@@ -86,13 +87,14 @@ namespace Privobex.BuildMaster.Extensibility.Recipes
                 )
             );
 
-            // Captures the source path from the text box when the user leaves the provider step.
+            // Captures the provider and the source path when the user leaves the provider step.
             // The ViewState copy is what CreateFromForm reads.
             this.WizardStepChange += (s, e) =>
             {
                 if (e.CurrentStep != wizardSteps.SelectProviderAndPath)
                     return;
 
+                this.ScmProviderId = ddlScmProv.ProviderId ?? 0;
                 this.ScmSourcePath = ctlScmSourcePath.Text;
             };
 
@@ -109,13 +111,14 @@ namespace Privobex.BuildMaster.Extensibility.Recipes
                 )
             );
 
-            // Same capture for the deployment path, taken when the user leaves the deployment
-            // step.
+            // Same capture for the server and the deployment path, taken when the user leaves the
+            // deployment step.
             this.WizardStepChange += (s, e) =>
             {
                 if (e.CurrentStep != wizardSteps.SelectDeploymentPath)
                     return;
 
+                this.TargetServerId = pTargetServer.ServerId ?? 0;
                 this.TargetDeploymentPath = ctlTargetDeploymentPath.Text;
             };
 
@@ -132,8 +135,7 @@ namespace Privobex.BuildMaster.Extensibility.Recipes
             );
         }
         /// <summary>
-        /// Copies the ViewState values onto the recipe from the base class. Nothing here sets
-        /// ScmProviderId or TargetServerId, so they keep whatever ViewState holds.
+        /// Copies the ViewState values onto the recipe from the base class.
         /// </summary>
         public override RecipeBase CreateFromForm()
         {

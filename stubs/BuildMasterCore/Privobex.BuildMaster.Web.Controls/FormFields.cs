@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.Controls
     {
         private readonly string title, description;
 
-        public FormFieldGroup(string title, string description, bool wide, params StandardFormField[] fields)
+        public FormFieldGroup(string title, string description, bool wide, params FormField[] fields)
         {
             this.title = title;
             this.description = description;
@@ -29,7 +29,11 @@ namespace Privobex.BuildMaster.Web.Controls
         }
     }
 
-    public partial class StandardFormField : Control
+    public abstract partial class FormField : Control
+    {
+    }
+
+    public partial class StandardFormField : FormField
     {
         private readonly string label;
 
