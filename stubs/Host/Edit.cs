@@ -50,6 +50,9 @@ public static partial class BmHost
             ?? throw new ArgumentException($"{type.Name} has no {(setter ? "setter" : "editor")}.");
         var control = (Control)Activator.CreateInstance(controlType, true);
         new Page { EnableEventValidation = false }.Controls.Add(control);
+        // An action's editor is opened in a plan of the application, deployable and environment in context.
+        if (control is ActionEditorBase actionEditor)
+            (actionEditor.ApplicationId, actionEditor.DeployableId, actionEditor.EnvironmentId) = (context.ApplicationId ?? 0, context.DeployableId ?? 0, context.EnvironmentId ?? 0);
         typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, null);
         if (!setter)
             controlType.GetMethods().First(m => m.Name == "BindToForm" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsAssignableFrom(type)).Invoke(control, new[] { component });

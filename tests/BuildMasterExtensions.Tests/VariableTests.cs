@@ -95,9 +95,9 @@ public class VariableTests
     {
         Assert.Equal(Bm("list ProGetFeedTypeListVariableType"), Bm("list ProGetFeedListVariableType.FeedTypeFilter"));
         Assert.Contains(Lines("npm", "nuget"), Bm("list ProGetFeedTypeListVariableType"));
-        // No operation or database connection class is in the build yet.
+        // No operation class is in the build yet; the one database connection class is the PostgreSQL stand-in.
         Assert.Equal("", Bm("list OperationNameSuggestionProvider"));
-        Assert.Equal("", Bm("list DatabaseTypeSuggestionProvider"));
+        Assert.Equal("PostgreSqlDatabaseProvider", Bm("list DatabaseTypeSuggestionProvider"));
     }
 
     [Theory]

@@ -68,8 +68,8 @@ namespace Privobex.BuildMaster.Data
         });
 
         /// <summary>The database connections of the application.</summary>
-        public static Task<DatabaseConnections[]> DatabaseConnections_GetConnectionsAsync(int? applicationId) =>
-            Task.FromResult(Rows<DatabaseConnections>("DatabaseConnections").Where(c => applicationId == null || c.Application_Id == applicationId).ToArray());
+        public static Task<Tables.DatabaseConnections[]> DatabaseConnections_GetConnectionsAsync(int? applicationId) =>
+            Task.FromResult(Rows<Tables.DatabaseConnections>("DatabaseConnections").Where(c => applicationId == null || c.Application_Id == applicationId).ToArray());
 
         /// <summary>The application's builds of that status, newest first, at most <paramref name="top"/>.</summary>
         public static Task<Builds_Extended[]> Builds_GetBuildsAsync(int? applicationId, string buildStatus = null, int? top = null) =>

@@ -39,7 +39,7 @@ namespace Privobex.Agents
 {
     public static partial class FileOperationsExecuter
     {
-        public static Stream OpenFile(IFileOperationsExecuter fileOps, string path, FileMode mode, FileAccess access) => fileOps.OpenFileAsync(path, mode, access).GetAwaiter().GetResult();
+        public static Stream OpenFile(this IFileOperationsExecuter fileOps, string path, FileMode mode, FileAccess access) => fileOps.OpenFileAsync(path, mode, access).GetAwaiter().GetResult();
 
         /// <summary>The folder as an entry tree, listed through the agent: its files and folders, and deeper levels when
         /// the command recurses; paths start at the folder's path as given (or at its name without IncludeRootPath).</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
+using Domains = Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Extensibility.Actions.Deployment;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Controls.Extensions;

@@ -86,7 +86,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
                 // Instances are offered only when both the instance and its file are active and
                 // the user may deploy to the instance's environment. Without that filter, names
                 // the user cannot deploy would appear in the list.
-                var instances = DB.ConfigurationFiles_GetConfigurationFileInstances(this.ApplicationId, this.DeployableId.NullIf(0), YNIndicator.Yes).Where(i => i.ConfigurationFile_Active_Indicator && i.Active_Indicator && BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, this.ApplicationId, i.Environment_Id)).Select(i => new { i.Environment_Id, i.Instance_Name }).OrderBy(i => i.Instance_Name).ToList();
+                var instances = DB.ConfigurationFiles_GetConfigurationFileInstances(this.ApplicationId, this.DeployableId.NullIf(0), YNIndicator.Yes).Where(i => i.ConfigurationFile_Active_Indicator && i.Active_Indicator && Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, this.ApplicationId, i.Environment_Id)).Select(i => new { i.Environment_Id, i.Instance_Name }).OrderBy(i => i.Instance_Name).ToList();
                 // Distinct is needed because the same instance name can exist in several
                 // environments.
                 this.txtInstanceName.AutoCompleteValues = instances.Select(i => i.Instance_Name).Distinct();
@@ -116,14 +116,14 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
             var instance = instances.FirstOrDefault(i => string.Equals(i.FilePath_Text, action.ConfigurationFileName, StringComparison.OrdinalIgnoreCase) && string.Equals(i.Instance_Name, action.InstanceName, StringComparison.OrdinalIgnoreCase));
             if (instance != null)
             {
-                if (BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, instance.Application_Id, instance.Environment_Id))
+                if (Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, instance.Application_Id, instance.Environment_Id))
                 {
                     return;
                 }
                 else
                 {
                     e.Message = "You do not have the ConfigurationFiles_DeployConfigurationFiles privilege for the specified configuration file instance.";
-                    e.ValidLevel = BuildMaster.Web.Controls.Extensions.ValidationLevel.Error;
+                    e.ValidLevel = Privobex.BuildMaster.Web.Controls.Extensions.ValidationLevel.Error;
                     return;
                 }
             }
@@ -132,10 +132,10 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
             // this application's instances. If there are no instances at all, the save is allowed.
             if (instances.Any())
             {
-                if (!instances.Any(i => BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, i.Application_Id, i.Environment_Id)))
+                if (!instances.Any(i => Privobex.BuildMaster.Web.Security.WebUserContext.CanPerformTask(Privobex.Security.BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, i.Application_Id, i.Environment_Id)))
                 {
                     e.Message = "There is no configuration file instance with the specified name, or you do not have ConfigurationFiles_DeployConfigurationFiles privileges for all configuration file instance.";
-                    e.ValidLevel = BuildMaster.Web.Controls.Extensions.ValidationLevel.Error;
+                    e.ValidLevel = Privobex.BuildMaster.Web.Controls.Extensions.ValidationLevel.Error;
                     return;
                 }
             }

@@ -48,10 +48,9 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
 
         protected override void Execute()
         {
-            // A match on the configuration file name sorts ahead of a match on the file path. When
-            // neither matches, the first file returned is still taken, so only an empty list gives
-            // null.
-            var configFile = DB.ConfigurationFiles_GetConfigurationFiles(this.Context.ApplicationId, this.Context.DeployableId).ConfigurationFiles_Extended.OrderByDescending(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase)).ThenByDescending(f => string.Equals(f.FilePath_Text, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            // A file qualifies by name or by path, ignoring case; a match on the configuration file
+            // name sorts ahead of a match on the file path. With no match, null.
+            var configFile = DB.ConfigurationFiles_GetConfigurationFiles(this.Context.ApplicationId, this.Context.DeployableId).ConfigurationFiles_Extended.Where(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase) || string.Equals(f.FilePath_Text, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase)).OrderByDescending(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase)).ThenByDescending(f => string.Equals(f.FilePath_Text, this.ConfigurationFileName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (configFile == null)
             {
                 this.LogError("Could not find {0} configuration file.", this.ConfigurationFileName);

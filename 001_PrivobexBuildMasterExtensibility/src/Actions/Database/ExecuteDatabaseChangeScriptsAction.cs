@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Database
         /// yet recorded by the database, up to the current release. Always returns null; failures
         /// are logged or thrown.
         /// </summary>
-        protected internal override string ProcessRemoteCommand(string name, string[] args)
+        protected override string ProcessRemoteCommand(string name, string[] args)
         {
             try
             {

@@ -6,7 +6,7 @@ using Privobex.Agents;
 using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Files;
-using Privobex.BuildMaster.Util.Files;
+using static Privobex.Util.Files;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.Serialization;

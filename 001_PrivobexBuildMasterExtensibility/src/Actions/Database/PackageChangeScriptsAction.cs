@@ -9,7 +9,7 @@ using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Extensibility.DatabaseConnections;
 using Privobex.BuildMaster.Files;
-using Privobex.BuildMaster.Util.Files;
+using static Privobex.Util.Files;
 using Privobex.Documentation;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -144,7 +144,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Database
             }
             else
             {
-                var inst = BuildMaster.Data.DB.DatabaseConnections_GetConnection(providerId);
+                var inst = Privobex.BuildMaster.Data.DB.DatabaseConnections_GetConnection(providerId);
                 if (inst != null)
                     conn = (DatabaseConnection)Persistence.DeserializeFromPersistedObjectXml(inst.DatabaseConnection_Configuration);
             }
@@ -155,7 +155,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Database
                 this.ProviderType = cname.FullName + "," + cname.Assembly.GetName().Name;
                 // The stored connection string is copied only when the old
                 // "UseProviderConnectionString" flag parses as true.
-                if (BuildMaster.Util.Bool.ParseF(missingProperties.GetValueOrDefault("UseProviderConnectionString")))
+                if (Privobex.Util.Bool.ParseF(missingProperties.GetValueOrDefault("UseProviderConnectionString")))
                     this.ConnectionString = conn.ConnectionString;
             }
         }
