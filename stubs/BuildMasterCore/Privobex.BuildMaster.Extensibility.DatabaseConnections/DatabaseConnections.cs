@@ -68,13 +68,3 @@ namespace Privobex.BuildMaster.Extensibility.DatabaseConnections
         public bool SuccessfullyExecuted { get; set; }
     }
 }
-
-namespace Privobex.BuildMaster.Extensibility.Actions
-{
-    public abstract partial class ActionBase
-    {
-        /// <summary>Whether the plan goes on after the action fails.</summary>
-        [Persistent]
-        public bool ResumeNextOnError { get; set; }
-    }
-}
