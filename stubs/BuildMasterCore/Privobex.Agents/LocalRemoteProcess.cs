@@ -39,9 +39,4 @@ namespace Privobex.Agents
     {
         public static void WaitForExit(this IRemoteProcess process) => process.WaitAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
-
-    public static partial class FileOperationsExecuterExtensions
-    {
-        public static Stream OpenFile(this IFileOperationsExecuter fileOps, string path, FileMode mode, FileAccess access) => fileOps.OpenFileAsync(path, mode, access).GetAwaiter().GetResult();
-    }
 }
