@@ -7,12 +7,14 @@ namespace BuildMasterExtensions.Tests;
 /// edit verbs.</summary>
 public class PredicateTests
 {
+    /// <summary>A release's sequence is its number as the context's NumericReleaseNumber gives it (the predicates compare
+    /// the two).</summary>
     private const string Json = """
     {
       "Applications": [ { "Application_Id": 1, "Application_Name": "Core", "Active_Indicator": true } ],
-      "Releases": [ { "Release_Id": 1, "Application_Id": 1, "Release_Number": "1.0", "Release_Sequence": 1, "ReleaseStatus_Name": "Deployed" },
-                    { "Release_Id": 2, "Application_Id": 1, "Release_Number": "2.0", "Release_Sequence": 2, "ReleaseStatus_Name": "Active" },
-                    { "Release_Id": 3, "Application_Id": 1, "Release_Number": "3.0", "Release_Sequence": 3, "ReleaseStatus_Name": "Active" } ],
+      "Releases": [ { "Release_Id": 1, "Application_Id": 1, "Release_Number": "1.0", "Release_Sequence": 281474976710656, "ReleaseStatus_Name": "Deployed" },
+                    { "Release_Id": 2, "Application_Id": 1, "Release_Number": "2.0", "Release_Sequence": 562949953421312, "ReleaseStatus_Name": "Active" },
+                    { "Release_Id": 3, "Application_Id": 1, "Release_Number": "3.0", "Release_Sequence": 844424930131968, "ReleaseStatus_Name": "Active" } ],
       "Deployables": [ { "Deployable_Id": 1, "Application_Id": 1, "Deployable_Name": "Web" } ],
       "ReleaseDeployables": [ { "Release_Id": 2, "Deployable_Id": 1, "InclusionType_Code": "I" } ],
       "Builds": [ { "Build_Id": 1, "Release_Id": 2, "Build_Number": "1", "Build_Sequence": 1, "BuildStatus_Name": "Active" },

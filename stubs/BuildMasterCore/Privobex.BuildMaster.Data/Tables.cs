@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Application_Id { get; set; }
         public string Release_Number { get; set; }
         public string Release_Name { get; set; }
-        public int Release_Sequence { get; set; }
+        public long Release_Sequence { get; set; }
         public string ReleaseStatus_Name { get; set; }
     }
 
@@ -81,7 +81,7 @@ namespace Privobex.BuildMaster.Data.Tables
 
     public partial class Builds_Extended : Builds
     {
-        public int? Release_Sequence { get; set; }
+        public long? Release_Sequence { get; set; }
         public string Furthest_PipelineStage_Name { get; set; }
     }
 
