@@ -183,6 +183,13 @@ public class PlanImporterTests : IDisposable
     [InlineData("Reporting.ReportFromDirectoryAction OutputName='Docs' OverriddenSourceDirectory='doc' DefaultPage='index.html'", "Attach-Report(Name: \"Docs\", From: \"doc\", DefaultPage: \"index.html\");")]
     [InlineData("BuildMaster.GenerateReleaseNotesAction FileName='notes.html' IncludeIssueSummary='True' ClosedIssuesOnly='True'", "Generate-ReleaseNotes(FileName: \"notes.html\", IncludeIssueSummary: true, ClosedIssuesOnly: true);")]
     [InlineData("General.ManualAction TaskName='Check' TaskDescription='' AssignedToPrincipal='ops'", "Manual-Task(Name: \"Check\", AssignTo: \"ops\");")]
+    [InlineData("Database.BackupDatabaseAction ProviderName='Main' DbName='app' OverriddenSourceDirectory='%SRCDIR%' BackupPath='app.bak'", "Backup-Database(Database: \"app\", BackupPath: \"$SourceDirectory/app.bak\", Connection: \"Main\");")]
+    [InlineData("Database.RestoreDatabaseAction ProviderId='4' DbName='app' BackupPath='app.bak'", "Restore-Database(Database: \"app\", BackupPath: \"$CurrentDirectory/app.bak\", Connection: \"Repo\");")]
+    [InlineData("Database.PackageChangeScriptsAction ProviderType='Privobex.BuildMaster.Extensibility.Providers.Database.PostgreSqlDatabaseProvider,BuildMasterCore' ConnectionString='' OverriddenTargetDirectory='out' IncludeAdditionalScriptFiles='True'",
+        "Package-DatabaseChangeScripts(DatabaseType: \"PostgreSQL\", ExecutableName: \"out/bmdbupdate.exe\", AdditionalFiles: $CurrentDirectory);")]
+    [InlineData("Database.ExecuteScriptsAction ProviderName='Main' SearchPattern='!old/*.sql' OverriddenSourceDirectory='sql'", "Execute-DatabaseScripts(Exclude: @(\"old/*.sql\"), From: \"sql\", Connection: \"Main\");")]
+    [InlineData("Database.ExecuteScriptsAction ProviderName='Main' SearchPattern='*.sql'", "Execute-DatabaseScripts(Include: @(\"**/*.sql\"), Connection: \"Main\");")]
+    [InlineData("Configuration.DeployConfigurationFileAction ConfigurationFileName='web' InstanceName='%ENVNAME%' OverriddenSourceDirectory='cfg' CustomFileName='x.cfg'", "Deploy-ConfigurationFile(Name: \"web\", Instance: $ENVNAME, ToDirectory: \"cfg\", ToFileName: \"x.cfg\");")]
     public void ConverterMapsTheActionsSettings(string action, string statement)
     {
         int space = action.IndexOf(' ');
@@ -292,5 +299,115 @@ public class PlanImporterTests : IDisposable
         Assert.Contains(Rows("ManualActions"), r => (string)r["Task_Name"] == "Check" && (string)r["Principal_Name"] == "ops");
         Assert.Contains("Subject: A manual action requires your attention: Check", File.ReadAllText(Directory.GetFiles(mail).Single()));
         Assert.Contains("Error: The principal \"nobody\" assigned to the \"Check\" task could not be found.", Op("Manual-Task", "Name=Check", "AssignTo=nobody"));
+    }
+}
+
+/// <summary>The database and configuration operations the converters create, through bmhost's operation verb, against the
+/// database privobex_operations that each test makes anew on the PostgreSQL server of PRIVOBEX_TEST_PG.</summary>
+public class PlanImporterDatabaseTests : IDisposable
+{
+    private static readonly string Server = Environment.GetEnvironmentVariable("PRIVOBEX_TEST_PG") ?? "Host=127.0.0.1;Username=postgres;Password=postgres";
+    private static readonly string Database = new Npgsql.NpgsqlConnectionStringBuilder(Server) { Database = "privobex_operations" }.ConnectionString;
+
+    private readonly string work = Path.Combine(Path.GetTempPath(), "bmhost-dbops-" + Guid.NewGuid().ToString("N"));
+    private readonly string data;
+
+    public PlanImporterDatabaseTests()
+    {
+        Npgsql.NpgsqlConnection.ClearAllPools();
+        Sql(Server, "DROP DATABASE IF EXISTS privobex_operations");
+        Sql(Server, "CREATE DATABASE privobex_operations");
+        Sql(Database, "CREATE TABLE t (n SERIAL, v TEXT)");
+        // The working directory of an execution exists.
+        Directory.CreateDirectory(Path.Combine(this.work, "SRC"));
+        var connection = $"<Privobex.BuildMaster.Extensibility.Providers.Database.PostgreSqlDatabaseProvider Assembly=\"BuildMasterCore\" ConnectionString=\"{Database}\" />".Replace("\"", "\\\"");
+        this.data = Data($$"""
+        {
+          "Applications": [ { "Application_Id": 1, "Application_Name": "Core", "Active_Indicator": true } ],
+          "Releases": [ { "Release_Id": 1, "Application_Id": 1, "Release_Number": "1.1", "Release_Name": "One", "ReleaseStatus_Name": "Active" } ],
+          "Builds": [ { "Build_Id": 1, "Application_Id": 1, "Release_Id": 1, "Build_Number": "1", "BuildStatus_Name": "Active" } ],
+          "DatabaseConnections": [ { "DatabaseConnection_Id": 1, "DatabaseConnection_Name": "Main", "Application_Id": 1, "DatabaseConnection_Configuration": "{{connection}}" } ],
+          "DatabaseChangeScripts": [
+            { "Script_Id": 1, "Application_Id": 1, "Release_Number": "1.1", "Script_Name": "b fill", "Script_Text": "INSERT INTO t (v) VALUES ('b')" },
+            { "Script_Id": 2, "Application_Id": 1, "Release_Number": "1.0", "Script_Name": "z first", "Script_Text": "INSERT INTO t (v) VALUES ('z')" },
+            { "Script_Id": 3, "Application_Id": 1, "Release_Number": "1.2", "Script_Name": "later", "Script_Text": "INSERT INTO t (v) VALUES ('later')" } ],
+          "ConfigurationFiles": [ { "ConfigurationFile_Id": 1, "Application_Id": 1, "ConfigurationFile_Name": "web", "FilePath_Text": "web.config" } ],
+          "ConfigurationFileInstances": [ { "ConfigurationFile_Id": 1, "Instance_Name": "Prod" } ],
+          "ConfigurationFileVersions": [ { "ConfigurationFile_Id": 1, "Version_Number": 1, "Instance_Name": "Prod", "File_Text": "<conf app=\"$ApplicationName\" />" } ]
+        }
+        """);
+    }
+
+    public void Dispose() => Directory.Delete(this.work, true);
+
+    private string Op(params string[] args) => Run(new[] { "--data", this.data, "--workdir", this.work, "--app", "Core", "--release", "1.1", "--build", "1", "operation" }.Concat(args).ToArray());
+
+    private static object Sql(string connectionString, string query)
+    {
+        using var connection = new Npgsql.NpgsqlConnection(connectionString);
+        connection.Open();
+        return new Npgsql.NpgsqlCommand(query, connection).ExecuteScalar();
+    }
+
+    private static string Values() => Sql(Database, "SELECT string_agg(v, ',' ORDER BY n) FROM t") as string;
+
+    private void Source(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(this.work, "SRC", path)));
+        File.WriteAllText(Path.Combine(this.work, "SRC", path), text);
+    }
+
+    [Fact]
+    public void ExecuteStatementRunsOnTheNamedConnection()
+    {
+        Assert.EndsWith("Information: Statement complete.\nStatus: Normal", Op("Execute-DatabaseStatement", "Connection=Main", "Statement=\"INSERT INTO t (v) VALUES ('x')\""));
+        Assert.Equal("x", Values());
+        Assert.Contains("Error: There is no database connection named \"Other\".", Op("Execute-DatabaseStatement", "Connection=Other", "Statement=SELECT 1"));
+    }
+
+    [Fact]
+    public void ExecuteScriptsRunsTheSelectedFilesInPathOrder()
+    {
+        Source("sql/b.sql", "INSERT INTO t (v) VALUES ('b')");
+        Source("sql/a/a.sql", "INSERT INTO t (v) VALUES ('a')");
+        Source("sql/old/o.sql", "INSERT INTO t (v) VALUES ('o')");
+        Source("sql/notes.txt", "not sql");
+        Assert.Contains("Information: Executing 2 script files...", Op("Execute-DatabaseScripts", "Connection=Main", "From=sql", "Include=@('**/*.sql')", "Exclude=@('old/**')"));
+        Assert.Equal("a,b", Values());
+    }
+
+    [Fact]
+    public void ExecuteChangeScriptsRunsTheScriptsUpToTheReleaseOnce()
+    {
+        Assert.Contains("has not been initialized", Op("Execute-DatabaseChangeScripts", "Connection=Main"));
+        Assert.Contains("Information: Running 2 Database Change Scripts...", Op("Execute-DatabaseChangeScripts", "Connection=Main", "InitializeIfNeeded=true"));
+        Assert.Contains("Information: Running 0 Database Change Scripts...", Op("Execute-DatabaseChangeScripts", "Connection=Main"));
+        Assert.Equal("z,b", Values());
+    }
+
+    [Fact]
+    public void BackupWritesTheFileThatRestoreBringsBack()
+    {
+        Sql(Database, "INSERT INTO t (v) VALUES ('kept')");
+        Assert.EndsWith("Information: Backup complete.\nStatus: Normal", Op("Backup-Database", "Connection=Main", "Database=privobex_operations", "BackupPath=db.dump"));
+        Sql(Database, "DELETE FROM t");
+        Assert.EndsWith("Information: Restore complete.\nStatus: Normal", Op("Restore-Database", "Connection=Main", "Database=privobex_operations", "BackupPath=db.dump"));
+        Assert.Equal("kept", Values());
+    }
+
+    [Fact]
+    public void PackageChangeScriptsWritesTheUpdaterProgram()
+    {
+        Assert.EndsWith("Debug: Database updater executable created.\nStatus: Normal", Op("Package-DatabaseChangeScripts", "DatabaseType=PostgreSQL", "ExecutableName=up.exe", "ConnectionString=" + Database));
+        Assert.Equal("MZ", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(this.work, "SRC", "up.exe")), 0, 2));
+    }
+
+    [Theory]
+    [InlineData("Deploy-ConfigurationFile", "cfg/x.cfg", "ToDirectory=cfg", "ToFileName=x.cfg")]
+    [InlineData("Export-ConfigurationFile", "web.config")]
+    public void ConfigurationFileIsWrittenWithItsVariablesExpanded(string operation, string file, params string[] args)
+    {
+        Assert.EndsWith("Status: Normal", Op(new[] { operation, "Name=web", "Instance=Prod" }.Concat(args).ToArray()));
+        Assert.Equal("<conf app=\"Core\" />", File.ReadAllText(Path.Combine(this.work, "SRC", file)));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -8,6 +9,7 @@ using Privobex.BuildMaster.Extensibility.Actions.Variables;
 using Privobex.BuildMaster.Extensibility.Operations;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
+using Privobex.IO;
 using Privobex.Extensibility;
 using Privobex.Serialization;
 
@@ -48,7 +50,8 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
         }
 
         /// <summary>
-        /// Legacy references (%NAME% or %NAME(args)%) become $NAME, or the script alias of the function whose legacy alias is NAME.
+        /// Legacy references (%NAME% or %NAME(args)%) become $NAME, or the script alias of the function whose legacy alias is NAME;
+        /// a legacy mask that searched subdirectories (recursive) becomes **/MASK.
         /// </summary>
         private sealed class ConverterContext : IActionConverterContext
         {
@@ -58,6 +61,13 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
                     .FirstOrDefault(t => t.GetCustomAttributes<LegacyAliasAttribute>().Any(a => string.Equals(a.Alias, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)));
                 return "$" + (function?.GetCustomAttributes<ScriptAliasAttribute>().First().Alias ?? m.Groups[1].Value) + m.Groups[2].Value;
             });
+
+            public MaskingContext ConvertLegacyMask(IEnumerable<string> masks, bool recursive)
+            {
+                string convert(string mask) => recursive && mask.IndexOfAny(new[] { '/', '\\' }) < 0 && !mask.StartsWith("**") ? "**/" + mask : mask;
+                var list = masks.Where(m => !string.IsNullOrEmpty(m)).ToList();
+                return new MaskingContext(list.Where(m => !m.StartsWith("!")).Select(convert), list.Where(m => m.StartsWith("!")).Select(m => convert(m.Substring(1))));
+            }
         }
     }
 }

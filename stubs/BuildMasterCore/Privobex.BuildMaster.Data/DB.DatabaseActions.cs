@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Data
 
         /// <summary>A release number as a number that sorts as releases do: up to four parts of 16 bits, e.g. 1.2 is 1·2⁴⁸ + 2·2³²;
         /// a part that is no number counts as 0.</summary>
-        internal static long NumericReleaseNumber(string releaseNumber)
+        public static long NumericReleaseNumber(string releaseNumber)
         {
             var parts = (releaseNumber ?? string.Empty).Split('.');
             long value = 0;

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Reflection;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility;
+using Privobex.IO;
 
 namespace Privobex.BuildMaster.Extensibility.Operations
 {
@@ -13,6 +14,8 @@ namespace Privobex.BuildMaster.Extensibility.Operations
     {
         /// <summary>The text with its legacy variable references (%NAME%) in the newer syntax.</summary>
         string ConvertLegacyExpression(string expression);
+        /// <summary>Legacy masks (a leading ! excludes) as include and exclude masks; recursive ones match at every level.</summary>
+        MaskingContext ConvertLegacyMask(IEnumerable<string> masks, bool recursive);
     }
 
     /// <summary>Converts a legacy action into an operation with the same job.</summary>
@@ -43,8 +46,8 @@ namespace Privobex.BuildMaster.Extensibility.Operations
         public int? ServerId { get; set; }
         public string DefaultArgument { get; set; }
 
-        /// <summary>Each property with a script alias whose value is set and is not its default ([DefaultValue], else the
-        /// type's), by its first current alias, as script text: text quoted, lists as @(...), flags true/false.</summary>
+        /// <summary>Each property with a script alias whose value is set (a list not empty) and is not its default ([DefaultValue],
+        /// else the type's), by its first current alias, as script text: text quoted, lists as @(...), flags true/false.</summary>
         public IEnumerable<KeyValuePair<string, string>> GetNamedArguments()
         {
             foreach (var p in typeof(TOperation).GetProperties())
@@ -52,7 +55,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations
                 var alias = p.GetCustomAttributes<ScriptAliasAttribute>().FirstOrDefault(a => !a.Obsolete);
                 var value = p.GetValue(this.Operation);
                 var defaultValue = p.GetCustomAttribute<DefaultValueAttribute>() is { } d ? d.Value : p.PropertyType.IsValueType ? Activator.CreateInstance(p.PropertyType) : null;
-                if (alias != null && value != null && !value.Equals(defaultValue))
+                if (alias != null && value != null && !value.Equals(defaultValue) && !(value is IEnumerable<string> list && !list.Any()))
                     yield return new(alias.Alias, Format(value));
             }
         }
