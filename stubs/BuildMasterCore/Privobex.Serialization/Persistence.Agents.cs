@@ -7,8 +7,8 @@ using System.Xml.Linq;
 
 namespace Privobex.Serialization
 {
-    /// <summary>A type the slim serializer may write and read.</summary>
-    [AttributeUsage(AttributeTargets.Class)]
+    /// <summary>A type (or a property of it) the slim serializer may write and read.</summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property)]
     public sealed partial class SlimSerializableAttribute : Attribute
     {
     }

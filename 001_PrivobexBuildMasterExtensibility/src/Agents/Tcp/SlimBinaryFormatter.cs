@@ -172,7 +172,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
             var props = (from t in obj.GetType().GetBaseTypes()
                          from p in t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                         where p.GetCustomAttribute<PersistentAttribute>() != null && p.CanRead && p.CanWrite
+                         where (p.GetCustomAttribute<PersistentAttribute>() != null || p.GetCustomAttribute<SlimSerializableAttribute>() != null) && p.CanRead && p.CanWrite
                          select p).ToArray();
 
             WriteLength(writer.BaseStream, props.Length);
@@ -187,7 +187,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             var obj = Activator.CreateInstance(objType, true);
             var props = (from t in objType.GetBaseTypes()
                          from p in t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                         where p.GetCustomAttribute<PersistentAttribute>() != null && p.CanRead && p.CanWrite
+                         where (p.GetCustomAttribute<PersistentAttribute>() != null || p.GetCustomAttribute<SlimSerializableAttribute>() != null) && p.CanRead && p.CanWrite
                          select p).Distinct(PropertyNameComparer.Instance).ToDictionary(p => p.Name);
 
             var propCount = ReadLength(reader.BaseStream);
@@ -419,7 +419,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                     WriteValue(writer, type.GetElementType(), item);
                 }
             }
-            else if (typeof(IExtensible).IsAssignableFrom(type))
+            else if (typeof(IExtensible).IsAssignableFrom(type) || type.IsDefined(typeof(SlimSerializableAttribute), false))
             {
                 writer.Write((byte)flags);
                 if (!string.IsNullOrEmpty(typeName))
@@ -548,7 +548,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                     return array;
                 }
             }
-            else if (typeof(IExtensible).IsAssignableFrom(type))
+            else if (typeof(IExtensible).IsAssignableFrom(type) || type.IsDefined(typeof(SlimSerializableAttribute), false))
             {
                 return DeserializeObject(reader, type);
             }
