@@ -19,7 +19,11 @@ namespace Privobex.BuildMaster.Data
         public static JArray Table(string name) => (JArray)(store[name] ??= new JArray());
 
         /// <summary>The rows of a table read as <typeparamref name="T"/>.</summary>
-        public static List<T> Rows<T>(string table) => Table(table).Select(r => r.ToObject<T>()).ToList();
+        public static List<T> Rows<T>(string table) => Table(table).Select(r => WithDefaults(table, r).ToObject<T>()).ToList();
+
+        /// <summary>A release without a Release_Sequence reads as its numeric release number, which orders releases.</summary>
+        private static JToken WithDefaults(string table, JToken row) =>
+            table == "Releases" && row["Release_Sequence"] == null ? new JObject((JObject)row) { ["Release_Sequence"] = NumericReleaseNumber((string)row["Release_Number"]) } : row;
 
         /// <summary>Adds a row and gives it the next id in its id column.</summary>
         public static int Insert(string table, string idColumn, object row)

@@ -85,7 +85,7 @@ namespace Privobex.BuildMaster
                     Application_Id = applicationId,
                     Release_Number = releaseNumber,
                     Release_Name = releaseName,
-                    Release_Sequence = releases.Select(r => r.Release_Sequence).DefaultIfEmpty(0).Max() + 1,
+                    Release_Sequence = DB.NumericReleaseNumber(releaseNumber),
                     ReleaseStatus_Name = Data.Domains.ReleaseStatus.Active,
                     Pipeline_Name = pipelineName,
                 }));

@@ -51,11 +51,12 @@ namespace Privobex
             /// following the workflow, with the deployables.</summary>
             public static void CreateSetupRelease(int applicationId, string releaseNumberScheme, int workflowId, int[] deployableIds)
             {
+                string releaseNumber = API.Releases.GetNextReleaseNumber(null, releaseNumberScheme);
                 int releaseId = DB.Insert("Releases", "Release_Id", new
                 {
                     Application_Id = applicationId,
-                    Release_Number = API.Releases.GetNextReleaseNumber(null, releaseNumberScheme),
-                    Release_Sequence = DB.Table("Releases").Where(r => (int?)r["Application_Id"] == applicationId).Select(r => (int?)r["Release_Sequence"] ?? 0).DefaultIfEmpty(0).Max() + 1,
+                    Release_Number = releaseNumber,
+                    Release_Sequence = DB.NumericReleaseNumber(releaseNumber),
                     ReleaseStatus_Name = BuildMaster.Data.Domains.ReleaseStatus.Active,
                     Workflow_Id = workflowId,
                 });
