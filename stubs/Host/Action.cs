@@ -15,6 +15,22 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
+    /// <summary>The component as the server loads it: saved with the Name=Value properties (the value of a property with a custom
+    /// serializer is the XML content of its element), then read back.</summary>
+    private static object Saved(Type type, IEnumerable<string> pairs)
+    {
+        var saved = new XElement(XmlConvert.EncodeLocalName(type.FullName), new XAttribute("Assembly", type.Assembly.GetName().Name));
+        foreach (var pair in Pairs(pairs))
+        {
+            // A name the component has no property for is an older one only for a component that takes such names.
+            if (type.GetProperty(pair.Key) == null && !typeof(IMissingPersistentPropertyHandler).IsAssignableFrom(type))
+                throw new ArgumentException($"{type.Name} has no property {pair.Key}.");
+            bool custom = type.GetProperty(pair.Key)?.GetCustomAttribute<PersistentAttribute>()?.CustomSerializer != null;
+            saved.Add(custom ? new XElement(pair.Key, XElement.Parse("<v>" + pair.Value + "</v>").Nodes()) : new XAttribute(pair.Key, pair.Value));
+        }
+        return Persistence.DeserializeFromPersistedObjectXml(saved.ToString());
+    }
+
     /// <summary>action TYPE [Prop=Value ...]: the legacy action saved with those properties (the value of a property with a
     /// custom serializer is the XML content of its element), run in the context of the options (--timeout SECONDS cancels it then);
     /// prints its description, its log and its status, and saves the store.</summary>
@@ -23,22 +39,12 @@ public static partial class BmHost
         if (args.Length == 0)
             throw new ArgumentException("usage: action TYPE [Prop=Value ...]");
         var type = FindComponent<ActionBase>(args[0]);
-        var saved = new XElement(XmlConvert.EncodeLocalName(type.FullName), new XAttribute("Assembly", type.Assembly.GetName().Name));
-        foreach (var pair in Pairs(args.Skip(1)))
-        {
-            // A name the action has no property for is an older one only for an action that takes such names.
-            if (type.GetProperty(pair.Key) == null && !typeof(IMissingPersistentPropertyHandler).IsAssignableFrom(type))
-                throw new ArgumentException($"{type.Name} has no property {pair.Key}.");
-            bool custom = type.GetProperty(pair.Key)?.GetCustomAttribute<PersistentAttribute>()?.CustomSerializer != null;
-            saved.Add(custom ? new XElement(pair.Key, XElement.Parse("<v>" + pair.Value + "</v>").Nodes()) : new XAttribute(pair.Key, pair.Value));
-        }
-
         var context = CreateContext(options);
         using var cancellation = options["timeout"] == null ? new CancellationTokenSource() : new CancellationTokenSource(TimeSpan.FromSeconds(double.Parse(options["timeout"])));
         bool succeeded;
         try
         {
-            succeeded = RunAction((ActionBase)Persistence.DeserializeFromPersistedObjectXml(saved.ToString()), context, cancellation.Token, output);
+            succeeded = RunAction((ActionBase)Saved(type, args.Skip(1)), context, cancellation.Token, output);
         }
         finally
         {

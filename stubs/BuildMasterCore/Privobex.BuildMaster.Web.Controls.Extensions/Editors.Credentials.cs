@@ -8,7 +8,8 @@ using Privobex.Web.Controls;
 
 namespace Privobex.BuildMaster.Web.Controls.Extensions
 {
-    public abstract partial class CredentialsEditor : ExtensionEditorBase
+    /// <summary>An editor that binds to an instance and writes the form into a new instance of the same type.</summary>
+    public abstract partial class InstanceEditorBase : ExtensionEditorBase
     {
         private Type instanceType;
 
@@ -41,5 +42,9 @@ namespace Privobex.BuildMaster.Web.Controls.Extensions
                 HttpContext.Current = current;
             }
         }
+    }
+
+    public abstract partial class CredentialsEditor : InstanceEditorBase
+    {
     }
 }

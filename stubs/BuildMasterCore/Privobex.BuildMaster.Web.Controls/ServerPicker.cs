@@ -7,18 +7,21 @@ using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Web.Controls
 {
-    /// <summary>A list of the servers of the store; the id of the chosen one is posted.</summary>
-    public partial class ServerPicker : WebControl, IPostBackDataHandler
+    /// <summary>A select of rows of the store; the id of the chosen one is posted.</summary>
+    public abstract partial class IdListPicker : WebControl, IPostBackDataHandler
     {
-        public ServerPicker() : base(HtmlTextWriterTag.Select)
+        protected IdListPicker() : base(HtmlTextWriterTag.Select)
         {
         }
 
-        public int? ServerId { get; set; }
+        protected int? SelectedId { get; set; }
+
+        /// <summary>The rows to choose from, as id and name.</summary>
+        protected abstract IEnumerable<(int Id, string Name)> GetItems();
 
         public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
-            this.ServerId = AH.ParseInt(postCollection[postDataKey]);
+            this.SelectedId = AH.ParseInt(postCollection[postDataKey]);
             return true;
         }
 
@@ -34,8 +37,16 @@ namespace Privobex.BuildMaster.Web.Controls
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            foreach (var s in DB.Servers_GetServers())
-                writer.Write($"<option value=\"{s.Server_Id}\"{(s.Server_Id == this.ServerId ? " selected" : null)}>{HttpUtility.HtmlEncode(s.Server_Name)}</option>");
+            foreach (var item in this.GetItems())
+                writer.Write($"<option value=\"{item.Id}\"{(item.Id == this.SelectedId ? " selected" : null)}>{HttpUtility.HtmlEncode(item.Name)}</option>");
         }
+    }
+
+    /// <summary>A list of the servers of the store; the id of the chosen one is posted.</summary>
+    public partial class ServerPicker : IdListPicker
+    {
+        public int? ServerId { get => this.SelectedId; set => this.SelectedId = value; }
+
+        protected override IEnumerable<(int Id, string Name)> GetItems() => DB.Servers_GetServers().Select(s => (s.Server_Id, s.Server_Name));
     }
 }
