@@ -17,7 +17,7 @@ internal sealed class OperationNameSuggestionProvider : ISuggestionProvider
     {
         return Task.FromResult(
             ExtensionsManager.GetComponentsByBaseClass<Operation>(default(ExtensionComponentFilterOptions))
-                .Select(static c => (c, alias: c.ComponentType.GetCustomAttribute<ScriptAliasAttribute>()?.Alias))
+                .Select(static c => (c, alias: c.ComponentType.GetCustomAttributes<ScriptAliasAttribute>().FirstOrDefault(a => !a.Obsolete)?.Alias))
                 .Where(static a => a.alias != null)
                 .Select(static a => (a, nsAttr: a.c.ComponentType.GetCustomAttribute<ScriptNamespaceAttribute>() ?? a.c.ComponentType.Assembly.GetCustomAttribute<ScriptNamespaceAttribute>()))
                 .Select(static a => (a, unqualified: a.nsAttr?.PreferUnqualified ?? false))

@@ -42,8 +42,8 @@ public static partial class BmHost
                 output.WriteLine("exit code: " + RunProcess(agent, a2, rest, call == "kill", output));
                 break;
             case "env":
-                output.WriteLine(agent.GetService<IEnvironmentVariableAccessor>()?.GetVariableValue(a2)
-                    ?? Need<IRemoteProcessExecuter>(agent).GetEnvironmentVariableValueAsync(a2).GetAwaiter().GetResult());
+                output.WriteLine(agent.GetService<IEnvironmentVariableAccessor>() is { } accessor ? accessor.GetVariableValue(a2)
+                    : Need<IRemoteProcessExecuter>(agent).GetEnvironmentVariableValueAsync(a2).GetAwaiter().GetResult());
                 break;
             case "invoke":
                 var method = FindType(a2).GetMethods().First(m => m.IsStatic && m.Name == args[3] && m.GetParameters().Length == args.Length - 4 && m.GetParameters().All(p => p.ParameterType == typeof(string)));

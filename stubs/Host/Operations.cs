@@ -20,6 +20,9 @@ public static partial class BmHost
         using var cancellation = options["timeout"] == null ? new CancellationTokenSource() : new CancellationTokenSource(TimeSpan.FromSeconds(double.Parse(options["timeout"])));
         var context = new OperationExecutionContext(CreateContext(options), new ExecutionLog(output), cancellation.Token);
         var operation = (ExecuteOperation)Activator.CreateInstance(type);
+        // The server gives each execution its working directory.
+        if (context.WorkingDirectory != null)
+            context.Agent.GetService<Privobex.Agents.IFileOperationsExecuter>()?.CreateDirectoryAsync(context.WorkingDirectory).GetAwaiter().GetResult();
 
         var status = OperationExecuter.RunAsync(operation, arguments, context).GetAwaiter().GetResult();
         if (operation.GetProgress() is OperationProgress progress)

@@ -115,6 +115,7 @@ public class AgentTests : IClassFixture<AgentServices>
         Assert.Equal("remote", Agent(server, "invoke", "System.IO.File", "ReadAllText", P("x.txt")));
         Assert.Equal("x.txt\ny.txt\n2 files", Agent(server, "job", dir).Replace("\r", ""));
         Assert.Equal("on the agent", Agent(server, "env", "BMHOST_AGENT_TEST"));
+        Assert.Equal("", Agent(server, "env", "BMHOST_AGENT_UNSET"));
     }
 
     [Theory]

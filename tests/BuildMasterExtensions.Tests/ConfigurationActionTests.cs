@@ -19,10 +19,10 @@ public class ConfigurationActionTests
       "ExecutionVariables": [ { "Execution_Id": 7, "Variable_Name": "Stage", "Variable_Value": "qa" } ],
       "Privileges": [ { "User_Name": "ann", "Task_Name": "ConfigurationFiles_DeployConfigurationFiles" } ],
       "ConfigurationFiles": [
-        { "ConfigurationFile_Id": 1, "Application_Id": 1, "Deployable_Id": 1, "Deployable_Name": "Web", "FilePath_Text": "app.ini" },
-        { "ConfigurationFile_Id": 2, "Application_Id": 1, "Deployable_Id": 1, "Deployable_Name": "Web", "ConfigurationFile_Name": "web", "FilePath_Text": "web.config" },
-        { "ConfigurationFile_Id": 3, "Application_Id": 1, "Deployable_Id": 2, "Deployable_Name": "Db", "ConfigurationFile_Name": "web.config", "FilePath_Text": "db.config" },
-        { "ConfigurationFile_Id": 4, "Application_Id": 1, "Deployable_Id": 1, "Deployable_Name": "Web", "FilePath_Text": "old.config", "Active_Indicator": false } ],
+        { "ConfigurationFile_Id": 1, "Application_Id": 1, "Deployable_Id": 1, "FilePath_Text": "app.ini" },
+        { "ConfigurationFile_Id": 2, "Application_Id": 1, "Deployable_Id": 1, "ConfigurationFile_Name": "web", "FilePath_Text": "web.config" },
+        { "ConfigurationFile_Id": 3, "Application_Id": 1, "Deployable_Id": 2, "ConfigurationFile_Name": "web.config", "FilePath_Text": "db.config" },
+        { "ConfigurationFile_Id": 4, "Application_Id": 1, "Deployable_Id": 1, "FilePath_Text": "old.config", "Active_Indicator": false } ],
       "ConfigurationFileInstances": [
         { "ConfigurationFile_Id": 1, "Instance_Name": "Test", "Environment_Id": 1 }, { "ConfigurationFile_Id": 1, "Instance_Name": "Prod", "Environment_Id": 2 },
         { "ConfigurationFile_Id": 2, "Instance_Name": "Test", "Environment_Id": 1 }, { "ConfigurationFile_Id": 2, "Instance_Name": "Prod", "Environment_Id": 2 },
@@ -60,6 +60,7 @@ public class ConfigurationActionTests
     {
         var output = Bm(new[] { "--deployable", deployable, "action", "DeployConfigurationFileAction", "InstanceName=Test" }.Concat(args.Split(' ')).ToArray());
         Assert.EndsWith("Status: Succeeded", output);
+        Assert.Contains($"for deployable \"{deployable}\".", output);
         Assert.Equal(text, File.ReadAllText(Path.Combine(this.work, path)));
         Assert.Equal(fileId + " " + path, Deployed());
     }

@@ -123,10 +123,10 @@ public class EventListenerTests
     public void OtterScriptRunsThePlanOnTheListedEventsOnly()
     {
         var listener = """[ { "EventListener_Id": 1, "EventListener_Type": "OtterScriptEventListener", "Configuration": { "PlanName": "Notify", "EventCodes": [ "ReleaseCreated" ] } } ]""";
-        void plan(JObject s) => s["Plans"] = JArray.Parse("""[ { "Plan_Name": "Notify", "PlanType_Code": "Deployment", "Plan_Text": "Set-ReleaseVariable(Variable: NotifiedBy, Value: $ApplicationName);" } ]""");
+        void plan(JObject s) => s["Plans"] = JArray.Parse("""[ { "Plan_Name": "Notify", "PlanType_Code": "Deployment", "Plan_Text": "Set-ReleaseVariable(Variable: NotifiedBy, Value: \"$ApplicationName $ReleaseNumber\");" } ]""");
         var (output, store) = Listen(listener, new[] { "ReleaseCreated", "Application_Id=1", "Release_Number=1.0" }, plan);
         Assert.EndsWith("  Information: Plan Notify ended: Normal." + Environment.NewLine + "  done", output);
-        Assert.Contains(store["Variables"], v => (string)v["Variable_Name"] == "NotifiedBy" && (string)v["Variable_Value"] == "Accounts" && (int)v["Release_Id"] == 1);
+        Assert.Contains(store["Variables"], v => (string)v["Variable_Name"] == "NotifiedBy" && (string)v["Variable_Value"] == "Accounts 1.0" && (int)v["Release_Id"] == 1);
 
         (output, _) = Listen(listener, new[] { "ReleaseDeployed", "Application_Id=1", "Release_Number=1.0" }, plan);
         Assert.Equal("Nothing subscribes to ReleaseDeployed.", output);

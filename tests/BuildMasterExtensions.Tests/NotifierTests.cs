@@ -64,8 +64,12 @@ public class NotifierTests
     public void ApprovalReceivedMailsTheTemplateFilled()
     {
         var (output, _) = Raise("""[ { "Notifier_Id": 1, "Notifier_Type": "ApprovalReceivedNotifier", "Configuration": { "EmailAddresses": "ops@example.test" } } ]""",
-            new[] { "BuildApprovalAdded", "Approval_Id=5" });
+            new[] { "BuildApprovalAdded", "Approval_Id=5" }, s => s["Configuration"] = JArray.Parse("""
+                [ { "Key_Name": "System.BaseUrl", "Value_Text": "https://bm.example.test" }, { "Key_Name": "Smtp.FromAddress", "Value_Text": "bm@example.test" } ]
+                """));
         var mail = Assert.Single(Mails(output));
+        Assert.Contains("From: bm@example.test", mail);
+        Assert.Contains("href=\"https://bm.example.test/applications/1/builds/build?", mail);
         Assert.Contains("To: ops@example.test", mail);
         Assert.Contains("Subject: Approval Received for Testing - Accounts Release 1.0 (First), Build 3", mail);
         Assert.Contains("<p>bob approved build 3 of Accounts release 1.0 for promotion to Testing.</p>", mail);

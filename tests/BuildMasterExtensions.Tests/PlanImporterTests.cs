@@ -50,8 +50,8 @@ public class PlanImporterTests : IDisposable
                     { "Release_Id": 2, "Application_Id": 43, "Release_Number": "4.1", "Release_Name": "New", "Release_Sequence": 2, "ReleaseStatus_Name": "Active", "Pipeline_Name": "Standard" } ],
       "Deployables": [ { "Deployable_Id": 1, "Application_Id": 43, "Deployable_Name": "Web" }, { "Deployable_Id": 2, "Application_Id": 43, "Deployable_Name": "Lib" } ],
       "ReleaseDeployables": [ { "Release_Id": 2, "Deployable_Id": 1, "InclusionType_Code": "I" }, { "Release_Id": 2, "Deployable_Id": 2, "InclusionType_Code": "R" } ],
-      "Builds": [ { "Build_Id": 3, "Release_Id": 2, "Build_Number": "2", "Build_Sequence": 2, "BuildStatus_Name": "Active" },
-                  { "Build_Id": 2, "Release_Id": 2, "Build_Number": "1", "Build_Sequence": 1, "BuildStatus_Name": "Active" } ],
+      "Builds": [ { "Build_Id": 2, "Release_Id": 2, "Build_Number": "1", "Build_Sequence": 1, "BuildStatus_Name": "Active" },
+                  { "Build_Id": 3, "Release_Id": 2, "Build_Number": "2", "Build_Sequence": 2, "BuildStatus_Name": "Active" } ],
       "Executions": [ { "Execution_Id": 7, "Build_Id": 3, "Pipeline_Name": "Standard", "PipelineStage_Name": "Integration", "CreatedBy_User_Name": "ann" } ],
       "Issues": [ { "Application_Id": 43, "Release_Number": "4.1", "Issue_Id": 1, "Title_Text": "Fix <login>", "Description_Text": "It fails.", "Closed_Indicator": true },
                   { "Application_Id": 43, "Release_Number": "4.1", "Issue_Id": 2, "Title_Text": "Slow", "Closed_Indicator": false } ],
@@ -280,8 +280,11 @@ public class PlanImporterTests : IDisposable
     [Fact]
     public void GenerateReleaseNotesWritesTheClosedIssuesAndNotes()
     {
-        Assert.EndsWith("Information: Release notes document generated.\nStatus: Normal", Op("Generate-ReleaseNotes", "FileName=notes.html", "IncludeIssueSummary=true", "IncludeIssueDescriptions=true", "ClosedIssuesOnly=true", "IncludeReleaseNotes=true"));
-        var html = File.ReadAllText(Path.Combine(this.work, "SRC", "notes.html"));
+        // The execution's working directory (a new one here) is made for it.
+        var work = Path.Combine(this.work, "new");
+        Assert.EndsWith("Information: Release notes document generated.\nStatus: Normal", Run("--data", this.data, "--workdir", work, "--app", "Plans", "--release", "4.1", "--build", "2", "--execution", "7",
+            "--deployable", "Web", "operation", "Generate-ReleaseNotes", "FileName=notes.html", "IncludeIssueSummary=true", "IncludeIssueDescriptions=true", "ClosedIssuesOnly=true", "IncludeReleaseNotes=true"));
+        var html = File.ReadAllText(Path.Combine(work, "SRC", "notes.html"));
         Assert.Contains("<h1>Plans New</h1>", html);
         Assert.Contains("<tr class=\"odd\"><td>Deployables</td><td>Web<br />Lib</td></tr>", html);
         Assert.Contains("<tr><th>Issues</th></tr><tr><td>1 - Fix &lt;login&gt; (Closed)<br />It fails.</td></tr></table>", html);

@@ -94,6 +94,8 @@ public class PredicateTests
     [Theory]
     [InlineData("Blank", "HasValue", null, "false")]
     [InlineData("Blank", "IsEmpty", null, "true")]
+    [InlineData("Nope", "IsEmpty", null, "true")]
+    [InlineData("Nope", "HasValue", null, "false")]
     [InlineData("Color", "Regex", "^r", "true")]
     [InlineData("Color", "Regex", "^R", "false")]
     [InlineData("Color", "NotEqual", "RED", "false")]

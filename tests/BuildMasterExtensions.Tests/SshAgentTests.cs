@@ -112,6 +112,7 @@ public class SshAgentTests : IClassFixture<Sshd>
         Assert.Equal("alpha", Call("read", P("src/c.txt")));
         Assert.Equal("src/\nsrc/a.txt 5\nsrc/c.txt 5\nsrc/sub/", Call("dir", dir, "**").Replace("\r", ""));
 
+        Call("write", P("src/sub/d.txt"), "delta");
         Call("delete", P("src/sub"));
         Call("delete", P("src/a.txt"));
         Assert.Equal("c.txt 5", Call("dir", P("src")));

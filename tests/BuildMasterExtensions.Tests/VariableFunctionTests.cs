@@ -32,6 +32,7 @@ public class VariableFunctionTests
     [InlineData(Build1, "@(web.config)", "ConfigurationFiles")]
     [InlineData("", "registry.example.test:443/team", "ContainerSourceServerName", "hub")]
     [InlineData(Build1, "s3cret", "CredentialProperty", "UsernamePassword::Deploy", "Password")]
+    [InlineData(Build1, "pub", "CredentialProperty", "GitKey", "PublicKey")]
     [InlineData(Build1 + " --deployable Web", "Web", "DeployableName")]
     [InlineData(Build1 + " --deployable Web", "1", "DeployableId")]
     [InlineData(Billing, "Accounts", "ReferencedApplicationName", "Accounts::Web")]

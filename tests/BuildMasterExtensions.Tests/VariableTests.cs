@@ -95,8 +95,12 @@ public class VariableTests
     {
         Assert.Equal(Bm("list ProGetFeedTypeListVariableType"), Bm("list ProGetFeedListVariableType.FeedTypeFilter"));
         Assert.Contains(Lines("npm", "nuget"), Bm("list ProGetFeedTypeListVariableType"));
-        // No operation class is in the build yet; the one database connection class is the PostgreSQL stand-in.
-        Assert.Equal("", Bm("list OperationNameSuggestionProvider"));
+        // Operations by their current alias (not an obsolete one), qualified unless their namespace prefers not; the one
+        // database connection class is the PostgreSQL stand-in.
+        var operations = Bm("list OperationNameSuggestionProvider");
+        Assert.Contains(Lines("Create-Artifact", "Create-Build", "Create-Release"), operations);
+        Assert.Contains(Lines("Git::Merge-PullRequest", "Git::Set-CommitStatus"), operations);
+        Assert.DoesNotContain("Create-ReleasePackage", operations);
         Assert.Equal("PostgreSqlDatabaseProvider", Bm("list DatabaseTypeSuggestionProvider"));
     }
 

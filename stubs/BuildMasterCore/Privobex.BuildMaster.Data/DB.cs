@@ -134,6 +134,7 @@ namespace Privobex.BuildMaster.Data
                 return x;
             })
             .Where(x => (applicationId == null || x.Application_Id == applicationId) && (releaseNumber == null || Eq(x.Release_Number, releaseNumber)))
+            .OrderByDescending(x => x.Build_Id)
             .ToArray();
         }
 
@@ -178,11 +179,17 @@ namespace Privobex.BuildMaster.Data
         public static ConfigurationFileData ConfigurationFiles_GetConfigurationFiles(int? applicationId, int? deployableId = null, YNIndicator? includeInactive = null)
         {
             var versions = Rows<ConfigurationFileVersions>("ConfigurationFileVersions");
+            var deployables = Rows<Deployables>("Deployables");
             return new ConfigurationFileData
             {
                 ConfigurationFiles_Extended = Rows<ConfigurationFiles_Extended>("ConfigurationFiles")
                     .Where(f => (applicationId == null || f.Application_Id == applicationId) && (deployableId == null || f.Deployable_Id == deployableId) && (f.Active_Indicator || includeInactive != false))
-                    .Select(f => { f.LatestVersion_Version_Number = versions.Where(v => v.ConfigurationFile_Id == f.ConfigurationFile_Id).Select(v => (int?)v.Version_Number).Max(); return f; })
+                    .Select(f =>
+                    {
+                        f.LatestVersion_Version_Number = versions.Where(v => v.ConfigurationFile_Id == f.ConfigurationFile_Id).Select(v => (int?)v.Version_Number).Max();
+                        f.Deployable_Name = deployables.FirstOrDefault(d => d.Deployable_Id == f.Deployable_Id)?.Deployable_Name;
+                        return f;
+                    })
                     .ToArray()
             };
         }

@@ -20,7 +20,8 @@ namespace Privobex.BuildMaster.Extensibility.Variables
 
         public static VariableExpressionTree Parse(string text, string variableSupportCode) => new(text ?? string.Empty);
 
-        /// <summary>The text with each reference replaced; a reference that names nothing fails.</summary>
+        /// <summary>The text with each reference replaced; a reference that names nothing fails, except in legacy evaluation,
+        /// which hands it back as written.</summary>
         public RuntimeValue Evaluate(IVariableEvaluationContext context)
         {
             var whole = Reference.Match(this.text);
@@ -34,7 +35,11 @@ namespace Privobex.BuildMaster.Extensibility.Variables
             string name = m.Groups["n"].Value;
             if (!m.Groups["a"].Success && context.TryGetVariableValue(name) is RuntimeValue value)
                 return value;
-            var function = VariableFunctionRegistry.Create(name) ?? throw new KeyNotFoundException("Variable or function not found: $" + name);
+            var function = VariableFunctionRegistry.Create(name);
+            if (function == null && context is LegacyVariableEvaluationContext)
+                return m.Value;
+            if (function == null)
+                throw new KeyNotFoundException("Variable or function not found: $" + name);
             VariableFunctionRegistry.SetArguments(function, m.Groups["a"].Success ? m.Groups["a"].Value.Split(',').Select(a => a.Trim()).Where(a => a != string.Empty).ToArray() : new string[0]);
             return function.Evaluate((context as LegacyVariableEvaluationContext)?.Context as IVariableFunctionContext ?? context as IVariableFunctionContext);
         }

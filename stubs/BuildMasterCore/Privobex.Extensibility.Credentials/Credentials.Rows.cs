@@ -7,7 +7,8 @@ namespace Privobex.Extensibility.Credentials
 {
     public abstract partial class ResourceCredentials
     {
-        /// <summary>The row's credential, of the type its LegacyResourceCredentialType_Name names; null for an unknown type.</summary>
+        /// <summary>The row's credential, of the type its LegacyResourceCredentialType_Name names (a byte[] property is stored
+        /// as base64 text); null for an unknown type.</summary>
         public static ResourceCredentials Create(Credentials_Extended row)
         {
             var type = FindType(row.LegacyResourceCredentialType_Name);
@@ -19,7 +20,8 @@ namespace Privobex.Extensibility.Credentials
             foreach (var p in type.GetPersistentProperties(true))
             {
                 if (row.Configuration != null && row.Configuration.TryGetValue(p.Name, out var value))
-                    p.SetValue(credential, p.PropertyType == typeof(SecureString) ? ToSecureString(value) : Convert.ChangeType(value, p.PropertyType));
+                    p.SetValue(credential, p.PropertyType == typeof(SecureString) ? ToSecureString(value)
+                        : p.PropertyType == typeof(byte[]) ? Convert.FromBase64String(value) : Convert.ChangeType(value, p.PropertyType));
             }
             return credential;
         }

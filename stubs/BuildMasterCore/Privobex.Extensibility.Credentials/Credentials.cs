@@ -44,19 +44,7 @@ namespace Privobex.Extensibility.Credentials
                 .Where(c => (c.Environment_Id == null || c.Environment_Id == environmentId) && (c.Application_Id == null || c.Application_Id == projectId))
                 .OrderByDescending(c => (c.Environment_Id != null ? 1 : 0) + (c.Application_Id != null ? 1 : 0))
                 .FirstOrDefault(c => inheritFromParent || (c.Environment_Id == environmentId && c.Application_Id == projectId));
-            var type = row == null ? null : FindType(typeName);
-            if (type == null)
-                return null;
-            var credential = (ResourceCredentials)Activator.CreateInstance(type);
-            credential.ApplicationId = row.Application_Id;
-            credential.EnvironmentId = row.Environment_Id;
-            foreach (var p in type.GetPersistentProperties(true))
-            {
-                if (row.Configuration == null || !row.Configuration.TryGetValue(p.Name, out var value))
-                    continue;
-                p.SetValue(credential, p.PropertyType == typeof(SecureString) ? ToSecureString(value) : Convert.ChangeType(value, p.PropertyType));
-            }
-            return credential;
+            return row == null ? null : Create(row);
         }
 
         private static Type FindType(string typeName) => AppDomain.CurrentDomain.GetAssemblies()

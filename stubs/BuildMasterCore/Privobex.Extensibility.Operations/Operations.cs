@@ -24,7 +24,7 @@ namespace Privobex.Extensibility.Operations
     }
 
     /// <summary>An operation: a statement of a plan that the engine runs.</summary>
-    public abstract partial class ExecuteOperation : ILogSink
+    public abstract partial class ExecuteOperation : Operation, ILogSink
     {
         public static readonly Task Complete = Task.CompletedTask;
 

@@ -169,8 +169,8 @@ namespace Privobex.Ssh
         public Task<IEnumerable<SftpFileInfo>> ListDirectoryAsync(string path) =>
             Run(() => this.client.ListDirectory(path).Where(f => f.Name != "." && f.Name != "..").Select(f => new SftpFileInfo(f)).ToList().AsEnumerable());
         public Task DeleteFileAsync(string path) => Run(() => this.client.DeleteFile(path));
-        /// <summary>Removes an empty directory.</summary>
-        public Task DeleteDirectoryAsync(string path) => Run(() => this.client.DeleteDirectory(path));
+        /// <summary>Removes the directory with its contents.</summary>
+        public Task DeleteDirectoryAsync(string path) => Run(() => this.DeleteTree(path));
         /// <summary>With overwrite, an existing target is replaced (the posix-rename extension).</summary>
         public Task RenameAsync(string oldPath, string newPath, bool overwrite) => Run(() => this.client.RenameFile(oldPath, newPath, overwrite));
         /// <summary>Creates the directory and its missing parents; an existing one is kept (as Directory.CreateDirectory does).</summary>
@@ -209,6 +209,18 @@ namespace Privobex.Ssh
             this.client.CreateDirectory(path);
             if (mode.HasValue)
                 this.client.ChangePermissions(path, mode.Value.ToDigits());
+        }
+
+        private void DeleteTree(string path)
+        {
+            foreach (var entry in this.client.ListDirectory(path).Where(f => f.Name != "." && f.Name != ".."))
+            {
+                if (entry.IsDirectory)
+                    this.DeleteTree(entry.FullName);
+                else
+                    this.client.DeleteFile(entry.FullName);
+            }
+            this.client.DeleteDirectory(path);
         }
 
         private static Task Run(Action action) => Run(() => { action(); return true; });
