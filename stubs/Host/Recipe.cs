@@ -13,13 +13,24 @@ namespace Privobex.Host;
 
 public static partial class BmHost
 {
-    /// <summary>recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]: builds the recipe's editor (and its
-    /// wizard steps), loads the posted fields (by name or ID) before and after the form's Load, leaves each wizard step in
-    /// turn, writes the form to FILE, reads the recipe back, sets the pairs on it and runs the editor's check; for a recipe
-    /// that creates an application, creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme), then its
-    /// workflow for a recipe that creates one (WorkflowName; WorkflowSteps=ENV_ID,...). Runs the recipe, saves the store and
-    /// prints each row it added or changed (Table: row) and where the server then goes.</summary>
+    /// <summary>recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]: reads the recipe back from its editor
+    /// (<see cref="ReadRecipe"/>) and runs the editor's check; when it passes, runs the recipe (<see cref="RunRecipe"/>).</summary>
     private static int Recipe(HostOptions options, string[] args, TextWriter output)
+    {
+        var (editor, recipe) = ReadRecipe(options, args);
+        var check = editor.Validate(recipe);
+        if (check.ValidLevel == ValidationLevel.Error)
+        {
+            output.WriteLine("Error: " + check.Message);
+            return 1;
+        }
+        return RunRecipe(options, recipe, output);
+    }
+
+    /// <summary>Builds the recipe's editor (and its wizard steps) in the context of the options, loads the posted fields (by
+    /// name or ID) before and after the form's Load, leaves each wizard step in turn, writes the form to FILE, reads the
+    /// recipe back and sets the pairs on it.</summary>
+    public static (RecipeEditorBase Editor, RecipeBase Recipe) ReadRecipe(HostOptions options, string[] args)
     {
         if (args.Length == 0)
             throw new ArgumentException("usage: recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]");
@@ -38,7 +49,6 @@ public static partial class BmHost
         }
 
         CreateContext(options);
-        var before = options["data"] != null && File.Exists(options["data"]) ? JObject.Parse(File.ReadAllText(options["data"])) : new JObject();
         var type = FindComponent<RecipeBase>(args[0]);
         var editor = (RecipeEditorBase)Activator.CreateInstance(AttributeType(type, "CustomEditorAttribute") ?? throw new ArgumentException(type.Name + " has no editor."), true);
         var page = new Page { EnableEventValidation = false };
@@ -69,16 +79,20 @@ public static partial class BmHost
 
         var recipe = editor.CreateFromForm();
         SetProperties(recipe, Pairs(pairs));
-        var check = editor.Validate(recipe);
-        if (check.ValidLevel == ValidationLevel.Error)
-        {
-            output.WriteLine("Error: " + check.Message);
-            return 1;
-        }
+        return (editor, recipe);
+    }
+
+    /// <summary>Runs the recipe as the server does once its editor's check has passed: for a recipe that creates an
+    /// application, creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme), then its workflow for a recipe
+    /// that creates one (WorkflowName; WorkflowSteps=ENV_ID,...). Saves the store and prints each row the recipe added or
+    /// changed (Table: row) and where the server then goes.</summary>
+    public static int RunRecipe(HostOptions options, RecipeBase recipe, TextWriter output)
+    {
+        var before = options["data"] != null && File.Exists(options["data"]) ? JObject.Parse(File.ReadAllText(options["data"])) : new JObject();
         if (recipe is IApplicationCreatingRecipe application)
         {
             if (string.IsNullOrEmpty(application.ApplicationName))
-                throw new ArgumentException(type.Name + " creates an application: give its ApplicationName.");
+                throw new ArgumentException(recipe.GetType().Name + " creates an application: give its ApplicationName.");
             application.ApplicationId = DB.Insert("Applications", "Application_Id", new
             {
                 Application_Name = application.ApplicationName,

@@ -135,10 +135,11 @@ public class RecipeScriptWebhookTests
     }
     """;
 
-    private static (string Output, JObject Store) Recipe(string args, string json = RecipeJson)
+    /// <summary>Runs the recipe from bmhost, or (a new application) behind the licence check that refuses it there.</summary>
+    private static (string Output, JObject Store) Recipe(string args, string json = RecipeJson, bool behindTheCheck = false)
     {
         var data = Data(json);
-        var output = Run(new[] { "--data", data, "recipe" }.Concat(args.Split(' ')).ToArray());
+        var output = behindTheCheck ? RunRecipe(data, args.Split(' ')) : Run(new[] { "--data", data, "recipe" }.Concat(args.Split(' ')).ToArray());
         return (output, JObject.Parse(File.ReadAllText(data)));
     }
 
@@ -147,17 +148,23 @@ public class RecipeScriptWebhookTests
     [Fact]
     public void EmptyApplicationRecipeCreatesOnlyTheApplication() =>
         Assert.Equal(Lines("Applications: {\"Application_Name\":\"Cart\",\"ApplicationGroup_Id\":1,\"Active_Indicator\":true,\"ReleaseNumber_Scheme_Name\":null,\"Application_Id\":9}",
-            "Redirect: /applications/9/application-health"), Recipe("EmptyApplicationRecipe ApplicationName=Cart ApplicationGroup=Web").Output);
+            "Redirect: /applications/9/application-health"), Recipe("EmptyApplicationRecipe ApplicationName=Cart ApplicationGroup=Web", behindTheCheck: true).Output);
 
-    [Fact]
-    public void NewApplicationRecipesStopAtTheLicensedNumberOfApplications()
+    /// <summary>The stand-in holds no licence: from bmhost every new application is refused (the form shows why), whatever
+    /// Configuration row names a limit, and nothing is saved.</summary>
+    [Theory]
+    [InlineData("EmptyApplicationRecipe ApplicationName=Cart", "")]
+    [InlineData("StandardApplicationRecipe ApplicationName=Cart ReleaseNumberScheme=MajorMinor", "")]
+    [InlineData("SimpleWebsiteRecipe ApplicationName=Cart WorkflowName=Flow", "")]
+    [InlineData("StandardApplicationRecipe ApplicationName=Cart", "\"Configuration\": [ { \"Key_Name\": \"Licensing.MaxApplications\", \"Value_Text\": \"99\" } ], ")]
+    public void NewApplicationsAreRefusedWithoutALicence(string args, string configuration)
     {
-        var html = Path.GetTempFileName();
-        var (output, store) = Recipe("StandardApplicationRecipe ApplicationName=Cart --html " + html,
-            RecipeJson.Replace("\"ApplicationGroups\"", "\"Configuration\": [ { \"Key_Name\": \"Licensing.MaxApplications\", \"Value_Text\": \"2\" } ], \"ApplicationGroups\""));
-        Assert.Equal("Error: You have reached the maximum number of applications as permitted by the license.", output);
+        var (data, html, output) = (Data(RecipeJson.Replace("\"ApplicationGroups\"", configuration + "\"ApplicationGroups\"")), Path.GetTempFileName(), new StringWriter());
+        var before = File.ReadAllText(data);
+        Assert.Equal(1, Privobex.Host.BmHost.Run(new[] { "--data", data, "recipe" }.Concat(args.Split(' ')).Concat(new[] { "--html", html }).ToArray(), output));
+        Assert.Equal("Error: You have reached the maximum number of applications as permitted by the license.", output.ToString().Trim());
         Assert.Contains("<div class=\"info-box error\">You have reached the maximum number of applications as permitted by the license.</div>", File.ReadAllText(html));
-        Assert.Equal("Shop,Blog", Column(store, "Applications", "Application_Name"));
+        Assert.Equal(before, File.ReadAllText(data));
     }
 
     [Theory]
@@ -165,7 +172,7 @@ public class RecipeScriptWebhookTests
     [InlineData("{}", "", "", "", "", "0.1")]
     public void StandardApplicationRecipeCreatesAStepAndPlanPerEnvironmentAndASetupRelease(string json, string steps, string plans, string groups, string requirement, string release)
     {
-        var (output, store) = Recipe("StandardApplicationRecipe ApplicationName=Cart ReleaseNumberScheme=MajorMinor", json);
+        var (output, store) = Recipe("StandardApplicationRecipe ApplicationName=Cart ReleaseNumberScheme=MajorMinor", json, behindTheCheck: true);
         Assert.Equal("Redirect: ", output.Split('\n').Last());
         Assert.Equal(steps, Column(store, "WorkflowSteps", "Environment_Id"));
         Assert.Equal(plans, Column(store, "WorkflowSteps", "DeploymentPlan_Id"));

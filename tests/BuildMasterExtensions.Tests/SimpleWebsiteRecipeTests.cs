@@ -5,8 +5,8 @@ using static BuildMasterExtensions.Tests.HostRun;
 
 namespace BuildMasterExtensions.Tests;
 
-/// <summary>The Simple Website recipe through bmhost's recipe verb (its wizard's pickers posted), and the build plan it
-/// creates run through the action verb. The repository is the stand-in's folder provider.</summary>
+/// <summary>The Simple Website recipe as bmhost's recipe verb reads it (its wizard's pickers posted) and runs it once the
+/// licence check has passed, and the build plan it creates run through the action verb. The repository is the stand-in's folder provider.</summary>
 public class SimpleWebsiteRecipeTests : IDisposable
 {
     private const string Json = """
@@ -38,8 +38,8 @@ public class SimpleWebsiteRecipeTests : IDisposable
             Directory.Delete(Library, true);
     }
 
-    /// <summary>The wizard's fields: provider, source path, target server, target path.</summary>
-    private string Recipe(params string[] args) => Run(new[] { "--data", this.data, "recipe", "SimpleWebsiteRecipe", "ApplicationName=Site", "WorkflowName=Flow" }
+    /// <summary>The wizard's fields: provider, source path, target server, target path; run behind the licence check.</summary>
+    private string Recipe(params string[] args) => RunRecipe(this.data, new[] { "SimpleWebsiteRecipe", "ApplicationName=Site", "WorkflowName=Flow" }
         .Concat(args).Concat(new[] { "--post", "ctl07=4", "--post", "ctl08=trunk", "--post", "ctl09=2", "--post", "ctl10=" + this.root + "/www" }).ToArray());
 
     private JObject Store => JObject.Parse(File.ReadAllText(this.data));
@@ -77,8 +77,8 @@ public class SimpleWebsiteRecipeTests : IDisposable
         var output = Run("--data", this.data, "--app", "Site", "--release", "0.1", "--build", "7", "--execution", "1", "--workdir", Path.Combine(this.root, "wd"),
             "action", "ExecuteDeploymentPlanAction", "DeploymentPlanId=1");
         Assert.EndsWith("Status: Succeeded", output);
-        Assert.Contains("Information: Applying label \"$ReleaseNumber.7\" to path \"trunk\" ...", output);
+        Assert.Contains("Information: Applying label \"0.1.7\" to path \"trunk\" ...", output);
         Assert.Equal("hi", File.ReadAllText(Path.Combine(this.root, "wd", "TRG", "index.html")));
-        Assert.EndsWith(".7", File.ReadAllText(Path.Combine(this.root, "www", "version.info")));
+        Assert.Equal("0.1.7", File.ReadAllText(Path.Combine(this.root, "www", "version.info")));
     }
 }
