@@ -115,6 +115,8 @@ public class ServiceOperationTests : IDisposable
     [InlineData("--app Portal --release 2.0", "$.TrackerIssues[*].Status", "Closed, Closed, Open", "Close-Issues")]
     [InlineData("--workdir {root}/wd", "wd/SRC/sub/g.txt", "r2", "Get-Latest-Source", "Provider=repo", "From=trunk")]
     [InlineData("", "repo.labels/v2/trunk/sub/g.txt", "r2", "Apply-Label", "Provider=Repo", "Label=v2", "From=trunk")]
+    [InlineData("", "repo.labels/v2/trunk/sub/g.txt", "r2", "Apply-Label", "Provider=Repo", "Label=v2", "To=trunk")]
+    [InlineData("", "repo.labels/v2/trunk/sub/g.txt", "r2", "Apply-Label", "Provider=Repo", "Label=v2", "SourcePath=trunk")]
     [InlineData("--workdir {root}/wd", "wd/SRC/lab/f.txt", "old", "Get-Labeled-Source", "Provider=Repo", "Label=v1", "From=trunk", "To=lab")]
     [InlineData("", "repo/tags/1/sub/g.txt", "r2", "Tag-Path", "Provider=Repo", "From=trunk", "To=tags/1", "Comment=release")]
     [InlineData("--execution 10", "$.PullRequests[?(@.PullRequest_Id=='5')].State", "merged", "Git::Merge-PullRequest", "From=shop", "Id=5", "Head=abc")]

@@ -51,11 +51,12 @@ Apply-Label(
         public string UserDefinedLabel { get; set; }
 
         /// <summary>
-        /// Both SourcePath and From are accepted as script names for this one path.
+        /// Both From and To are accepted as script names for this one path.
         /// </summary>
         [Required]
         [ScriptAlias("SourcePath")]
         [DisplayName("Source path")]
+        [ScriptAlias("To")]
         [ScriptAlias("From")]
         [Description("The path in source control to label. This path is a provider-specific string that may include additional information like branch name, etc. See the documentation on <a target=\"blank\" href=\"//privobex.com/buildmaster/extensions\">privobex.com</a> regarding the specific source control system in use.")]
         [CustomEditor(typeof(SourceControlPathEditor))]
