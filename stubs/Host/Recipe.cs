@@ -9,6 +9,9 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Recipes;
 using Privobex.BuildMaster.Web.Controls.Extensions;
 
+// Only the tests call a recipe's run behind its editor's check (bmhost itself always runs the check first).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BuildMasterExtensions.Tests")]
+
 namespace Privobex.Host;
 
 public static partial class BmHost
@@ -30,7 +33,7 @@ public static partial class BmHost
     /// <summary>Builds the recipe's editor (and its wizard steps) in the context of the options, loads the posted fields (by
     /// name or ID) before and after the form's Load, leaves each wizard step in turn, writes the form to FILE, reads the
     /// recipe back and sets the pairs on it.</summary>
-    public static (RecipeEditorBase Editor, RecipeBase Recipe) ReadRecipe(HostOptions options, string[] args)
+    internal static (RecipeEditorBase Editor, RecipeBase Recipe) ReadRecipe(HostOptions options, string[] args)
     {
         if (args.Length == 0)
             throw new ArgumentException("usage: recipe TYPE [Prop=Value ...] [--post FIELD=VALUE ...] [--html FILE]");
@@ -86,7 +89,7 @@ public static partial class BmHost
     /// application, creates it first (ApplicationName, ApplicationGroup, ReleaseNumberScheme), then its workflow for a recipe
     /// that creates one (WorkflowName; WorkflowSteps=ENV_ID,...). Saves the store and prints each row the recipe added or
     /// changed (Table: row) and where the server then goes.</summary>
-    public static int RunRecipe(HostOptions options, RecipeBase recipe, TextWriter output)
+    internal static int RunRecipe(HostOptions options, RecipeBase recipe, TextWriter output)
     {
         var before = options["data"] != null && File.Exists(options["data"]) ? JObject.Parse(File.ReadAllText(options["data"])) : new JObject();
         if (recipe is IApplicationCreatingRecipe application)
