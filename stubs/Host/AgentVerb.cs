@@ -48,8 +48,8 @@ public static partial class BmHost
             case "invoke":
                 var method = FindType(a2).GetMethods().First(m => m.IsStatic && m.Name == args[3] && m.GetParameters().Length == args.Length - 4 && m.GetParameters().All(p => p.ParameterType == typeof(string)));
                 var methodArgs = args.Skip(4).ToArray<object>();
-                output.WriteLine(agent.GetService<Sync.IRemoteMethodExecuter>()?.InvokeMethod(method, null, methodArgs)
-                    ?? Need<IRemoteMethodExecuter>(agent).InvokeMethodAsync(method, null, methodArgs).GetAwaiter().GetResult());
+                output.WriteLine(agent.GetService<Sync.IRemoteMethodExecuter>() is { } executer ? executer.InvokeMethod(method, null, methodArgs)
+                    : Need<IRemoteMethodExecuter>(agent).InvokeMethodAsync(method, null, methodArgs).GetAwaiter().GetResult());
                 break;
             case "job":
                 var job = new ListFilesJob { Directory = a2 };

@@ -113,6 +113,7 @@ public class AgentTests : IClassFixture<AgentServices>
         File.WriteAllText(P("y.txt"), "");
         Environment.SetEnvironmentVariable("BMHOST_AGENT_TEST", "on the agent");
         Assert.Equal("remote", Agent(server, "invoke", "System.IO.File", "ReadAllText", P("x.txt")));
+        Assert.Equal("", Agent(server, "invoke", "System.Environment", "GetEnvironmentVariable", "BMHOST_AGENT_UNSET"));
         Assert.Equal("x.txt\ny.txt\n2 files", Agent(server, "job", dir).Replace("\r", ""));
         Assert.Equal("on the agent", Agent(server, "env", "BMHOST_AGENT_TEST"));
         Assert.Equal("", Agent(server, "env", "BMHOST_AGENT_UNSET"));
