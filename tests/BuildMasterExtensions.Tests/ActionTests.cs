@@ -94,6 +94,7 @@ public class ActionTests
         var html = File.ReadAllText(Path.Combine(this.work, "TRG", "notes.html"));
         Assert.Contains("<h1>Core One</h1>", html);
         Assert.Contains("<td>1 - Fix &lt;login&gt; (Closed)</td>", html);
+        Assert.Contains("<tr><td>1</td><td><b>", html);
         Assert.Contains("Ready for QA", html);
     }
 

@@ -288,7 +288,7 @@ public class PlanImporterTests : IDisposable
         Assert.Contains("<h1>Plans New</h1>", html);
         Assert.Contains("<tr class=\"odd\"><td>Deployables</td><td>Web<br />Lib</td></tr>", html);
         Assert.Contains("<tr><th>Issues</th></tr><tr><td>1 - Fix &lt;login&gt; (Closed)<br />It fails.</td></tr></table>", html);
-        Assert.Contains("<td>1</td><td><b>ann: </b>First cut<br />Last edited ann on 2024-05-01", html);
+        Assert.Contains("<tr><th>Notes</th></tr><tr><td>1</td><td><b>ann: </b>First cut<br />Last edited ann on 2024-05-01", html);
     }
 
     [Fact]

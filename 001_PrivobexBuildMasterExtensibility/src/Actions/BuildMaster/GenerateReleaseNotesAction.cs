@@ -203,6 +203,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                     // Each note writes two cells, sequence and author-with-text.
                     foreach (var note in notes)
                     {
+                        writer.WriteStartTag("tr");
                         writer.WriteStartTag("td");
                         writer.Write(note.ReleaseNote_Sequence);
                         writer.WriteEndTag();
@@ -217,6 +218,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                         // The last-edited text is formatted from the modifying user and date, then
                         // encoded.
                         writer.WriteEncodedText(WUtil.FormatFriendlyUserActionTime(note.ModifiedBy_User_Name, note.ModifiedOn_Date));
+                        writer.WriteEndTag();
                         writer.WriteEndTag();
                     }
 

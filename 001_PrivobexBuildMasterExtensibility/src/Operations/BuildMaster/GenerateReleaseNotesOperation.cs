@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
             {
                 html.Append("<table class=\"styled-table\"><tr><th>Notes</th></tr>");
                 foreach (var note in notes)
-                    html.Append($"<td>{note.ReleaseNote_Sequence}</td><td><b>{enc(note.CreatedBy_User_Name)}: </b>{enc(note.Notes_Text)}<br />Last edited {enc(WUtil.FormatFriendlyUserActionTime(note.ModifiedBy_User_Name, note.ModifiedOn_Date))}</td>");
+                    html.Append($"<tr><td>{note.ReleaseNote_Sequence}</td><td><b>{enc(note.CreatedBy_User_Name)}: </b>{enc(note.Notes_Text)}<br />Last edited {enc(WUtil.FormatFriendlyUserActionTime(note.ModifiedBy_User_Name, note.ModifiedOn_Date))}</td></tr>");
                 if (notes.Count == 0)
                     html.Append("<tr><td>There are no release notes to display for this release.</td></tr>");
                 html.Append("</table>");
