@@ -27,7 +27,7 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
         {
             // Runs before the action is saved. Looks for the instance matching both the file name
             // and the instance name, comparing case-insensitively. When there is no match but
-            // instances exist, it only requires deploy permission on at least one of them.
+            // instances exist, it requires deploy permission on all of them.
             this.ValidateBeforeSave += (s, e) =>
             {
                 var action = (ExportConfigurationFileAction)e.Extension;
@@ -49,9 +49,9 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Configuration
                 }
                 else if (instances.Any())
                 {
-                    // Passes if the user may deploy to any single instance. The wording of the
+                    // Passes only if the user may deploy to every instance. The wording of the
                     // message does not govern this check.
-                    if (!instances.Any(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, i.Application_Id, i.Environment_Id, null)))
+                    if (!instances.All(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ConfigurationFiles_DeployConfigurationFiles, null, i.Application_Id, i.Environment_Id, null)))
                     {
                         e.Message = "There is no configuration file instance with the specified name, or you do not have ConfigurationFiles_DeployConfigurationFiles privileges for all configuration file instance.";
                         e.ValidLevel = ValidationLevel.Error;
