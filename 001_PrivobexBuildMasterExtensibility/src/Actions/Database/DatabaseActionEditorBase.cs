@@ -86,7 +86,9 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Database
                     // overrides the user's later choice.
                     if (!this.IsPostBack && !string.IsNullOrEmpty(this.Request.QueryString["providerId"]))
                     {
-                        this.ddlProvider.SelectedValue = this.Request.QueryString["providerId"];
+                        var queryItem = this.ddlProvider.Items.FindByValue(this.Request.QueryString["providerId"]);
+                        if (queryItem != null)
+                            this.ddlProvider.SelectedValue = queryItem.Value;
                     }
 
                     if (authorizedProviders.Count() == provs.Count())
