@@ -166,6 +166,8 @@ public class ServiceActionTests : IDisposable
     {
         this.Bm("action", "CreateArtifactAction", "ArtifactName=Web");
         Run("--data", this.data, "--workdir", Path.Combine(this.root, "wd1"), "--app", "Depot", "--release", previous == "1" ? "4.0" : previous, "--build", "1", "action", "CreateArtifactAction", "ArtifactName=Web");
+        // A second run finds the first run's extracted files and replaces them.
+        Assert.EndsWith("Status: Succeeded", this.Bm("action", "CompareArtifactsReportingAction", "ArtifactName=Web", "OutputName=Changes", scope));
         Assert.EndsWith("Status: Succeeded", this.Bm("action", "CompareArtifactsReportingAction", "ArtifactName=Web", "OutputName=Changes", scope));
         var report = this.Report("Changes");
         Assert.Contains("<tr class=\"odd\"><td><div class=\"info-block error\">/gone.txt</div></td></tr><tr class=\"even\"><td><div class=\"info-block information\">/sub/b.txt</div></td></tr></tbody>", report);

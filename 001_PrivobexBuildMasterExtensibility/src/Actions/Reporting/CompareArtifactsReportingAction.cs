@@ -189,9 +189,13 @@ namespace Privobex.BuildMaster.Extensibility.Actions.Reporting
 
             var tempDir = this.CreateTempDirectory();
             // Fixed names under a per-deployable TMP folder; ExtractToDirectory throws if a file
-            // it would write already exists, so leftovers from an earlier run make this fail.
+            // it would write already exists, so leftovers from an earlier run are removed first.
             var currentExtractPath = Path.Combine(tempDir, "_CURR_ARTIFACT");
             var prevExtractPath = Path.Combine(tempDir, "_PREV_ARTIFACT");
+            if (Directory.Exists(currentExtractPath))
+                Directory.Delete(currentExtractPath, true);
+            if (Directory.Exists(prevExtractPath))
+                Directory.Delete(prevExtractPath, true);
 
             this.LogDebug("Extracting current artifact to: {0}", currentExtractPath);
 
