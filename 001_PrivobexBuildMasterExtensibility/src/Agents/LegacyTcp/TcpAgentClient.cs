@@ -42,7 +42,12 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
         {
             lock (this.activeJobs)
             {
-                var job = this.activeJobs[chunk.Id];
+                Job job;
+                if (!this.activeJobs.TryGetValue(chunk.Id, out job))
+                {
+                    Logger.Warning(string.Format("Chunk (id={0}, code={1}) did not have a matching job", chunk.Id, (TcpResponseCode)chunk.Code));
+                    return;
+                }
                 var code = (TcpResponseCode)chunk.Code;
 
                 job.ResponseCode = code;
@@ -168,6 +173,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
                 this.LogDebug("Waiting on job (id={0})...", job.Id);
                 job.WaitHandle.WaitOne();
                 this.LogDebug("Job (id={0}) completed: {1}", job.Id, job.ResponseCode);
+
+                if (job.ProtocolError != null)
+                    throw job.ProtocolError;
 
                 if (job.ResponseCode == TcpResponseCode.ActionFailed)
                 {
@@ -383,6 +391,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
                 }
                 else
                 {
+                    if (this.processJob.ProtocolError != null)
+                        throw this.processJob.ProtocolError;
+
                     if (this.processJob.ResponseCode == TcpResponseCode.ActionFailed)
                     {
                         var exceptionObject = this.processJob.CommandResponse as TcpAgentExceptionEnvelope;
