@@ -85,7 +85,10 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
             {
                 if (other == null)
                     return false;
-                return (this.Port == other.Port && this.HostName == other.HostName);
+                return (this.Port == other.Port && this.HostName == other.HostName
+                    && this.SecurityToken == other.SecurityToken
+                    && this.Ssl == other.Ssl
+                    && this.IgnoreCertificateErrors == other.IgnoreCertificateErrors);
             }
             public override bool Equals(object obj)
             {
