@@ -210,6 +210,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
         protected override void OnConnectionClosed(EventArgs e)
         {
             ThreadPool.QueueUserWorkItem(_ => this.TerminateAllProcesses());
+            ThreadPool.QueueUserWorkItem(_ => this.TerminateAllRemoteJobs());
             base.OnConnectionClosed(e);
         }
 
