@@ -52,10 +52,10 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
             // null value.
             new XElement(
                 "CommandResult",
-                new XAttribute("Result", this.Result),
-                new XAttribute("ExceptionType", this.ExceptionType),
-                new XAttribute("ExceptionMessage", this.ExceptionMessage),
-                new XAttribute("ExceptionStackTrace", this.ExceptionStackTrace)
+                new XAttribute("Result", this.Result ?? ""),
+                new XAttribute("ExceptionType", this.ExceptionType ?? ""),
+                new XAttribute("ExceptionMessage", this.ExceptionMessage ?? ""),
+                new XAttribute("ExceptionStackTrace", this.ExceptionStackTrace ?? "")
             ).WriteTo(writer);
         }
 
