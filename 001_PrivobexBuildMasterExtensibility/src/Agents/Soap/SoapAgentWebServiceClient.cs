@@ -26,6 +26,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Soap
         }
 
         [SoapHeader("SecurityToken", Direction = SoapHeaderDirection.In)]
+        [SoapHeader("ProtocolVersion", Direction = SoapHeaderDirection.In)]
         [SoapDocumentMethodAttribute("http://privobex.com/webservices/BuildMaster/agentWebService/ExecuteAgentCommand", RequestNamespace = Namespace, ResponseNamespace = Namespace, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public CommandResult ExecuteAgentCommand(string commandXml)
         {
