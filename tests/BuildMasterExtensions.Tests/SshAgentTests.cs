@@ -127,6 +127,9 @@ public class SshAgentTests : IClassFixture<Sshd>
         Agent("ssh", "unzip", P("src.zip"), P("out"));
         Assert.Equal("out/sub/\nout/sub/a.txt 5", Agent("ssh", "dir", dir, "out/**").Replace("\r", ""));
         Assert.StartsWith("error: ", Agent("ssh", "unzip", P("missing.zip"), P("out")));
+        // A missing source folder archives nothing, not the files of the login folder.
+        Agent("ssh", "write", $"/home/{Sshd.User}/home.txt", "h");
+        Assert.StartsWith("error: ", Agent("ssh", "zip", P("missing"), P("home.zip")));
     }
 
     [Theory]

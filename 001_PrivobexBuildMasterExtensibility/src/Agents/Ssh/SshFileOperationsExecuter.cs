@@ -322,9 +322,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
                 throw new ArgumentNullException(nameof(targetFileName));
 
             // The star is expanded after the cd, so archive entries are relative to sourcePath,
-            // and dot-prefixed names at the top level are left out. The separator is ";" rather
-            // than "&&", so zip still runs in the current directory if the cd fails.
-            string zipCommand = $"cd {QuoteArgument(sourcePath)}; zip -ry {QuoteArgument(targetFileName)} *";
+            // and dot-prefixed names at the top level are left out. The separator is "&&", so
+            // zip does not run if the cd fails.
+            string zipCommand = $"cd {QuoteArgument(sourcePath)} && zip -ry {QuoteArgument(targetFileName)} *";
 
             var result = await this.session.ExecuteCommandAsync(zipCommand, CancellationToken.None).ConfigureAwait(false);
             if (result.ExitCode != 0)
@@ -338,9 +338,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
             if (string.IsNullOrEmpty(targetPath))
                 throw new ArgumentNullException(nameof(targetPath));
 
-            // -o overwrites existing files whether or not overwrite is set, since the flag is not
-            // used here.
-            var result = await this.session.ExecuteCommandAsync($"unzip -o {QuoteArgument(sourceFileName)} -d {QuoteArgument(targetPath)}", CancellationToken.None).ConfigureAwait(false);
+            // -o overwrites existing files when overwrite is set; -n leaves them untouched
+            // otherwise.
+            var result = await this.session.ExecuteCommandAsync($"unzip {(overwrite ? "-o" : "-n")} {QuoteArgument(sourceFileName)} -d {QuoteArgument(targetPath)}", CancellationToken.None).ConfigureAwait(false);
             if (result.ExitCode != 0)
                 throw new IOException(string.Join(" ", result.Error));
         }
