@@ -110,9 +110,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Ssh
         private async Task ExecuteProcessInternal()
         {
             // The working directory and file name are single-quoted, but the arguments are
-            // inserted as given, so the remote shell splits and expands them. A cd failure does
-            // not stop the program from running.
-            var command = $"{{ cd {QuoteForShell(this.workingDirectory)}; {QuoteForShell(this.fileName)} {this.arguments}; }}";
+            // inserted as given, so the remote shell splits and expands them. A cd failure
+            // stops the program from running.
+            var command = $"{{ cd {QuoteForShell(this.workingDirectory)} && {QuoteForShell(this.fileName)} {this.arguments}; }}";
 
             try
             {
