@@ -236,7 +236,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                     writer.Write(typeName);
                 }
 
-                writer.Write((Int32)value);
+                writer.Write(Convert.ToInt32(value));
             }
             else if (value is Boolean)
             {
