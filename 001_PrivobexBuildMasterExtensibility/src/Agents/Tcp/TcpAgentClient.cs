@@ -50,7 +50,12 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
         {
             lock (this.activeJobs)
             {
-                var job = this.activeJobs[chunk.Id];
+                Job job;
+                if (!this.activeJobs.TryGetValue(chunk.Id, out job))
+                {
+                    Logger.Warning("Chunk (id={0}, code={1}) did not have a matching job", chunk.Id, (TcpResponseCode)chunk.Code);
+                    return;
+                }
                 var responseCode = (TcpResponseCode)chunk.Code;
                 job.ResponseCode = responseCode;
 
@@ -154,6 +159,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                 job.WaitHandle.WaitOne();
 
                 this.LogDebug("Job (id={0}) completed: {1}", job.Id, job.ResponseCode);
+                if (job.ProtocolError != null)
+                    throw job.ProtocolError;
                 if (job.ResponseCode == TcpResponseCode.ActionFailed)
                 {
                     var envelope = job.CommandResponse as TcpAgentExceptionEnvelope;
@@ -360,6 +367,8 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             {
                 if (this.processJob.WaitHandle.WaitOne(milliseconds ?? -1))
                 {
+                    if (this.processJob.ProtocolError != null)
+                        throw this.processJob.ProtocolError;
                     if (this.processJob.ResponseCode == TcpResponseCode.ActionFailed)
                     {
                         var envelope = this.processJob.CommandResponse as TcpAgentExceptionEnvelope;
