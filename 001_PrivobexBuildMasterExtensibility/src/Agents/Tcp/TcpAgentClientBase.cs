@@ -200,7 +200,20 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
                 Array.Resize(ref this.receiveBuffer, this.receiveBuffer.Length * 2);
 
             // request more, writing into buffer
-            this.networkStream.BeginRead(this.receiveBuffer, this.receivedBytesCount, this.receiveBuffer.Length - this.receivedBytesCount, this.dataReceivedHandler, null);
+            var stream = this.networkStream;
+            if (stream == null)
+                return;
+
+            try
+            {
+                stream.BeginRead(this.receiveBuffer, this.receivedBytesCount, this.receiveBuffer.Length - this.receivedBytesCount, this.dataReceivedHandler, null);
+            }
+            catch (Exception ex)
+            {
+                this.LogDebug("Exception in on BeginRead: {0}", ex);
+                this.LogDebug("Raising ConnectionClosed event...");
+                this.OnConnectionClosed(EventArgs.Empty);
+            }
         }
         private bool TryDecodeResponse(out Chunk response)
         {
