@@ -66,7 +66,7 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter.ActionConverters
 
                 return new PackageChangeScriptsOperation
                 {
-                    DatabaseType = Type.GetType(action.ProviderType).GetCustomAttribute<DisplayNameAttribute>().DisplayName,
+                    DatabaseType = Type.GetType(action.ProviderType)?.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName,
                     ExecutableName = context.ConvertLegacyExpression(executableName),
                     ConnectionString = AH.NullIf(context.ConvertLegacyExpression(action.ConnectionString), string.Empty),
                     AdditionalFilesPath = action.IncludeAdditionalScriptFiles ? AH.CoalesceStr(context.ConvertLegacyExpression(action.OverriddenSourceDirectory), "$CurrentDirectory") : null
