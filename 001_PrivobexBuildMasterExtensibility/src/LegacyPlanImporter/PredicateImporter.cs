@@ -66,17 +66,18 @@ namespace Privobex.BuildMaster.Extensibility.LegacyPlanImporter
         );
         private static Predicate Convert(ExecutionStatusPredicate predicate)
         {
-            // NoErrors and AllSucceeded both map to the "normal" state. AnyWarningsOrErrors
-            // compares only against "warning".
+            // NoErrors is any state other than "error", and AllSucceeded maps to the "normal"
+            // state. AnyWarningsOrErrors is any state other than "normal".
             switch (predicate.TrueCondition)
             {
                 case ExecutionStatusPredicate.Condition.NoErrors:
+                    return new InequalityPredicate("$ExecutionState", "error");
                 case ExecutionStatusPredicate.Condition.AllSucceeded:
                     return new EqualityPredicate("$ExecutionState", "normal");
                 case ExecutionStatusPredicate.Condition.AnyWarnings:
                     return new EqualityPredicate("$ExecutionState", "warning");
                 case ExecutionStatusPredicate.Condition.AnyWarningsOrErrors:
-                    return new EqualityPredicate("$ExecutionState", "warning");
+                    return new InequalityPredicate("$ExecutionState", "normal");
                 case ExecutionStatusPredicate.Condition.AnyErrors:
                     return new EqualityPredicate("$ExecutionState", "error");
                 default:
