@@ -381,7 +381,8 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
             }
             catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionRefused)
             {
-                log.LogWarning($"The connection was refused by the remote server. If the remote server has a firewall, make sure port {endpoint.Port} is open.");
+                log.LogError($"The connection was refused by the remote server. If the remote server has a firewall, make sure port {endpoint.Port} is open.");
+                return null;
             }
             catch (Exception ex)
             {
