@@ -69,10 +69,12 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers
             if (notifier == null)
                 throw new System.InvalidOperationException("Expected ApplicationEmailNotifierBase instance.");
 
-            // Throws if the stored id no longer appears in the list, for example when the
-            // application or environment was deleted.
-            this.ddlEnvironments.SelectedValue = notifier.EnvironmentId.ToString();
-            this.ddlApplications.SelectedValue = notifier.ApplicationId.ToString();
+            // If the stored id no longer appears in the list, for example when the
+            // application or environment was deleted, the "0" item stays selected.
+            if (this.ddlEnvironments.Items.FindByValue(notifier.EnvironmentId.ToString()) != null)
+                this.ddlEnvironments.SelectedValue = notifier.EnvironmentId.ToString();
+            if (this.ddlApplications.Items.FindByValue(notifier.ApplicationId.ToString()) != null)
+                this.ddlApplications.SelectedValue = notifier.ApplicationId.ToString();
 
             base.BindToForm(notifier);
         }
