@@ -51,8 +51,12 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.Approvals
         public override void BindToForm(NotifierBase extension)
         {
             var trigger = (ApprovalRequiredTrigger)extension;
-            // Setting SelectedValue to an id no longer listed, such as a deleted application,
-            // makes the list throw.
+            // An id no longer listed, such as a deleted application, is added to the list so
+            // that it stays selected.
+            if (this.ddlApplications.Items.FindByValue(trigger.ApplicationId.ToString()) == null)
+                this.ddlApplications.Items.Add(new ListItem(trigger.ApplicationId.ToString(), trigger.ApplicationId.ToString()));
+            if (this.ddlEnvironments.Items.FindByValue(trigger.EnvironmentId.ToString()) == null)
+                this.ddlEnvironments.Items.Add(new ListItem(trigger.EnvironmentId.ToString(), trigger.EnvironmentId.ToString()));
             this.ddlApplications.SelectedValue = trigger.ApplicationId.ToString();
             this.ddlEnvironments.SelectedValue = trigger.EnvironmentId.ToString();
         }
