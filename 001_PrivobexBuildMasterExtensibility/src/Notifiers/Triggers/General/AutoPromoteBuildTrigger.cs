@@ -78,7 +78,7 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
                     // the whole promotion; all entries must match.
                     if (!allVariables.TryGetValue(arr[0], out requiredValue))
                         return;
-                    if (!string.Equals(arr[1], requiredValue, StringComparison.OrdinalIgnoreCase))
+                    if (arr.Length > 1 && !string.Equals(arr[1], requiredValue, StringComparison.OrdinalIgnoreCase))
                         return;
                 }
             }
