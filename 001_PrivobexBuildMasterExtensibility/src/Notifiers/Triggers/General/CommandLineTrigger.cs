@@ -140,30 +140,29 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
             DateTime startTime = DateTime.UtcNow;
             bool standardError = false;
 
-            // Both streams are drained on a separate thread so the program cannot block on a full
+            // Both streams are drained on separate threads so the program cannot block on a full
             // pipe while the timeout is measured here; with FailOnStandardError the first
             // non-empty error line ends the wait early.
+            Thread output = new Thread(delegate()
+                {
+                    process.StandardOutput.ReadToEnd();
+                });
+            output.IsBackground = true;
+            output.Start();
+
             Thread t = new Thread(delegate()
                 {
-                    while (!process.HasExited)
+                    string line;
+                    while ((line = process.StandardError.ReadLine()) != null)
                     {
-                        if (process.StandardOutput.Read() >= 0)
+                        if (this.FailOnStandardError && !string.IsNullOrEmpty(line))
                         {
-                            process.StandardOutput.ReadLine();
+                            standardError = true;
+                            return;
                         }
-
-                        if (process.StandardError.Read() >= 0)
-                        {
-                            string line = process.StandardError.ReadLine();
-                            if (this.FailOnStandardError && !string.IsNullOrEmpty(line))
-                            {
-                                standardError = true;
-                                return;
-                            }
-                        }
-
-                        Thread.Sleep(50);
                     }
+
+                    process.WaitForExit();
                 });
 
             t.Start();
@@ -186,6 +185,14 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
             // Standard error output fails the run regardless of SuccessExitCode.
             if (standardError)
             {
+                try
+                {
+                    process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+
                 return false;
             }
 
