@@ -70,6 +70,9 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
                 }
             }
 
+            if (maxProgress == 0)
+                return null;
+
             return new OperationProgress((int)(100.0 * runningProgress / maxProgress));
         }
 
