@@ -113,9 +113,11 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
             }
 
             // Incomplete executions whose status could not be read add nothing to either sum, so
-            // progress is averaged only over those reporting. If none report, expectedProgress
-            // stays zero and this divides by zero. Example: two executions at 40 and 80 give 100 *
+            // progress is averaged only over those reporting. If none report, no progress is
+            // reported. Example: two executions at 40 and 80 give 100 *
             // 120 / 200 = 60.
+            if (expectedProgress == 0)
+                return null;
             return new OperationProgress((int)(100.0 * totalProgress / expectedProgress));
         }
 
