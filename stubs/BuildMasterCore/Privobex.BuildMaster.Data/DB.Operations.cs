@@ -83,7 +83,6 @@ namespace Privobex.BuildMaster.Data
             public ImportedDeployables[] Applications_GetImportedDeployables(int applicationId) => Rows<ImportedDeployables>("ImportedDeployables").Where(d => d.Application_Id == applicationId).ToArray();
 
             public Releases_Extended Releases_GetReleaseSlim(int? applicationId, string releaseNumber) => DB.Releases_GetReleaseSlim(applicationId, releaseNumber);
-            public Releases_Extended Releases_GetReleaseSlim(ApplicationId applicationId, string releaseNumber) => DB.Releases_GetReleaseSlim(applicationId.Id, releaseNumber);
             public Task<Releases_Slim> Releases_GetReleaseSlimAsync(int? applicationId, string releaseNumber) =>
                 Task.FromResult(Rows<Releases_Slim>("Releases").FirstOrDefault(r => r.Application_Id == applicationId && Eq(r.Release_Number, releaseNumber)));
             public Task<Releases_Slim> Releases_GetReleaseSlimByIdAsync(int? releaseId) => Task.FromResult(Rows<Releases_Slim>("Releases").FirstOrDefault(r => r.Release_Id == releaseId));

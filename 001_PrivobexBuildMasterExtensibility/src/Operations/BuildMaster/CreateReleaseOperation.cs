@@ -164,7 +164,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
                 {
                     // The release is looked up by the number just returned, so this lookup depends
                     // on the creation above having succeeded.
-                    var release = db.Releases_GetReleaseSlim(applicationId, releaseNumber);
+                    var release = db.Releases_GetReleaseSlim(applicationId.Id, releaseNumber);
 
                     foreach (var v in this.Variables)
                     {
