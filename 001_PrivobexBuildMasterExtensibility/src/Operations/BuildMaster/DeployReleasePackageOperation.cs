@@ -160,16 +160,20 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
                     // for each build that gets past the checks above.
                     var environments = DB.Environments_GetEnvironments(null).ToDictionary(env => env.Environment_Name, env => env.Environment_Id, StringComparer.OrdinalIgnoreCase);
 
+                    bool missingEnvironment = false;
                     foreach (var target in targetStage.Targets.Where(t => !string.IsNullOrEmpty(t.EnvironmentName)))
                     {
                         if (!environments.ContainsKey(target.EnvironmentName))
                         {
-                            // This only logs. Whether the level is error or warning depends on
-                            // FailIfCannotPromote. The loop does not skip the build, so the
-                            // promotion below still goes ahead.
+                            // Whether the level is error or warning depends on
+                            // FailIfCannotPromote. After all targets are checked, the build is
+                            // skipped, so no promotion goes ahead.
                             this.Log(this.FailIfCannotPromote ? MessageLevel.Error : MessageLevel.Warning, $"Cannot promote {build.Application_Name} {build.Release_Number} build {build.Build_Number} because the environment \"{target.EnvironmentName}\" targeted does not exist.");
+                            missingEnvironment = true;
                         }
                     }
+                    if (missingEnvironment)
+                        continue;
 
                     int promotionId = Privobex.BuildMaster.API.Builds.PromoteBuild(build.Application_Id, build.Release_Number, build.Build_Number, targetStage.Name, null, this.Force, null);
                     this.LogDebug($"{application.Application_Name} {releaseNumber} build {build.Build_Number} promoted (promotion ID={promotionId}).");
