@@ -114,9 +114,12 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
                     ? await db.Builds_GetBuildsForReleaseAsync(release.Release_Id, "Active")
                     : await db.Builds_GetBuildsAsync(bmContext.ApplicationId, null, "Active");
 
-                // Build numbers are matched case-insensitively and the first match is used, which
-                // matters when builds of several releases are searched.
-                build = builds.FirstOrDefault(b => string.Equals(b.Build_Number, this.BuildNumber, StringComparison.OrdinalIgnoreCase));
+                // Build numbers are matched case-insensitively and a number matching more than one
+                // build is rejected, which matters when builds of several releases are searched.
+                var matches = builds.Where(b => string.Equals(b.Build_Number, this.BuildNumber, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (matches.Count > 1)
+                    throw new ExecutionFailureException($"Build {this.BuildNumber} matches more than one build; specify ReleaseNumber.");
+                build = matches.FirstOrDefault();
                 if (build == null)
                     throw new ExecutionFailureException($"Build {this.BuildNumber} of release {release?.Release_Name ?? "(none)"} not Active or not found.");
             }
