@@ -119,7 +119,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
                 if (q != null)
                     return q.Task;
 
-                q = new QueuedExecutionInfo(context.ExecutionId, context.CancellationToken);
+                q = new QueuedExecutionInfo(context.ExecutionId, context.CancellationToken) { RoleName = roleName };
                 this.queued.Add(q);
                 return q.Task;
             }
@@ -198,6 +198,8 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
 
             public int ExecutionId { get; }
 
+            public string RoleName { get; set; }
+
             public Task<ServerInfo> Task => this.tcs.Task;
 
             public void SetComplete(ServerInfo server)
@@ -219,8 +221,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
         }
 
         /// <summary>
-        /// Must be called under syncLock. Looks at all servers, not the role each waiter asked for,
-        /// so a waiter may receive a server outside its role.
+        /// Must be called under syncLock. Each waiter is offered only servers in the role it asked for.
         /// </summary>
         private void NotifyWaiting()
         {
@@ -241,7 +242,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.Servers
             {
                 // Each waiter, in queue order, takes the first unheld server; waiters left without
                 // one stay queued.
-                foreach (var server in servers)
+                foreach (var server in GetServers(q.RoleName, Logger.Null))
                 {
                     if (!this.acquired.ContainsKey(server))
                     {
