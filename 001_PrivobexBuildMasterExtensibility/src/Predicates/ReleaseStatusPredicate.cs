@@ -75,9 +75,8 @@ namespace Privobex.BuildMaster.Extensibility.Predicates
             this.radioButtons.Items.Add(new System.Web.UI.WebControls.ListItem("Active", ReleaseStatus.Active));
             this.radioButtons.Items.Add(new System.Web.UI.WebControls.ListItem("Canceled", ReleaseStatus.Cancelled));
             this.radioButtons.Items.Add(new System.Web.UI.WebControls.ListItem("Deployed", ReleaseStatus.Deployed));
-            // The default selection value comes from LegacyExecutionStatus, not ReleaseStatus; it
-            // selects an item only if its text equals one of the three release status values.
-            this.radioButtons.SelectedValue = LegacyExecutionStatus.Succeeded;
+            // The default selection matches the predicate's default status.
+            this.radioButtons.SelectedValue = ReleaseStatus.Deployed;
             Controls.Add(this.radioButtons);
         }
     }
