@@ -98,9 +98,9 @@ namespace Privobex.Extensions.Operations
             string status;
             string description;
 
-            // A blank or whitespace Status means automatic: the status is derived from how the
+            // A blank, whitespace or "auto" Status means automatic: the status is derived from how the
             // execution has gone so far, not from the Status property.
-            if (string.IsNullOrWhiteSpace(this.Status))
+            if (string.IsNullOrWhiteSpace(this.Status) || string.Equals(this.Status.Trim(), "auto", StringComparison.OrdinalIgnoreCase))
             {
                 (status, description) = context.ExecutionStatus switch
                 {
@@ -111,7 +111,7 @@ namespace Privobex.Extensions.Operations
             }
             else
             {
-                // An explicit status, including "auto", is passed through as written; only a blank
+                // An explicit status is passed through as written; only a blank or "auto"
                 // value triggers the derived branch.
                 status = this.Status;
                 // Description is used for every explicit status; the Normal, Warning and Error
