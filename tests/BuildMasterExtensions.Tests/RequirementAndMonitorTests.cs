@@ -97,7 +97,7 @@ public class RequirementAndMonitorTests
     [Fact]
     public void TimeBasedRequirementNamesTheConfiguredWeek()
     {
-        int week = DateTime.Now.Day / 7 + 1 == 2 ? 3 : 2;
+        int week = (DateTime.Now.Day - 1) / 7 + 1 == 2 ? 3 : 2;
         Assert.EndsWith($"NotApproved: It is not week {week} of the month.", Bm($"{Build1} requirement TimeBasedPromotionRequirement WeekOfMonth={week}"));
         Assert.Equal("error: A promotion needs an application (--app).", Bm("requirement IssuesClosedPromotionRequirement"));
     }

@@ -60,7 +60,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
             if (this.WeekOfMonth > 0)
             {
                 // Integer division gives, for example, day 15 as week 3 and day 6 as week 1.
-                int weekOfMonth = (now.Day / 7) + 1;
+                int weekOfMonth = ((now.Day - 1) / 7) + 1;
                 if (weekOfMonth != this.WeekOfMonth)
                 {
                     return new PromotionRequirementStatus(PromotionRequirementState.NotApproved, new RichDescription("It is not week ", new Hilite(this.WeekOfMonth.ToString()), " of the month."));
