@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
                 GetSearchResultProperty(sr, this.UserNamePropertyName),
                 GetSearchResultProperty(sr, this.DisplayNamePropertyName),
                 GetSearchResultProperty(sr, this.EmailAddressPropertyName)
-                );
+                ) { UserNameProperty = this.UserNamePropertyName };
         }
         private static System.DirectoryServices.DirectorySearcher CreateGlobalCatalogSearcher(string userName = null, string password = null)
         {
@@ -189,13 +189,23 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
                     return null;
 
                 gcSearcher.Filter = string.Format("(&{0}(objectSid={1}))", additionalFilter, userNameSid);
-                return gcSearcher.FindOne();
+                try
+                {
+                    return gcSearcher.FindOne();
+                }
+                catch (DirectoryServicesCOMException)
+                {
+                    if (password == null)
+                        throw;
+                    return null;
+                }
             }
         }
 
         private sealed class LdapMultiDomainUserInfo : UserInfo
         {
             private Lazy<IEnumerable<string>> groups;
+            internal string UserNameProperty = "userPrincipalName";
             public LdapMultiDomainUserInfo(string userName, string displayName, string emailAddress)
                 : base(userName, displayName, emailAddress)
             {
@@ -211,7 +221,7 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
             {
                 return GetGroupNames(this.UserName);
             }
-            private static IEnumerable<string> GetGroupNames(string userPrincipalName)
+            private IEnumerable<string> GetGroupNames(string userPrincipalName)
             {
                 if (string.IsNullOrEmpty(userPrincipalName))
                     return Enumerable.Empty<string>();
@@ -220,7 +230,7 @@ namespace Privobex.BuildMaster.Extensibility.Providers.UserDirectory
 
                 using (var gcSearcher = CreateGlobalCatalogSearcher())
                 {
-                    gcSearcher.Filter = string.Format("(userPrincipalName={0})", currentUser);
+                    gcSearcher.Filter = string.Format("({0}={1})", this.UserNameProperty, currentUser);
 
                     var result = gcSearcher.FindOne();
                     if (result == null)
