@@ -90,7 +90,7 @@ namespace Privobex.BuildMaster.Extensibility.VariableFunctions.Credentials
             }
             else
             {
-                return value.ToString();
+                return value?.ToString();
             }
         }
     }
