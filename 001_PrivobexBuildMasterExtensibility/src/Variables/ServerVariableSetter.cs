@@ -40,7 +40,8 @@ namespace Privobex.BuildMaster.Extensibility.Variables
 
             this.Items.AddRange(environmentsAndServers.Select(s => new ListItem(s.Server_Name)).ToArray());
 
-            this.SelectedValue = defaultValue;
+            if (this.Items.FindByValue(defaultValue) != null)
+                this.SelectedValue = defaultValue;
             if (string.IsNullOrEmpty(defaultValue))
             {
                 // With no default, the blank item fails validation, so a server must be picked.
