@@ -57,6 +57,9 @@ namespace Privobex.ProGet.Uninstaller
                 Task.Factory.StartNew(() => UninstallProGetTask.Uninstall(options), TaskCreationOptions.LongRunning)
                     .ContinueWith(t => this.Dispatcher.BeginInvoke((Action)(() => 
                         {
+                            if (t.IsFaulted)
+                                MessageBox.Show(this, t.Exception.GetBaseException().Message, "Uninstall failed", MessageBoxButton.OK, MessageBoxImage.Error);
+
                             // This must be reset before Close, or OnClosing cancels the close.
                             this.canClose = true;
                             this.Close();
