@@ -148,15 +148,19 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
                                 env => env.Environment_Id,
                                 StringComparer.OrdinalIgnoreCase
                             );
+                        bool missingEnvironment = false;
                         foreach (var t in stage.Targets.Where(t => !string.IsNullOrEmpty(t.EnvironmentName)))
                         {
                             if (!environments.ContainsKey(t.EnvironmentName))
                             {
-                                // An unknown environment is only logged; the promotion below still
-                                // runs for this build.
+                                // An unknown environment is logged, and after all targets are
+                                // checked this build is skipped.
                                 this.Log(this.FailIfCannotPromote ? MessageLevel.Error : MessageLevel.Warning, $"Cannot promote {build.Application_Name} {build.Release_Number} build {build.Build_Number} to {this.ToStage} because the environment \"{t.EnvironmentName}\" targeted does not exist.");
+                                missingEnvironment = true;
                             }
                         }
+                        if (missingEnvironment)
+                            continue;
 
                         // Only this branch passes the stored variable list to the promotion.
                         var ids = Privobex.BuildMaster.API.Builds.CreateExecutionsForStagePromotion(
