@@ -64,7 +64,7 @@ public class OperationTests
     [Theory]
     [InlineData("", "$.Releases[?(@.Release_Number=='1.2.1')].Pipeline_Name", "Standard", "Create-Release", "Application=Accounts", "Pipeline=Standard", "Variables=%(Color: blue)")]
     [InlineData("", "$.Builds[?(@.Release_Id==3)].Build_Number", "1", "Create-Build", "Application=Accounts", "Variables=%(RC: @(a, b))")]
-    [InlineData("", "$.BuildPromotions[?(@.Build_Id==2)].PipelineStage_Name", "Integration, Testing", "Deploy-Build", "Application=Accounts", "ReleaseNumber=1.1.0", "BuildNumber=2")]
+    [InlineData("", "$.BuildPromotions[?(@.Build_Id==1)].PipelineStage_Name", "Integration", "Deploy-Build", "Application=Accounts", "ReleaseNumber=1.1.0", "BuildNumber=1")]
     [InlineData("", "$.Variables[?(@.Environment_Id==2)].Variable_Value", "eu", "Set-ConfigurationVariable", "Variable=Region", "Value=eu", "Environment=Production", "Application=Accounts")]
     [InlineData(Release, "$.Variables[?(@.Release_Id==2)].Variable_Value", "Accounts", "Set-ReleaseVariable", "Variable=Owner", "Value=$ExpandVariables($ApplicationName)")]
     [InlineData("--execution 10", "$.Executions[?(@.Execution_Id==10)].Priority", "3", "Set-Execution-Priority", "Priority=3")]
@@ -131,7 +131,7 @@ public class OperationTests
     [InlineData("has already been promoted to \"Integration\" stage|Error: No executions were created.", "ReleaseNumber=1.1.0", "BuildNumber=2", "To=Integration", "FailIfCannotDeploy=true")]
     [InlineData("Warning: Accounts 1.1.0 has no active build 3", "ReleaseNumber=1.1.0", "BuildNumber=3")]
     [InlineData("Warning: No executions were created.", "ReleaseNumber=latest")]
-    [InlineData("Information: Cannot promote Accounts 1.1.0 build 2 because the environment \"Testing\" targeted does not exist.", "ReleaseNumber=all", "BuildNumber=2")]
+    [InlineData("Information: Cannot promote Accounts 1.1.0 build 2 because the environment \"Testing\" targeted does not exist.|Warning: No executions were created.", "ReleaseNumber=all", "BuildNumber=2")]
     public void DeploysToTheNextStage(string expected, params string[] arguments)
     {
         var output = Operation(Data(Json), "", new[] { "Deploy-Build", "Application=Accounts" }.Concat(arguments).ToArray());

@@ -195,17 +195,21 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
 
                     this.LogInformation($"Promoting {application.Application_Name} {release} build {build.Build_Number} to {targetStage.Name}...");
 
-                    // A missing target environment is only logged, as a warning when
-                    // FailIfCannotPromote is set and as information otherwise; promotion still
-                    // goes ahead.
+                    // A missing target environment is logged, as a warning when
+                    // FailIfCannotPromote is set and as information otherwise, and the build is
+                    // skipped.
                     var environments = (await Data.DB.Environments_GetEnvironmentsAsync()).Select(e => e.Environment_Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                    bool missingEnvironment = false;
                     foreach (var environmentTarget in targetStage.Targets.Where(t => !string.IsNullOrEmpty(t.EnvironmentName)))
                     {
                         if (!environments.Contains(environmentTarget.EnvironmentName))
                         {
                             LogSink.Log(this, this.FailIfCannotPromote ? Diagnostics.MessageLevel.Warning : Diagnostics.MessageLevel.Information, $"Cannot promote {build.Application_Name} {build.Release_Number} build {build.Build_Number} because the environment \"{environmentTarget.EnvironmentName}\" targeted does not exist.");
+                            missingEnvironment = true;
                         }
                     }
+                    if (missingEnvironment)
+                        continue;
 
                     // Deployment uses the promotion ID returned here, so promotion must come
                     // first.
