@@ -182,14 +182,19 @@ namespace Privobex.BuildMaster.Extensibility.Operations.BuildMaster
                     // stage and build comparisons used elsewhere. It is reloaded for each build
                     // that reaches this point.
                     var environments = new HashSet<string>((await new DB.Context(false).Environments_GetEnvironmentsAsync()).Select(e => e.Environment_Name), StringComparer.OrdinalIgnoreCase);
+                    bool missingEnvironment = false;
                     foreach (var target in targetStage.Targets.Where(t => !string.IsNullOrEmpty(t.EnvironmentName)))
                     {
-                        // A missing environment is only logged, never a reason to skip. Even at
-                        // Error level the loop continues and the build is still promoted and
-                        // deployed.
+                        // A missing environment is logged, and after all targets are checked the
+                        // build is skipped.
                         if (!environments.Contains(target.EnvironmentName))
+                        {
                             this.Log(this.FailIfCannotPromote ? MessageLevel.Error : MessageLevel.Warning, $"Cannot promote {build.Application_Name} {build.Release_Number} build {build.Build_Number} because the environment \"{target.EnvironmentName}\" targeted does not exist.");
+                            missingEnvironment = true;
+                        }
                     }
+                    if (missingEnvironment)
+                        continue;
 
                     int promotionId = await buildModel.PromoteBuildAsync(targetStage.Name, null, this.Force);
                     this.LogDebug($"{application.Application_Name} {releaseNumber} build {build.Build_Number} promoted (promotion ID={promotionId}).");
