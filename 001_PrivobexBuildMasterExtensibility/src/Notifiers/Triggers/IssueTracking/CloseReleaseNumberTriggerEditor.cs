@@ -64,10 +64,12 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.IssueTracking
             this.EnsureChildControls();
 
             var n = (CloseReleaseNumberTrigger)extension;
-            // Setting SelectedValue to an id no longer in the list throws, for example after an
-            // application is deleted.
-            this.ddlApplications.SelectedValue = n.ApplicationId.ToString();
-            this.ddlApplicationGroups.SelectedValue = n.ApplicationGroupId.ToString();
+            // An id no longer in the list, for example after an application is deleted, is not
+            // selected.
+            if (this.ddlApplications.Items.FindByValue(n.ApplicationId.ToString()) != null)
+                this.ddlApplications.SelectedValue = n.ApplicationId.ToString();
+            if (this.ddlApplicationGroups.Items.FindByValue(n.ApplicationGroupId.ToString()) != null)
+                this.ddlApplicationGroups.SelectedValue = n.ApplicationGroupId.ToString();
         }
         public override NotifierBase CreateFromForm()
         {
