@@ -176,7 +176,8 @@ namespace Privobex.BuildMaster.Extensibility.Actions.BuildMaster
             else if(action.ApplicationGroupId > 0)
             {
                 this.rbApplicationGroup.Checked = true;
-                this.ddlApplicationGroupId.SelectedValue = action.ApplicationGroupId.ToString();
+                if (this.ddlApplicationGroupId.Items.FindByValue(action.ApplicationGroupId.ToString()) != null)
+                    this.ddlApplicationGroupId.SelectedValue = action.ApplicationGroupId.ToString();
             }
             else
             {
