@@ -46,7 +46,10 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 
             public bool Equals(TcpAgentClientPool.Endpoint other)
             {
-                return other != null && (this.Port == other.Port && !(this.HostName != other.HostName));
+                return other != null && (this.Port == other.Port && !(this.HostName != other.HostName)
+                    && this.SecurityToken == other.SecurityToken
+                    && this.Ssl == other.Ssl
+                    && this.IgnoreCertificateErrors == other.IgnoreCertificateErrors);
             }
 
             public override bool Equals(object obj)
