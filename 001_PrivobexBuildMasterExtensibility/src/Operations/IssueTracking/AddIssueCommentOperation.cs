@@ -102,10 +102,10 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
             if (buildMasterContext == null)
                 throw new NotSupportedException("Context must be IGenericBuildMasterContext");
 
-            var provider2 = provider as Extensibility.Providers.IssueTracking.IUpdatingProvider;
+            var updatingProvider = provider as Extensibility.Providers.IssueTracking.IUpdatingProvider;
             // Implementing IUpdatingProvider is not enough on its own; the provider must also
             // report that it can append descriptions.
-            if (provider2 == null || !provider2.CanAppendIssueDescriptions)
+            if (updatingProvider == null || !updatingProvider.CanAppendIssueDescriptions)
             {
                 this.LogError("The application issue tracker does not support updating issues.");
                 return;
@@ -128,7 +128,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
                 this.LogDebug("Appending description to issue with ID " + issue.IssueId + "...");
                 // The text is appended to the issue description because legacy providers have no
                 // separate comment call.
-                provider2.AppendIssueDescription(issue.IssueId, this.CommentText);
+                updatingProvider.AppendIssueDescription(issue.IssueId, this.CommentText);
                 count++;
             }
 

@@ -15,12 +15,12 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
         /// </summary>
         protected override void ExecuteForBuildMaster(IOperationExecutionContext context)
         {
-            var context2 = context as IGenericBuildMasterContext;
-            if (context2 == null)
+            var buildMasterContext = context as IGenericBuildMasterContext;
+            if (buildMasterContext == null)
                 throw new System.NotSupportedException("An instance of IGenericBuildMasterContext is required for this operation");
 
             // Filtering on the closed flag means a second run finds nothing and logs nothing.
-            var openIssues = new DB.Context(false).Issues_GetIssues(context2.ApplicationId, context2.ReleaseNumber, null).Where(i => i.BuildMasterIssue_Indicator && !i.Closed_Indicator).ToList();
+            var openIssues = new DB.Context(false).Issues_GetIssues(buildMasterContext.ApplicationId, buildMasterContext.ReleaseNumber, null).Where(i => i.BuildMasterIssue_Indicator && !i.Closed_Indicator).ToList();
             if (openIssues.Count > 0)
             {
                 this.LogInformation("Closing BuildMaster issues...");
@@ -29,7 +29,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
                     this.LogDebug(string.Format("Closing issue #{0}...", issue.Issue_Id));
                     // Each issue is closed with its own call, so a failure partway leaves the
                     // earlier issues closed.
-                    DB.Issues_CloseIssue(issue.Application_Id, issue.Issue_Id, context2.BuildNumber);
+                    DB.Issues_CloseIssue(issue.Application_Id, issue.Issue_Id, buildMasterContext.BuildNumber);
                 }
 
                 this.LogInformation(string.Format("{0} BuildMaster issues closed.", openIssues.Count));

@@ -12,8 +12,8 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
 
             // Both the interface and its CanCloseIssues flag must allow closing; either one
             // failing skips the provider with an error instead of throwing.
-            var provider2 = provider as IUpdatingProvider;
-            if (provider2 == null || !provider2.CanCloseIssues)
+            var updatingProvider = provider as IUpdatingProvider;
+            if (updatingProvider == null || !updatingProvider.CanCloseIssues)
             {
                 this.LogError("The provider does not support updating issues.");
                 return;
@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations.IssueTracking
                 this.LogDebug("Closing issue with ID " + issue.IssueId + "...");
                 // Every issue returned is closed, open or not, so the final count is the number of
                 // close calls made.
-                provider2.CloseIssue(issue.IssueId);
+                updatingProvider.CloseIssue(issue.IssueId);
                 counter++;
             }
 
