@@ -46,7 +46,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
 
             public bool Equals(TcpAgentClientPool.Endpoint other)
             {
-                return other != null && (this.Port == other.Port && !(this.HostName != other.HostName)
+                return other != null && (this.Port == other.Port && this.HostName == other.HostName
                     && this.SecurityToken == other.SecurityToken
                     && this.Ssl == other.Ssl
                     && this.IgnoreCertificateErrors == other.IgnoreCertificateErrors);
@@ -68,7 +68,7 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             }
         }
 
-        private static readonly ClientConnectionPool<TcpAgentClientPool.Endpoint, TcpAgentClient> Instance = new ClientConnectionPool<TcpAgentClientPool.Endpoint, TcpAgentClient>(new Func<TcpAgentClientPool.Endpoint, TcpAgentClient>(TcpAgentClientPool.CreateClient));
+        private static readonly ClientConnectionPool<TcpAgentClientPool.Endpoint, TcpAgentClient> Instance = new ClientConnectionPool<TcpAgentClientPool.Endpoint, TcpAgentClient>(TcpAgentClientPool.CreateClient);
         public static IPooledConnection<TcpAgentClient> GetClient(string hostName, int port, string securityToken, bool ssl, bool ignoreCertificateErrors)
         {
             if (string.IsNullOrEmpty(hostName))
