@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Extensibility.PromotionRequirements
             promo.WeekOfMonth = AH.ParseInt(this.txtWeekOfMonth.Text) ?? 0;
             // For example, "Monday,Friday" gives 2 | 32 = 34. No days gives 127, so this editor
             // never stores a mask of 0.
-            promo.DayOfWeekBitMask = daysOfWeek.Select(t => (1 << (int)Enum.Parse(typeof(DayOfWeek), t))).DefaultIfEmpty(127).Aggregate((a, b) => a | b);
+            promo.DayOfWeekBitMask = daysOfWeek.Select(t => (1 << (int)Enum.Parse(typeof(DayOfWeek), t))).DefaultIfEmpty(TimeBasedPromotionRequirement.EveryDay).Aggregate((a, b) => a | b);
             // Value is read without a null check, so both pickers must hold a time.
             promo.OccurAfterMinutes = (int)this.ctlOccursAfterTime.TimeFromMidnight.Value.TotalMinutes;
             promo.OccurBeforeMinutes = (int)this.ctlOccursBeforeTime.TimeFromMidnight.Value.TotalMinutes;
