@@ -32,9 +32,14 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
 
             // A null id gives an empty string, which selects the "(any ...)" item whose value is
             // string.Empty.
-            SelectValue(this.ddlApplication, trigger.ApplicationId.ToString());
-            SelectValue(this.ddlFromEnvironment, trigger.FromEnvironmentId.ToString());
-            SelectValue(this.ddlToEnvironment, trigger.ToEnvironmentId.ToString());
+            // An id no longer in a list, for example after an environment is deactivated, is not
+            // selected.
+            if (this.ddlApplication.Items.FindByValue(trigger.ApplicationId.ToString()) != null)
+                this.ddlApplication.SelectedValue = trigger.ApplicationId.ToString();
+            if (this.ddlFromEnvironment.Items.FindByValue(trigger.FromEnvironmentId.ToString()) != null)
+                this.ddlFromEnvironment.SelectedValue = trigger.FromEnvironmentId.ToString();
+            if (this.ddlToEnvironment.Items.FindByValue(trigger.ToEnvironmentId.ToString()) != null)
+                this.ddlToEnvironment.SelectedValue = trigger.ToEnvironmentId.ToString();
             // Variables are shown one per line; the same newline separator is used to split them
             // back in CreateFromForm.
             this.txtVariables.Text = string.Join(Environment.NewLine, trigger.RequiredVariables ?? new string[0]);
@@ -124,14 +129,6 @@ namespace Privobex.BuildMaster.Extensibility.Notifiers.Triggers.General
                     )
                 )
             );
-        }
-
-        private static void SelectValue(DropDownList list, string value)
-        {
-            var item = list.Items.FindByValue(value);
-            list.ClearSelection();
-            if (item != null)
-                item.Selected = true;
         }
 
         private void AutoPromoteBuildTriggerEditor_ValidateBeforeSave(object sender, ValidationEventArgs<NotifierBase> e)
