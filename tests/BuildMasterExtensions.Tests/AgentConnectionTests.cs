@@ -92,7 +92,7 @@ public class AgentConnectionTests : IClassFixture<AgentConnectionServices>
     [InlineData("powershell")]
     public void RestartsTheServer(string server) => Assert.Equal("restarted", Agent(server, "restart"));
 
-    /// <summary>The agent goes down once it has taken the restart and comes back 3 s later: the restart returns only then.</summary>
+    /// <summary>The agent goes down when the restart's grace period is over and comes back 3 s later: the restart returns only then.</summary>
     [Fact]
     public async Task WaitsUntilTheRestartedAgentAnswersAgain()
     {
@@ -106,6 +106,8 @@ public class AgentConnectionTests : IClassFixture<AgentConnectionServices>
             var sw = Stopwatch.StartNew();
             var restart = Task.Run(() => Run("--data", data, "agent", "tcp", "restart", "1"));
             Assert.True(restartTaken.Wait(20000));
+            // As on Windows, the machine goes down after the restart's grace period (1 s), once the agent has answered.
+            Thread.Sleep(1000);
             first.Kill();
             first.WaitForExit();
             Thread.Sleep(3000);
