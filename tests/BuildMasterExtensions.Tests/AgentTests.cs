@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Privobex.BuildMaster.Extensibility.Agents;
+using Privobex.BuildMaster.Extensibility.Agents.LegacyTcp;
 using Xunit;
 using static BuildMasterExtensions.Tests.HostRun;
 
@@ -119,6 +121,20 @@ public class AgentTests : IClassFixture<AgentServices>
         Assert.Equal("", Agent(server, "env", "BMHOST_AGENT_UNSET"));
     }
 
+    /// <summary>Cancelling the caller's token cancels the job on the agent, and the task ends.</summary>
+    [Theory]
+    [InlineData("tcp")]
+    [InlineData("legacy")]
+    public void CancelsARunningJob(string server)
+    {
+        IRemoteJobExecuter agent = server == "tcp" ? new Privobex.BuildMaster.Extensibility.Agents.Tcp.TcpAgent { HostName = "127.0.0.1", PortNumber = services.Plain }
+            : new LegacyTcpAgent { HostName = "127.0.0.1", PortNumber = services.Token, SecurityToken = "T" };
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var task = agent.ExecuteJobAsync(new WaitJob { File = P("job.txt") }, cancellation.Token);
+        Assert.ThrowsAny<Exception>(() => task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("cancelled", File.ReadAllText(P("job.txt")));
+    }
+
     [Theory]
     [InlineData("tcp", "Ready")]
     [InlineData("tcp-token", "Ready")]
@@ -156,4 +172,28 @@ public class AgentTests : IClassFixture<AgentServices>
         Assert.StartsWith("error: Could not find file", Agent(server, "read", P("missing.txt")));
         Assert.Equal("alpha", Agent(server, "invoke", "System.String", "Copy", "alpha"));
     }
+}
+
+/// <summary>A job that waits on the agent for 30 s or until it is cancelled, and writes which of them ended it.</summary>
+public sealed class WaitJob : RemoteJob
+{
+    public string File { get; set; }
+
+    public override async Task<object> ExecuteAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken);
+        }
+        finally
+        {
+            System.IO.File.WriteAllText(this.File, cancellationToken.IsCancellationRequested ? "cancelled" : "waited");
+        }
+        return 0;
+    }
+
+    public override void Serialize(Stream stream) => new BinaryWriter(stream).Write(this.File);
+    public override void Deserialize(Stream stream) => this.File = new BinaryReader(stream).ReadString();
+    public override void SerializeResponse(Stream stream, object result) => new BinaryWriter(stream).Write((int)result);
+    public override object DeserializeResponse(Stream stream) => new BinaryReader(stream).ReadInt32();
 }

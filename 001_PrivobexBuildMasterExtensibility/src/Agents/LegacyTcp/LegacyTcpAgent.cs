@@ -260,7 +260,24 @@ namespace Privobex.BuildMaster.Extensibility.Agents.LegacyTcp
             // Every call overwrites any existing JobId with a new one.
             job.JobId = Guid.NewGuid();
 
-            return Task.Factory.StartNew(() => this.GetClient().ExecuteCommand(new RunJob { Job = job }));
+            return Task.Factory.StartNew(() =>
+            {
+                using (cancellationToken.Register(() => this.CancelJob(job.JobId.Value)))
+                    return this.GetClient().ExecuteCommand(new RunJob { Job = job });
+            }, cancellationToken);
+        }
+        /// <summary>
+        /// Asks the agent to cancel the job with this id; as in CancelCommand, a failed request is ignored.
+        /// </summary>
+        private void CancelJob(Guid jobId)
+        {
+            try
+            {
+                this.InvokeAction(TcpAgentJobManager.CancelJob, jobId);
+            }
+            catch
+            {
+            }
         }
         Task<string> IRemoteProcessExecuter.GetEnvironmentVariableValueAsync(string name)
         {

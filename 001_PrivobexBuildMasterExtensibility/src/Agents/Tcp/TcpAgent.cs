@@ -188,6 +188,19 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             {
             }
         }
+        /// <summary>
+        /// Asks the agent to cancel the job with this id; as in CancelCommand, a failed request is ignored.
+        /// </summary>
+        private void CancelJob(Guid jobId)
+        {
+            try
+            {
+                this.InvokeAction(TcpAgentJobManager.CancelJob, jobId);
+            }
+            catch
+            {
+            }
+        }
         ITextDataProcess IRemoteProcessExecuter<ITextDataProcess>.CreateProcess(AgentProcessStartInfo startInfo)
         {
             return this.GetClient().GetProcess(startInfo);
@@ -293,8 +306,9 @@ namespace Privobex.BuildMaster.Extensibility.Agents.Tcp
             job.JobId = Guid.NewGuid();
             return Task.Factory.StartNew(() =>
             {
-                return this.GetClient().ExecuteCommand(new RunJob { Job = job });
-            });
+                using (cancellationToken.Register(() => this.CancelJob(job.JobId.Value)))
+                    return this.GetClient().ExecuteCommand(new RunJob { Job = job });
+            }, cancellationToken);
         }
         public override AgentDescription GetAgentDescription()
         {
